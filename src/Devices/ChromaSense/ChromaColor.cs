@@ -1,0 +1,13 @@
+namespace GALMEZA.Hardware.Devices.ChromaSense;
+
+public enum ChromaColor
+{
+    Red,
+    Green,
+    Blue,
+    Amber,
+    White,
+    Gray,
+    Off,
+    NotDefined
+}
