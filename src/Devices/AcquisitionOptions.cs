@@ -1,4 +1,4 @@
-using Alcotan;
+using static GALMEZA.Hardware.Devices.Alcotan;
 
 namespace GALMEZA.Hardware.Devices
 {

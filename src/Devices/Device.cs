@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using GALMEZA.CommonModels;
-using GALMEZA.CommonModels.Interfaces;
+using GALMEZA.Hardware.Interfaces;
 
 namespace GALMEZA.Hardware.Devices;
 

@@ -1,5 +1,5 @@
 using System;
-using GALMEZA.CommonModels.Interfaces;
+using GALMEZA.Hardware.Interfaces;
 
 namespace GALMEZA.Hardware.Devices;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using GALMEZA.Comm.Interfaces;
 using GALMEZA.Comm.Uart;
 using GALMEZA.CommonModels;
-using GALMEZA.CommonModels.Interfaces;
+using GALMEZA.Hardware.Interfaces;
 
 namespace GALMEZA.Hardware.Devices;
 /// <summary>

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using GALMEZA.Comm.IP5.Models;
 using GALMEZA.Comm.Uart;
 using GALMEZA.CommonModels;
-using GALMEZA.CommonModels.Interfaces;
+using GALMEZA.Hardware.Interfaces;
 
 namespace GALMEZA.Hardware.Devices;
 

@@ -1,0 +1,2 @@
+// The CAN command validators' namespaces, which CanCommands.cs imports; nothing in them is used yet.
+namespace GALMEZA.Hardware.Helpers.CommandValidators.AP5 { }
