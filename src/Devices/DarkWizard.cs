@@ -309,7 +309,7 @@ public class DarkWizard : UsbDeviceBase
                 // is fetched only when both error fields report no error.
                 var boardStatus = GetBoardStatus(500);
 
-                if (boardStatus.DW_Error == STATUS_ERROR.DW_OK &&
+                if (boardStatus.DW_Error == STATUS_ERROR.NONE &&
                     boardStatus.DW_StackError == STACK_ERROR.ERROR_NONE)
                 {
                     result.RxData = GetServerPayload(5000);

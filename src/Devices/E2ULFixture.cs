@@ -287,7 +287,7 @@ namespace GALMEZA.Hardware.Devices
             }
             // Prepare transmit buffer.
             byte[] txBuff = new byte[8];
-            txBuff[0] = (byte)E2ULFixtureCmds.Led;
+            txBuff[0] = (byte)E2ULFixtureCmds.SetLedPattern;
             txBuff[1] = (byte)index;
             const int txCount = 2;
             // Receive buffer.

@@ -381,7 +381,7 @@ namespace GALMEZA.Hardware.Devices
         /// <param name="response">The response byte.</param>
         /// <param name="expected">The expected value.</param>
         /// <exception cref="InvalidOperationException"></exception>
-        protected static void ValidateCommandResponse<T>(byte response, T expected) where T : Enum
+        protected static void ValidateCommandResponse<T>(byte response, T expected) where T : struct, Enum
         {
             // Both sides go through the enum type. For example, an echo byte of 0x05 must parse to
             // the same member as expected.
