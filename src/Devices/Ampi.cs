@@ -29,9 +29,7 @@ public class Ampi : UsbDeviceBase
     internal Ampi(Comm.Usb.Hid.HidDevice hidDevice)
       : base(hidDevice)
     {
-      // ProductId is assigned through the base type, so this value is shared by every board
-      // instance. Enumerate passes that shared value to the HID search.
-      UsbDeviceBase.ProductId = 0xAA;
+      ProductId = 0xAA;
       BoardType = Hardware.Enums.UsbBoardType.Ampi;
     }
     #endregion
@@ -47,7 +45,7 @@ public class Ampi : UsbDeviceBase
     /// </summary>
     public Ampi()
     {
-      UsbDeviceBase.ProductId = 0xAA;
+      ProductId = 0xAA;
       BoardType = Hardware.Enums.UsbBoardType.Ampi;
     }
 
@@ -73,7 +71,7 @@ public class Ampi : UsbDeviceBase
     /// Returns empty collection if no devices are found.
     /// </remarks>
     public static IEnumerable<Ampi> Enumerate()
-      => Comm.Usb.Hid.HidDevices.Enumerate(UsbDeviceBase.VendorId, UsbDeviceBase.ProductId).Select(x => new Ampi(x));
+      => Comm.Usb.Hid.HidDevices.Enumerate(UsbDeviceBase.VendorId, 0xAA).Select(x => new Ampi(x));
     #endregion
 
     #region Ampi Custom-Commands

@@ -166,7 +166,7 @@ namespace GALMEZA.Hardware.Devices
 				{
 					case EepromProgrammerError.Parser:
 						errStr.Append("Parser error: ");
-						switch (response[0])
+						switch (response[2])
 						{
 							case 0x00: break;
 							case 0x01: errStr.Append("Status Done"); break;

@@ -37,9 +37,7 @@ namespace GALMEZA.Hardware.Devices
     internal Curare(Comm.Usb.Hid.HidDevice hidDevice)
       : base(hidDevice)
     {
-      // The board shares the same base ProductId as the other board type, and Enumerate searches
-      // with it.
-      UsbDeviceBase.ProductId = 0xAC;
+      ProductId = 0xAC;
       BoardType = Hardware.Enums.UsbBoardType.Curare;
     }
     #endregion
@@ -55,7 +53,7 @@ namespace GALMEZA.Hardware.Devices
     /// </summary>
     public Curare()
     {
-      UsbDeviceBase.ProductId = 0xAC;
+      ProductId = 0xAC;
       BoardType = Hardware.Enums.UsbBoardType.Curare;
     }
 
@@ -81,7 +79,7 @@ namespace GALMEZA.Hardware.Devices
     /// Returns empty collection if no devices are found.
     /// </remarks>
     public static IEnumerable<Curare> Enumerate()
-      => Comm.Usb.Hid.HidDevices.Enumerate(UsbDeviceBase.VendorId, UsbDeviceBase.ProductId).Select(x => new Curare(x));
+      => Comm.Usb.Hid.HidDevices.Enumerate(UsbDeviceBase.VendorId, 0xAC).Select(x => new Curare(x));
     #endregion
 
     #region Curare Custom-Commands

@@ -43,7 +43,7 @@ public class DarkWizard : UsbDeviceBase
     {
         // Each enumerated HID handle is wrapped in its own instance; nothing is opened here, and
         // the sequence is lazy, so enumeration runs again on each pass.
-        return HidDevices.Enumerate(VendorId, ProductId).Select(x => new DarkWizard(x));
+        return HidDevices.Enumerate(VendorId, 67).Select(x => new DarkWizard(x));
     }
 
     #endregion
@@ -591,8 +591,9 @@ public class DarkWizard : UsbDeviceBase
                                                 Enum.Format(typeof(STACK_ERROR), result.Error, "G") +
                                                 ". (decimal notation)");
 
-        // The reply carries MAC at bytes 3 to 8, THA at 9 to 14 and TPA at 15 to 18; the IP field
-        // of the result is never set.
+        // The reply carries MAC at bytes 3 to 8, THA at 9 to 14 and TPA at 15 to 18; the IP is the
+        // one resolved.
+        result.IP = context.DestIP;
         var idx = 3;
         var macBytes = new byte[6];
         Array.ConstrainedCopy(rcvData, idx, macBytes, 0, 6);

@@ -40,7 +40,7 @@ namespace GALMEZA.Hardware.Devices
         // ==========================================================
         public static IEnumerable<Uirary> Enumerate()
         {
-            var devs = HidDevices.Enumerate(VendorId, ProductId);
+            var devs = HidDevices.Enumerate(VendorId, 171);
             // Select is deferred, so every iteration of the result creates new Uirary instances.
             var rr = devs.Select(x => new Uirary(x));
             return rr;
@@ -161,7 +161,7 @@ namespace GALMEZA.Hardware.Devices
             sb.AppendLine($"Address: {outputBuffer[1]:X2}");
             sb.AppendLine($"Board type: {outputBuffer[2]:X2}");
             sb.AppendLine($"Family type: {outputBuffer[3]:X2}");
-            sb.AppendLine($"Capabilities: {(outputBuffer[4]<<8):X2}{outputBuffer[5]:X2}");
+            sb.AppendLine($"Capabilities: {outputBuffer[4]:X2}{outputBuffer[5]:X2}");
             sb.AppendLine($"CAN ver: {outputBuffer[6]:X2}");
             sb.AppendLine($"HW ver: {outputBuffer[7]:X2}");
             sb.AppendLine($"FW ver: {outputBuffer[8]:X2}");
@@ -184,7 +184,7 @@ namespace GALMEZA.Hardware.Devices
             // Pin 0 or lower makes Convert.ToByte throw OverflowException.
             byte[] buffer = new byte[] // intput
             {
-                (byte)UiraryCmd.OutputPinToggle, 
+                (byte)UiraryCmd.OutputPinToggleOnce, 
                 Convert.ToByte((period & 0xFF00) >> 8),
                 Convert.ToByte((period & 0x00FF)),
                 Convert.ToByte(pin-1),

@@ -45,11 +45,8 @@ namespace GALMEZA.Hardware.Devices
 
         #endregion
 
-        /// <summary>
-        /// This is static, so every derived board type shares one ProductId. Setting it for one
-        /// class changes the enumeration filter for all of them.
-        /// </summary>
-        protected static int ProductId { get; set; }
+        /// <summary>the product id of this board type</summary>
+        protected int ProductId { get; set; }
 
         #region Public members
 
