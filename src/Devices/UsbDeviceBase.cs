@@ -45,11 +45,8 @@ namespace GALMEZA.Hardware.Devices
 
         #endregion
 
-        /// <summary>
-        /// This is static, so every derived board type shares one ProductId. Setting it for one
-        /// class changes the enumeration filter for all of them.
-        /// </summary>
-        protected static int ProductId { get; set; }
+        /// <summary>the product id of this board type</summary>
+        protected int ProductId { get; set; }
 
         #region Public members
 
@@ -381,7 +378,7 @@ namespace GALMEZA.Hardware.Devices
         /// <param name="response">The response byte.</param>
         /// <param name="expected">The expected value.</param>
         /// <exception cref="InvalidOperationException"></exception>
-        protected static void ValidateCommandResponse<T>(byte response, T expected) where T : Enum
+        protected static void ValidateCommandResponse<T>(byte response, T expected) where T : struct, Enum
         {
             // Both sides go through the enum type. For example, an echo byte of 0x05 must parse to
             // the same member as expected.
