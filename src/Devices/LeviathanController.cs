@@ -1,8 +1,8 @@
 using GALMEZA.CommonModels;
-using GALMEZA.Comm.Messaging;
 using GALMEZA.Comm.Net;
 using GALMEZA.Comm.Net.Enums;
 using GALMEZA.Comm.Net.Sockets;
+using GALMEZA.Hardware.Models;
 using GALMEZA.Hardware.Models.Power;
 using GALMEZA.Utilities;
 using Serilog;
@@ -98,7 +98,6 @@ public struct LeviathanDateTime
 
 public class LeviathanController : Device
 {
-    private Message _msgAssembler;
     private readonly Client _socketClient;
     private readonly LeviathanServer _leviathanServer;
 
@@ -167,8 +166,6 @@ public class LeviathanController : Device
 
     private void InitializeControllerProperties()
     {
-        _msgAssembler = new Message();
-
         Name = "Leviathan";
         IsConnected = false;
 
@@ -388,7 +385,8 @@ public class LeviathanController : Device
             var error = string.Empty;
             int sentSize = 0;
 
-            var sendData = _msgAssembler.AssembleMessage((byte)command, payload);
+            int txCount = 1 + (payload?.Length ?? 0);
+            var sendData = V32MessageAssembler.AssembleMessage([(byte)command, .. payload ?? []], ref txCount);
 
             do
             {

@@ -356,6 +356,16 @@ public partial class RigelController : Device
     response.CopyTo(rxData);
   }
 
+  public void SetWakeupState(bool state)
+  {
+    Span<byte> tx = stackalloc byte[8];
+    Span<byte> rx = stackalloc byte[8];
+    tx[0] = (byte)RigelCommands.SetWakeupState;
+    tx[1] = state ? (byte)1 : (byte)0;
+    SendReceive(tx, rx, 1000, 3);
+    CheckGenericResponse(rx);
+  }
+
   /// <summary>
   /// Maps any angle into [0, 360). For example, -90 becomes 270 and 450 becomes 90.
   /// </summary>
@@ -438,6 +448,20 @@ public partial class RigelController : Device
     Span<byte> outMessage = stackalloc byte[8];
     Span<byte> inMessage = stackalloc byte[256];
     var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, outMessage);
+    RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
+
+    return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
+  }
+
+  private int SendReceive(Span<byte> tx, Span<byte> payload, int timeout = 1000, int retries = 3)
+  {
+    if (!IsConnected)
+      throw new InvalidOperationException("Rigel is not connected");
+
+    using var locked = _lock.EnterScope();
+    Span<byte> outMessage = stackalloc byte[tx.Length + 4];
+    Span<byte> inMessage = stackalloc byte[256];
+    var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, -1, outMessage);
     RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
 
     return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
