@@ -1,4 +1,4 @@
-using GALMEZA.Comm.Sockets;
+using GALMEZA.Comm.Net.Sockets;
 using GALMEZA.Hardware.Models;
 using System;
 using GALMEZA.Hardware.Devices.XOC;
