@@ -132,9 +132,9 @@ namespace GALMEZA.Hardware.Devices
 		/// </summary>
 		public SpectrumController()
 		{
-			// Id comes from the base Device, so the name follows it. The parameterised constructor
+			// Address comes from the base Device, so the name follows it. The parameterised constructor
 			// does not set Name this way.
-			Name = $"Spectrum{Id}";
+			Name = $"Spectrum{Address}";
 			PixelConfig = ChromaConfigDescriptor.Default();
 			GammaCorrectionConfig = false;
 			SearchPortDuringConnectionAttempt = false;
@@ -352,7 +352,7 @@ namespace GALMEZA.Hardware.Devices
 			int end = PixelConfig.NestRegions.Max(r => r.End);
 			ApplyPreset(chromaPreset, start, end, clearAllLayers);
 		}
-		private void ApplyPresetBase(ChromaPresetDescriptor preset, int start, int end, bool clearAllLayers, int nestIndex = -1)
+		private void ApplyPresetBase(ChromaPresetDescriptor preset, int start, int end, bool clearAllLayers, int? nestIndex = null)
 		{
 			// An unknown preset type is silently ignored, and no layers are cleared.
 			if (preset == null)
@@ -362,8 +362,7 @@ namespace GALMEZA.Hardware.Devices
 
 			// Create desired preset as all nest layer
 			Color color = ColorUtilities.StringToColor(preset.ColorStr);
-			// A nestIndex of -1 still counts as a value here, so it goes out as an indexed create
-			// with layer -1. It does not fall back to plain lCreate.
+			// Without a nestIndex the layer is appended with plain lCreate.
 			CreateLayer(preset.Fx, start, end, color, nestIndex);
 		}
 
