@@ -23,7 +23,8 @@ namespace GALMEZA.Comm.Uart
         }
 
         /// <summary>
-        /// The constructors with a port try to open it; a port that fails to open is left closed.
+        /// The constructors with a port try to open it; a port that fails to open (an empty name
+        /// included) is left closed.
         /// </summary>
         public Uart(string comm, int baudRate) : this(comm, baudRate, null)
         {
@@ -35,7 +36,7 @@ namespace GALMEZA.Comm.Uart
 
         public Uart(string comm, int baudRate, string newLine, SerialPortProperties serialPortProperties)
         {
-            _port = new SerialPort(comm, baudRate) { ReadTimeout = DefaultTimeout, WriteTimeout = DefaultTimeout };
+            _port = new SerialPort { BaudRate = baudRate, ReadTimeout = DefaultTimeout, WriteTimeout = DefaultTimeout };
             if (newLine != null)
                 _port.NewLine = newLine;
             if (serialPortProperties != null)
@@ -45,21 +46,22 @@ namespace GALMEZA.Comm.Uart
                 _port.StopBits = serialPortProperties.StopBits;
                 _port.Handshake = serialPortProperties.Handshake;
             }
-            TryOpen();
+            TryOpen(comm);
         }
 
         public Uart(string comm, int baudRate, string newLine, int dataBits, int writeTimeout, int readTimeout,
             int readBufferSize)
         {
-            _port = new SerialPort(comm, baudRate)
+            _port = new SerialPort
             {
+                BaudRate = baudRate,
                 NewLine = newLine,
                 DataBits = dataBits,
                 WriteTimeout = writeTimeout,
                 ReadTimeout = readTimeout,
                 ReadBufferSize = readBufferSize
             };
-            TryOpen();
+            TryOpen(comm);
         }
 
         public string COMPort
@@ -188,15 +190,16 @@ namespace GALMEZA.Comm.Uart
             }
         }
 
-        private void TryOpen()
+        private void TryOpen(string comm)
         {
             try
             {
+                _port.PortName = comm;
                 _port.Open();
             }
             catch (Exception)
             {
-                // Left closed: callers test IsOpen.
+                // Left closed (an empty or absent name too): callers test IsOpen.
             }
         }
     }

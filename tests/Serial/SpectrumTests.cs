@@ -99,5 +99,14 @@ public class SpectrumTests
         Assert.Contains("BUSY", Assert.Throws<InvalidOperationException>(() => spectrum.EnableLayer(1)).Message);
         Assert.Throws<InvalidOperationException>(() => spectrum.ApplyPreset(ChromaPresetType.Idle, 2, false));
         spectrum.Kill(false);
+
+        // No strip found by its USB IDs: Connect goes on with the port closed and sends nothing.
+        var auto = new SpectrumController();
+        auto.SetAutoPortProperties(115200);
+        auto.Connect();
+        Assert.False(auto.IsConnected);
+        Assert.Equal(string.Empty, auto.ComPort);
+        auto.DeleteAllLayers();
+        Assert.Null(auto.LastSentMsg);
     }
 }

@@ -8,6 +8,39 @@ public class VisionLampTests
 {
     private sealed record LampPattern(int? Address, string Pattern) : IVisionLightingPattern;
 
+    /// <summary>
+    /// A lighting device with addresses 1 and 2 that records what ApplyPatternSet hands it.
+    /// </summary>
+    private sealed class RecordingLamp : LightingDeviceBase
+    {
+        public readonly List<string> Sent = [];
+        public override CommonModels.HardwareDeviceType DeviceType => CommonModels.HardwareDeviceType.VISION_LAMP_CONTROLLER;
+        public override int LightingChannelsCount => 8;
+        public override string Conn => "test";
+        public override void Connect() { }
+        public override void Kill() { }
+        public override void SetOffState() { }
+        public override string GenerateEmptyPatternString(int? address) => "";
+        public override IEnumerable<int> GetAvailableAddresses() => [1, 2];
+        public override bool IsAvailableAddress(int address) => GetAvailableAddresses().Contains(address);
+        protected override void SetNoAddressPattern(string pattern, bool pct) => Sent.Add($"all:{pattern}:{pct}");
+        protected override void SetAddressedPattern(int address, string pattern, bool pct) => Sent.Add($"{address}:{pattern}:{pct}");
+        protected override string ParsePatternString(IVisionLightingPattern p) => p.Pattern;
+    }
+
+    [Fact]
+    public void AppliesPatternSetsAndSkipsUnavailableAddresses()
+    {
+        var lamp = new RecordingLamp();
+        LampPattern[] set = [new(2, "a"), new(7, "b"), new(null, "c"), new(1, "d")];
+        Assert.False(lamp.ApplyPatternSet(set, true, out var applied));
+        Assert.Equal([set[0], set[2], set[3]], applied);
+        Assert.Equal(["2:a:True", "all:c:True", "1:d:True"], lamp.Sent);
+
+        Assert.True(lamp.ApplyPatternSet([new LampPattern(null, "e"), new LampPattern(1, "f")], false, out applied));
+        Assert.Equal(2, applied.Count());
+    }
+
     [Fact]
     public void ParsesClampsAndScalesPatterns()
     {
