@@ -234,7 +234,7 @@ namespace GALMEZA.Hardware.Devices
                 case OutputType.ScarabRelayFlipback:
                     // The Scarab cases ignore both address and outputExclusive. The Blackhawk's
                     // own current Address is used, with 500 as the relay argument.
-                    Blackhawk?.ScarabSetRelay(index, state ? Blackhawk.ScarabRelayState.Closed : Blackhawk.ScarabRelayState.Open, 500);
+                    Blackhawk?.ScarabSetRelay(index, state ? Blackhawk.ScarabRelayState.On : Blackhawk.ScarabRelayState.Off, 500);
                     break;
                 case OutputType.ScarabHomeFlipback:
                     // The home command ignores state, so it runs for true and false alike. It uses

@@ -64,6 +64,7 @@ namespace GALMEZA.Hardware.Devices
                 // The request is rewritten in place into the port frame format, and txCount may
                 // change with it. The reply gets the reverse fix-up before anyone reads it.
                 MessageAssembler.FixGALMEZAFormatForTX(ref txMssg, ref txCount);
+                rxMssg = Array.Empty<byte>();
                 int rxCount = galmeZaPort.SendReceive(ref txMssg, txCount, ref rxMssg, options);
                 MessageAssembler.FixGALMEZAFormatForRX(ref rxMssg, ref rxCount);
                 return rxCount;

@@ -371,6 +371,7 @@ namespace GALMEZA.Hardware.Devices
                                                             // Note: bad implementation of the RS485 hamming encoding logic takes much longer than the undesirable byte copy.
                 Array.Copy(tx, txCopy, tx.Length);
                 MessageAssembler.FixGALMEZAFormatForTX(ref txCopy, ref txCount, MaxTxProtocolSize);
+                rx = Array.Empty<byte>();
                 // Both the transfer and the reply fix-up are bounded by MaxRxProtocolSize.
                 var rxCount = galmeZaPort.SendReceive(ref txCopy, txCount, ref rx, options, MaxRxProtocolSize);
                 MessageAssembler.FixGALMEZAFormatForRX(ref rx, ref rxCount, MaxRxProtocolSize);

@@ -277,6 +277,47 @@ namespace GALMEZA.Hardware.Helpers
 			return new Tuple<byte[], int>(data, len);
 		}
 
+		/// <summary>
+		/// As TxSendReceiveCANMultiframe, with the header taken from <paramref name="options"/> and
+		/// the whole payload (its length as the two-byte DLC) in place of the frames' data.
+		/// </summary>
+		public static Tuple<byte[], int> TxSendReceiveCANMultiframePayload(byte canChannel, CanOperationProperties options, byte[] payload, DataFilter myFilter)
+		{
+			if (options == null)
+			{
+				throw new ArgumentNullException(nameof(options));
+			}
+			if (payload == null)
+			{
+				throw new ArgumentNullException(nameof(payload));
+			}
+			if (myFilter == null)
+			{
+				throw new ArgumentNullException(nameof(myFilter));
+			}
+			byte[] data = new byte[22 + payload.Length];
+			int len = 0;
+			data[len++] = 26;
+			data[len++] = canChannel;
+			data[len++] = myFilter.Mask;
+			data[len++] = (byte)(myFilter.Retick ? 1 : 0);
+			Array.Copy(myFilter.Pattern, 0, data, len, 8);
+			len += 8;
+			data[len++] = (byte)(options.Timeout >> 24);
+			data[len++] = (byte)(options.Timeout >> 16);
+			data[len++] = (byte)(options.Timeout >> 8);
+			data[len++] = (byte)options.Timeout;
+			data[len++] = (byte)(options.ID >> 24);
+			data[len++] = (byte)(options.ID >> 16);
+			data[len++] = (byte)(options.ID >> 8);
+			data[len++] = (byte)options.ID;
+			data[len++] = (byte)(payload.Length >> 8);
+			data[len++] = (byte)payload.Length;
+			Array.Copy(payload, 0, data, len, payload.Length);
+			len += payload.Length;
+			return new Tuple<byte[], int>(data, len);
+		}
+
 		public static Tuple<byte[], int> TxSendCANFDFrame(int canChannel, CanFrame outFrame)
 		{
 			if (outFrame == null)

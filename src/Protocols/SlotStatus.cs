@@ -9,6 +9,8 @@ namespace GALMEZA.Hardware.Protocols
         Finished  = 0,
         Pending = 1,
         Invalid = 2 ,
+        Valid,
+        Empty,
     }
 
 }
