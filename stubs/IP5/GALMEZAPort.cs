@@ -12,7 +12,9 @@
 //                    command-echo byte: [address, status or echo, data...].
 //
 // The board answers every request with one reply frame, within ACKTimeout ms (plus Timeout ms when
-// WaitAnswer, the time the board may take for its work). No whole frame in time, a wrong CHK, or
+// WaitAnswer, the time the board may take for its work), plus LinkLatencyMs for the PC's serial
+// stack (a pty or USB adapter takes milliseconds where the bus takes microseconds, and the probe's
+// 5 ms would otherwise never be met). No whole frame in time, a wrong CHK, or
 // (when UseStatusByte) a status byte CONTENT[1] equal to NACK 0xC6: the request is sent again, up to
 // MaxRetries tries in all, and then SendReceive throws (TimeoutException for silence,
 // InvalidOperationException for a refusal). RetransmitBoardMssg is carried and not used here.
@@ -26,6 +28,7 @@ namespace GALMEZA.Comm.IP5
     {
         public const byte STX = 0x02;
         public const byte NACK = 0xC6;
+        public const int LinkLatencyMs = 150;
 
         private readonly object _sync = new object();
         private SerialPort _port;
@@ -104,7 +107,7 @@ namespace GALMEZA.Comm.IP5
                     _port.DiscardInBuffer();
                     _port.Write(frame, 0, frame.Length);
 
-                    var wait = options.ACKTimeout + (options.WaitAnswer ? options.Timeout : 0);
+                    var wait = options.ACKTimeout + (options.WaitAnswer ? options.Timeout : 0) + LinkLatencyMs;
                     var content = ReadFrame(Stopwatch.StartNew(), wait);
                     if (content == null)
                     {
