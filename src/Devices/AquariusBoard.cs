@@ -58,7 +58,8 @@ public abstract class AquariusBoard : Device, IAquariusBoard
         int txCount = 0;
         txMssg[txCount++] = 0xFF;
 
-        // This permanently changes Address to the probed board as a side effect.
+        // Address points at the probed board only for the probe and is restored below.
+        var prevAddress = Address;
         Address = address;
         int rxCount;
         byte[] rxMssg;
@@ -87,6 +88,10 @@ public abstract class AquariusBoard : Device, IAquariusBoard
         catch (Exception)
         {
             return false;
+        }
+        finally
+        {
+            Address = prevAddress;
         }
 
         // Present only when a second reply byte exists and its low nibble is 1.
