@@ -14,7 +14,8 @@
 // The board answers every request with one reply frame, within ACKTimeout ms (plus Timeout ms when
 // WaitAnswer, the time the board may take for its work), plus LinkLatencyMs for the PC's serial
 // stack (a pty or USB adapter takes milliseconds where the bus takes microseconds, and the probe's
-// 5 ms would otherwise never be met). No whole frame in time, a wrong CHK, or
+// 5 ms would otherwise never be met; a reply that comes after the wait would be read as the answer
+// to the next request). No whole frame in time, a wrong CHK, or
 // (when UseStatusByte) a status byte CONTENT[1] equal to NACK 0xC6: the request is sent again, up to
 // MaxRetries tries in all, and then SendReceive throws (TimeoutException for silence,
 // InvalidOperationException for a refusal). RetransmitBoardMssg is carried and not used here.
@@ -28,7 +29,7 @@ namespace GALMEZA.Comm.IP5
     {
         public const byte STX = 0x02;
         public const byte NACK = 0xC6;
-        public const int LinkLatencyMs = 150;
+        public const int LinkLatencyMs = 500;
 
         private readonly object _sync = new object();
         private SerialPort _port;
