@@ -38,40 +38,44 @@ namespace GALMEZA.Hardware.StateMachine
                     RaiseEventInitializing();
                     break;
                 case (int)SMBaseSignals.PauseTest:
-                    RaiseEventPauseTest();
+                    RaiseEventPauseTest(nest);
                     break;
-                case (int)SMBaseSignals.Cleanup:
+                case (int)SMBaseSignals.PCCleanup:
                     RaiseEventCleanup();
                     break;
                 case (int)SMBaseSignals.StartTest:
                     ParallelNestStartTestEvent?.Invoke(nest);
+                    RaiseEventStartTest(nest);
                     break;
-                case (int)SMBaseSignals.ReadBarcode:
+                case (int)SMBaseSignals.BarcodeRead:
                     ParallelNestReadBarcodeEvent?.Invoke(nest);
+                    RaiseEventReadBarcode(nest);
                     break;
-                case (int)SMBaseSignals.BoardInsertedLine0:
-                case (int)SMBaseSignals.BoardInsertedLine1:
-                case (int)SMBaseSignals.BoardInsertedLine2:
-                case (int)SMBaseSignals.BoardInsertedLine3:
-                case (int)SMBaseSignals.BoardInsertedLine4:
-                case (int)SMBaseSignals.BoardInsertedLine5:
-                case (int)SMBaseSignals.BoardInsertedLine6:
-                case (int)SMBaseSignals.BoardInsertedLine7:
-                case (int)SMBaseSignals.BoardInsertedLine8:
-                case (int)SMBaseSignals.BoardInsertedLine9:
+                case (int)SMParallelSignals.UnitInsertedN0:
+                case (int)SMParallelSignals.UnitInsertedN1:
+                case (int)SMParallelSignals.UnitInsertedN2:
+                case (int)SMParallelSignals.UnitInsertedN3:
+                case (int)SMParallelSignals.UnitInsertedN4:
+                case (int)SMParallelSignals.UnitInsertedN5:
+                case (int)SMParallelSignals.UnitInsertedN6:
+                case (int)SMParallelSignals.UnitInsertedN7:
+                case (int)SMParallelSignals.UnitInsertedN8:
+                case (int)SMParallelSignals.UnitInsertedN9:
                     ParallelNestUUTInsertedEvent?.Invoke(nest);
+                    RaiseEventUnitInserted(nest);
                     break;
-                case (int)SMBaseSignals.BoardRemovedLine0:
-                case (int)SMBaseSignals.BoardRemovedLine1:
-                case (int)SMBaseSignals.BoardRemovedLine2:
-                case (int)SMBaseSignals.BoardRemovedLine3:
-                case (int)SMBaseSignals.BoardRemovedLine4:
-                case (int)SMBaseSignals.BoardRemovedLine5:
-                case (int)SMBaseSignals.BoardRemovedLine6:
-                case (int)SMBaseSignals.BoardRemovedLine7:
-                case (int)SMBaseSignals.BoardRemovedLine8:
-                case (int)SMBaseSignals.BoardRemovedLine9:
+                case (int)SMParallelSignals.UnitRemovedN0:
+                case (int)SMParallelSignals.UnitRemovedN1:
+                case (int)SMParallelSignals.UnitRemovedN2:
+                case (int)SMParallelSignals.UnitRemovedN3:
+                case (int)SMParallelSignals.UnitRemovedN4:
+                case (int)SMParallelSignals.UnitRemovedN5:
+                case (int)SMParallelSignals.UnitRemovedN6:
+                case (int)SMParallelSignals.UnitRemovedN7:
+                case (int)SMParallelSignals.UnitRemovedN8:
+                case (int)SMParallelSignals.UnitRemovedN9:
                     ParallelNestUUTRemovedEvent?.Invoke(nest);
+                    RaiseEventUnitRemoved(nest);
                     break;
                 default:
                     ParallelNestUnhandledSignalEvent?.Invoke(nest, signal);
@@ -95,7 +99,7 @@ namespace GALMEZA.Hardware.StateMachine
                 if (!SignalDict.TryGetValue(signal, out status))
                 {   // unknown signal
                     _log.Error(string.Format("SM UnknownSignal: 0x{0:X4}", signal));
-                    RaiseEventUnknownSignal((uint)signal);
+                    RaiseEventUnknownSignal((uint)signal, nest);
                     return;
                 }
                 // An empty status text skips the status update and the status event, but the

@@ -6,8 +6,8 @@ using System.Xml.Linq;
 namespace GALMEZA.Hardware.StateMachine
 {
     /// <summary>
-    /// Static cache of one signal file shared by the whole process. Loading a second file adds its
-    /// entries to the same dictionary, and later saves go to the last file loaded.
+    /// Static cache of one signal file shared by the whole process. Loading a file replaces the
+    /// entries of the one before, and later saves go to the last file loaded.
     /// </summary>
     public static class SMhelper
     {
@@ -25,6 +25,7 @@ namespace GALMEZA.Hardware.StateMachine
         {
             bool signalsloaded = true;
             sigElement = XElement.Load(filename);
+            _helperDictionary.Clear();
             if (signalsloaded)
             {
                 SMhelper.filename = filename;

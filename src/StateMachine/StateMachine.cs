@@ -9,6 +9,7 @@ using System.Threading;
 
 using GALMEZA.Hardware.Interfaces;
 using GALMEZA.MVVM;
+using GALMEZA.CommonModels.StateMachine;
 
 
 namespace GALMEZA.Hardware.StateMachine
@@ -41,6 +42,13 @@ namespace GALMEZA.Hardware.StateMachine
         private readonly IStateMachineDevice _smDevice;
         private ObservableCollection<string> _nestStatus;
         public IReadOnlyDictionary<int, string> SignalDict { get; set; }
+        public IStateMachineDevice Device => _smDevice;
+        public IReadOnlyDictionary<int, StateMachineSignal> SignalDictionary
+        {
+            get => SignalDict.ToDictionary(p => p.Key, p => new StateMachineSignal(p.Key, p.Value));
+            set => SignalDict = value.ToDictionary(p => p.Key, p => p.Value.Value);
+        }
+        public bool BarcodeEnabled { get; private set; }
         public string SignalFilename { get; set; }
         public int HWindex { get; set; }
 
@@ -52,19 +60,16 @@ namespace GALMEZA.Hardware.StateMachine
         
     
 
-        public delegate void SMevNoParameters();
-        public delegate void SMevNest(int nest);
-        public delegate void SMevUnhandledSignal(uint signal);
-
         public event SMevNoParameters EventInitializing;
-        public event SMevNoParameters EventStartTest;
-        public event SMevNoParameters EventPauseTest;
-        public event SMevNoParameters EventReadBarcode;
-        public event SMevNoParameters EventUnitInserted;
-        public event SMevNoParameters EventUnitRemoved;
+        public event SMevNest EventStartTest;
+        public event SMevNest EventPauseTest;
+        public event SMevNest EventReadBarcode;
+        public event SMevNest EventUnitInserted;
+        public event SMevNest EventUnitRemoved;
         public event SMevNoParameters EventCleanup;
         public event SMevUnhandledSignal EventUnknownSignal;
         public event SMevUnhandledSignal EventUnhandledSignal;
+        public event SMevUnhandledSignal EventCustomSignal;
         public event SMevNoParameters EventStatusUpdated;
         
 
@@ -114,62 +119,65 @@ namespace GALMEZA.Hardware.StateMachine
 
         protected void RaiseEventInitializing()
         {
-            EventInitializing?.Invoke();
+            EventInitializing?.Invoke(this);
         }
 
-        protected void RaiseEventStartTest() {
-            EventStartTest?.Invoke();
+        protected void RaiseEventStartTest(int nest) {
+            EventStartTest?.Invoke(this, nest);
         }
 
-        protected void RaiseEventPauseTest()
+        protected void RaiseEventPauseTest(int nest)
         {
-            EventPauseTest?.Invoke();
+            EventPauseTest?.Invoke(this, nest);
         }
 
-        protected void RaiseEventReadBarcode()
+        protected void RaiseEventReadBarcode(int nest)
         {
-            EventReadBarcode?.Invoke();
+            EventReadBarcode?.Invoke(this, nest);
         }
 
-        protected void RaiseEventUnitInserted()
+        protected void RaiseEventUnitInserted(int nest)
         {
-            EventUnitInserted?.Invoke();
+            EventUnitInserted?.Invoke(this, nest);
         }
 
-        protected void RaiseEventUnitRemoved()
+        protected void RaiseEventUnitRemoved(int nest)
         {
-            EventUnitRemoved?.Invoke();
+            EventUnitRemoved?.Invoke(this, nest);
         }
 
         protected void RaiseEventCleanup()
         {
-            EventCleanup?.Invoke();
+            EventCleanup?.Invoke(this);
         }
 
-        protected void RaiseEventUnknownSignal(uint signal)
+        protected void RaiseEventUnknownSignal(uint signal, int nest = 0)
         {
-            EventUnknownSignal?.Invoke(signal);
+            EventUnknownSignal?.Invoke(this, nest, signal);
         }
 
-        protected void RaiseEventUnhandledSignal(uint signal)
+        protected void RaiseEventUnhandledSignal(uint signal, int nest = 0)
         {
-            EventUnhandledSignal?.Invoke(signal);
+            EventUnhandledSignal?.Invoke(this, nest, signal);
+            EventCustomSignal?.Invoke(this, nest, signal);
         }
 
         protected void RaiseEventSMStatusUpdated()
         {
-            EventStatusUpdated?.Invoke();
+            EventStatusUpdated?.Invoke(this);
         }
 
-        public virtual void Initialize()
+        public virtual bool Initialize()
         {
             try
             {
                 _smDevice.SMInitialize();   //send signal to v32 to initialize the SM.
+                return true;
             }
             catch (Exception ex)
             {
                 _log.Error("SM Cannot initialize", ex);
+                return false;
             }
         }
 
@@ -188,9 +196,9 @@ namespace GALMEZA.Hardware.StateMachine
             SendSignal(SMBaseSignals.BarcodeNACK);
         }
 
-        public virtual void Disable()
+        public virtual bool Disable()
         {
-            SendSignal(SMBaseSignals.DisableSM);
+            return SendSignal(SMBaseSignals.DisableSM);
         }
 
         public virtual void Freeze()
@@ -204,9 +212,9 @@ namespace GALMEZA.Hardware.StateMachine
         }
 
 
-        public virtual void Ready()
+        public virtual bool Ready()
         {
-            SendSignal(SMBaseSignals.PCReady);
+            return SendSignal(SMBaseSignals.PCReady);
         }
 
         public virtual void Reinitialize()
@@ -266,7 +274,7 @@ namespace GALMEZA.Hardware.StateMachine
                 if (!SignalDict.TryGetValue(signal, out status))
                 {   // unknown signal
                     _log.Error(string.Format("SM UnknownSignal: 0x{0:X4}", signal));
-                    EventUnknownSignal?.Invoke((uint)signal);
+                    RaiseEventUnknownSignal((uint)signal);
                     return;
                 }
                 // The enum name is used only for the log. Codes without an enum member are logged
@@ -319,28 +327,28 @@ namespace GALMEZA.Hardware.StateMachine
                 switch (signal)
                 {
                     case (int)SMBaseSignals.Initializing:
-                        EventInitializing?.Invoke();
+                        RaiseEventInitializing();
                         break;
                     case (int)SMBaseSignals.StartTest:
-                        EventStartTest?.Invoke();
+                        RaiseEventStartTest(0);
                         break;
                     case (int)SMBaseSignals.PauseTest:
-                        EventPauseTest?.Invoke();
+                        RaiseEventPauseTest(0);
                         break;
-                    case (int)SMBaseSignals.Cleanup:
-                        EventCleanup?.Invoke();
+                    case (int)SMBaseSignals.PCCleanup:
+                        RaiseEventCleanup();
                         break;
-                    case (int)SMBaseSignals.ReadBarcode:
-                        EventReadBarcode?.Invoke();
+                    case (int)SMBaseSignals.BarcodeRead:
+                        RaiseEventReadBarcode(0);
                         break;
                     case (int)SMBaseSignals.UnitInserted:
-                        EventUnitInserted?.Invoke();
+                        RaiseEventUnitInserted(0);
                         break;
                     case (int)SMBaseSignals.UnitRemoved:
-                        EventUnitRemoved?.Invoke();
+                        RaiseEventUnitRemoved(0);
                         break;
                     default:
-                        EventUnhandledSignal?.Invoke(signal);
+                        RaiseEventUnhandledSignal(signal);
                         break;
                 }
             }
@@ -356,18 +364,32 @@ namespace GALMEZA.Hardware.StateMachine
         /// Send failures are logged and swallowed, so callers never see them. Nest 0 is the default
         /// target.
         /// </summary>
-        private void SendSignal(SMBaseSignals signal, byte nest = 0)
+        private bool SendSignal(SMBaseSignals signal, byte nest = 0)
         {   
             try
             {
-                _smDevice.SMSignalSend((uint)signal, nest);   
+                return _smDevice.SMSignalSend((uint)signal, nest);   
             }
             catch (Exception ex)
             {
                 _log.Error($"cannot send signal to v32: {ex.Message}", ex);
+                return false;
             }
         }
         #endregion
+
+        public virtual bool SendCustomSignal(uint signal, byte nest) => SendSignal((SMBaseSignals)signal, nest);
+
+        /// <summary>
+        /// Only kept here: the device has no command that carries it.
+        /// </summary>
+        public virtual void SetBarcodeState(bool enabled) => BarcodeEnabled = enabled;
+
+        public void WriteMemory(int address, uint value) => _smDevice.WriteMemory(address, value);
+        public void WriteMemory(int address, IEnumerable<uint> values) => _smDevice.WriteMemory(address, values);
+        public uint ReadMemory(int address) => _smDevice.ReadMemory(address);
+        public IEnumerable<uint> ReadMemory(int address, int length) => _smDevice.ReadMemory(address, length);
+        public void MemoryClear() => _smDevice.MemoryClear();
 
         /// <summary>
         /// Out-of-range nest values are ignored without a message. Assigning by index raises

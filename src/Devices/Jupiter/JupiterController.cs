@@ -129,21 +129,21 @@ public class JupiterController : VenenoEthernetDeviceBase
 			return;
 		}
 
-		DeleteAllLightingLayers();
-
-		if (PixelConfig == null)
-		{
-			PixelConfig = ChromaConfigDescriptor.Default();
-		}
-
-		if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
-		{
-			Log.Warning("No nest regions to apply before disconnection.");
-			return;
-		}
-
 		try
 		{
+			DeleteAllLightingLayers();
+
+			if (PixelConfig == null)
+			{
+				PixelConfig = ChromaConfigDescriptor.Default();
+			}
+
+			if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
+			{
+				Log.Warning("No nest regions to apply before disconnection.");
+				return;
+			}
+
 			foreach (var nest in PixelConfig.NestRegions)
 			{
 				ApplyLightingPreset(ChromaPresetType.Default, nest.Start, nest.End, false);
@@ -393,7 +393,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 	{
 		byte[] span = new byte[16];
 		int num = 0;
-		V32Commands command = (nestIndex != null) ? V32Commands.CcRegion : V32Commands.CcAll;
+		V32Commands command = (nestIndex != null) ? V32Commands.CreateLightingLayerIndexed : V32Commands.CreateLightingLayer;
 
 		try
 		{

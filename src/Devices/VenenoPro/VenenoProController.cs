@@ -143,22 +143,22 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			return;
 		}
 
-		DeleteAllLightingLayers();
-
-		// The default descriptor is stored on the instance, so it stays in place after this call.
-		if (PixelConfig == null)
-		{
-			PixelConfig = ChromaConfigDescriptor.Default();
-		}
-
-		if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
-		{
-			Log.Warning("No nest regions to apply before disconnection.");
-			return;
-		}
-
 		try
 		{
+			DeleteAllLightingLayers();
+
+			// The default descriptor is stored on the instance, so it stays in place after this call.
+			if (PixelConfig == null)
+			{
+				PixelConfig = ChromaConfigDescriptor.Default();
+			}
+
+			if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
+			{
+				Log.Warning("No nest regions to apply before disconnection.");
+				return;
+			}
+
 			foreach (var nest in PixelConfig.NestRegions)
 			{
 				ApplyLightingPreset(ChromaPresetType.Default, nest.Start, nest.End, false);
@@ -413,7 +413,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		byte[] span = new byte[16];
 		int num = 0;
 
-		V32Commands command = (nestIndex != null) ? V32Commands.CcRegion : V32Commands.CcAll;
+		V32Commands command = (nestIndex != null) ? V32Commands.CreateLightingLayerIndexed : V32Commands.CreateLightingLayer;
 
 		try
 		{

@@ -1,4 +1,3 @@
-using GALMEZA.Hardware.Devices.Veneno_Eth;
 using GALMEZA.Hardware.Models;
 using System.Drawing;
 
