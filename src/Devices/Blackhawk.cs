@@ -265,7 +265,7 @@ public class Blackhawk : AquariusBoard
                     result.Frames[i].DLC = rxData[byte_counter++];
 
                     // Copies can frame payload to CanStackFrame
-                    if (result.Frames[i].DLC > 0 && result.Frames[i].Data.Length <= result.Frames[i].DLC)
+                    if (result.Frames[i].DLC > 0 && result.Frames[i].DLC <= result.Frames[i].Data.Length)
                         Array.Copy(rxData, byte_counter, result.Frames[i].Data, 0, result.Frames[i].DLC);
 
                     // The cursor always advances a full 8 data bytes, whatever the DLC, because

@@ -84,11 +84,24 @@ namespace GALMEZA.Hardware.Devices
             tx[txCount++] = (byte)cmd;
 
             byte[] rx;
-            // Only success or an exception comes out of this method; it never returns false. The
-            // address argument is ignored, so the command goes to the current Address.
-            if (SendReceive(tx, txCount, out rx, 300) != 2)
+            // The command goes to the probed address only for this probe; no answer, or a reply of
+            // another length, reads as absent.
+            var curAddress = Address;
+            Address = address;
+            try
             {
-                throw new InvalidOperationException("Rx count is different than expected for 'Is Connected' command.");
+                if (SendReceive(tx, txCount, out rx, 300) != 2)
+                {
+                    return false;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+                Address = curAddress;
             }
             return true;
         }

@@ -34,8 +34,8 @@ namespace GALMEZA.Hardware.Protocols {
     }
     /// <summary>
     /// Reads a 12-bit length from the low nibble of byte 0 plus byte 1. For example 0x01,0x14 gives
-    /// length 276. The whole raw array becomes the first frame's Data, so Data is no longer 8
-    /// bytes.
+    /// length 276. The raw array is split over the frames: the first takes bytes 0-7 (the length
+    /// and six data bytes), each later one seven bytes from its index 1.
     /// </summary>
     public static CanStackFrame CreateCanStackFrames(byte[] data, 
       int id, int timeout, int canVersion) {
@@ -71,7 +71,7 @@ namespace GALMEZA.Hardware.Protocols {
       // is below 2.
       stackFrames.Frames[0].CustomDLC = length;
       stackFrames.Frames[0].DLC = length + (canVersion < 2 ? customDLC : 0);
-      stackFrames.Frames[0].Data = data;
+      Helpers.MsgUtils.FillData(stackFrames, data, 0, data.Length);
       stackFrames.Frames[0].ID = id;
       stackFrames.Frames[0].Timeout = timeout;
       return stackFrames;

@@ -41,12 +41,8 @@ public class Hazard : CanStackBase
     /// </summary>
     private TransportProtocol _protocol;
     private Client _client;
-    private GALMEZAPort _galmeZaPort;
     private string _com;
     private int _baudrate;
-    private int _ackTimeout;
-    private int _maxRetries;
-    private bool _retransmitBoardMssg;
     /// <summary>
     /// Spin flag for the serial path: 1 while a send/receive owns the port, 0 otherwise. Only
     /// touched through Interlocked.
@@ -56,15 +52,21 @@ public class Hazard : CanStackBase
     public override HardwareDeviceType DeviceType => HardwareDeviceType.Hazard;
 
     /// <summary>
+    /// The IP path follows the socket client; the serial path probes the board.
+    /// </summary>
+    public override bool IsConnected => _protocol == TransportProtocol.Ethernet ? _client is { IsConnected: true } : base.IsConnected;
+
+    /// <summary>
     /// Serial defaults of 1000 ms ACK timeout and 4 retries apply only if InitializePort is never
     /// called; the serial overload replaces them with its own defaults of 30 and 3.
     /// </summary>
     public Hazard()
     {
         BaseAddress = Convert.ToByte(AquariusAddresses.HazardAddress);
-        _ackTimeout = 1000;
-        _maxRetries = 4;
-        _retransmitBoardMssg = true;
+        _address = BaseAddress;
+        ACKTimeout = 1000;
+        MaxRetries = 4;
+        RetransmitBoardMssg = true;
     }
 
     /// <summary>
@@ -74,12 +76,12 @@ public class Hazard : CanStackBase
     public void InitializePort(string com, int baudrate, 
         int ackTimeout = 30, int maxRetries = 3, bool retransmitMssg = true)
     {
-        _galmeZaPort ??= new GALMEZAPort();
+        galmeZaPort ??= new GALMEZAPort();
         _com = com;
         _baudrate = baudrate;
-        _ackTimeout = ackTimeout;
-        _maxRetries = maxRetries;
-        _retransmitBoardMssg = retransmitMssg;
+        ACKTimeout = ackTimeout;
+        MaxRetries = maxRetries;
+        RetransmitBoardMssg = retransmitMssg;
         _protocol = TransportProtocol.RS232;
     }
 
@@ -127,7 +129,7 @@ public class Hazard : CanStackBase
             case TransportProtocol.RS232:
             // Any protocol value other than Ethernet opens the serial port.
             default:
-                _galmeZaPort?.InitializePort(_com, _baudrate);
+                galmeZaPort?.InitializePort(_com, _baudrate);
                 break;
         }
     }
@@ -140,12 +142,12 @@ public class Hazard : CanStackBase
     {
         var options = new GALMEZAPortOptions
         {
-            ACKTimeout = _ackTimeout,
-            MaxRetries = _maxRetries,
+            ACKTimeout = ACKTimeout,
+            MaxRetries = MaxRetries,
             WaitAnswer = true,
             UseAddress = true,
             Address = Address,
-            RetransmitBoardMssg = _retransmitBoardMssg,
+            RetransmitBoardMssg = RetransmitBoardMssg,
             UseStatusByte = true,
             Timeout = timeout
         };
@@ -158,12 +160,12 @@ public class Hazard : CanStackBase
     {
         // Both checks run before the spin lock is taken, so a failed check never leaves the flag
         // set.
-        if (_galmeZaPort == null)
+        if (galmeZaPort == null)
         {
             throw new InvalidOperationException("GALMEZA Port has not been initialized.");
         }
         
-        if (!_galmeZaPort.IsPortOpen)
+        if (!galmeZaPort.IsPortOpen)
         {
             throw new InvalidOperationException("GALMEZA Port is not open.");
         }
@@ -177,7 +179,7 @@ public class Hazard : CanStackBase
             // The frame is reformatted in place before sending and the reply after receiving; both
             // may change the array and its count.
             MessageAssembler.FixGALMEZAFormatForTX(ref txMssg, ref txCount);
-            var rxCount = _galmeZaPort.SendReceive(ref txMssg, txCount, ref rxMssg, options);
+            var rxCount = galmeZaPort.SendReceive(ref txMssg, txCount, ref rxMssg, options);
             MessageAssembler.FixGALMEZAFormatForRX(ref rxMssg, ref rxCount);
             
             return rxCount;
@@ -227,10 +229,18 @@ public class Hazard : CanStackBase
     }
     
     /// <summary>
-    /// The options overload is not supported on this board and always throws.
+    /// Routes as the timeout overload; the serial path uses the given options (the presence probe's).
     /// </summary>
     protected override int SendReceive(byte[] txMssg, int count, out byte[] rxMssg, GALMEZAPortOptions options)
     {
-        throw new NotImplementedException("Send receive hazard not implemented");
+        switch (_protocol)
+        {
+            case TransportProtocol.Ethernet:
+                return SendReceiveEthernet(txMssg, count, out rxMssg, options.Timeout);
+            case TransportProtocol.RS232:
+                return SendReceiveRS232(txMssg, count, out rxMssg, options);
+            default:
+                throw new NotImplementedException($"Protocol {_protocol} is not implemented.");
+        }
     }
 }
