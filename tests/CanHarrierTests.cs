@@ -199,11 +199,11 @@ public class CanHarrierTests
         Assert.Equal(0xE0, hse.Address);
     }
 
-    [Fact]
-    public void CanHarrier_TestModeAndDiagnosticIds()
+    [Theory, InlineData(1), InlineData(2)]
+    public void CanHarrier_TestModeAndDiagnosticIds(int v)
     {
         using var board = new CanBoard(req => req[0] == 25 ? [25, 1] : [req[0]]);
-        var aquarius = board.Aquarius(2);
+        var aquarius = board.Aquarius(v);
         var hse = aquarius.HarrierSE;
         var frames = Enumerable.Range(1, 4).Select(i => new CanFrame(0x100 + i, 1, 0, true, 0, 20, 0, [(byte)i])).ToArray();
 
@@ -215,7 +215,7 @@ public class CanHarrierTests
         board.Expect(0xE0, 27, 1, 0, 0, 7, 0xDF);
 
         var path = Path.Combine(Path.GetTempPath(), $"did{Guid.NewGuid():N}.json");
-        File.WriteAllText(path, """{ "CanChannels": [0, 1], "Ids": ["0x7DF", "0x18DB33F1"] }""");
+        File.WriteAllText(path, """{ "canChannels": [0, 1], "ids": ["0x7DF", "0x18DB33F1"] }""");
         try { HarrierSEDidFilter.Setup([aquarius], path); }
         finally { File.Delete(path); }
         board.Expect(0xE0, 27, 0, 0, 0, 7, 0xDF);

@@ -34,7 +34,7 @@ namespace GALMEZA.Hardware.Devices
             var fileContent = File.ReadAllText(path);
             // The file must exist and hold valid JSON; read and parse errors propagate. A JSON
             // literal null gives a null cfg here.
-            var cfg = JsonSerializer.Deserialize<HarrierSEDidConfig>(fileContent);
+            var cfg = JsonSerializer.Deserialize<HarrierSEDidConfig>(fileContent, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             // An empty channel list is an error. An empty Ids list is allowed and simply flags
             // nothing.
             if (cfg.CanChannels.Count == 0)
