@@ -23,8 +23,6 @@ public class CanHazardTests
         hazard.InitializePort(board.Pty.DevicePath, 115200);
         Assert.False(hazard.IsConnected);
         hazard.Connect(false);
-        Assert.True(hazard.IsConnected);
-        board.Skip(1);
 
         hazard.ConfigureCAN(0, CanHarrierTests.Config);
         board.Expect(0xE0, 0, 0, 3, 0, 1, 0, 0x03, 0xE8, 0, 0, 7, 0xE0, 0, 0, 10);
@@ -32,6 +30,8 @@ public class CanHazardTests
         board.Expect(0xE0, RequestBytes);
         Assert.Equal(0x7E8, rx.Frames[0].ID);
         Assert.Equal(0x7E, rx.Frames[0].Data[0]);
+        Assert.True(hazard.IsConnected);
+        board.Expect(0xE0, 0xFF);
     }
 
     [Fact]
