@@ -152,30 +152,16 @@ public class NetLeviathanTests
         lev.EmergencyStopPressed += () => Interlocked.Increment(ref stops);
 
         Assert.Equal("PCOK", SendEvent(pcPort, [0x02, 0x02, 0x03, 0x00]));
-
         Assert.Equal(1, stops);
-        Assert.Equal([(LeviathanEvent.EventStopInput, (byte)0)], events);
-        lev.Disconnect();
-    }
 
-    [Fact]
-    public void OnlyStopWithDataZeroIsEmergencyAndUnknownEventsAreDropped()
-    {
-        using var hub = Hub();
-        var pcPort = NetTcpDevice.FreePort();
-        var lev = Connected(hub, pcPort);
-        var events = new List<(LeviathanEvent, byte)>();
-        var stops = 0;
-        lev.EventLeviathanNotification += (ev, data) => { lock (events) events.Add((ev, data)); };
-        lev.EmergencyStopPressed += () => Interlocked.Increment(ref stops);
-
+        // Only a stop with data 0 is an emergency; unknown events and short messages are dropped.
         Assert.Equal("PCOK", SendEvent(pcPort, [0x02, 0x02, 0x03, 0x01]));
         Assert.Equal("PCOK", SendEvent(pcPort, [0x02, 0x02, 0x01, 0x04]));
         Assert.Equal("PCOK", SendEvent(pcPort, [0x02, 0x02, 0x09, 0x00]));
         Assert.Equal("PCOK", SendEvent(pcPort, [0x02, 0x02, 0x03]));
 
-        Assert.Equal(0, stops);
-        Assert.Equal([(LeviathanEvent.EventStopInput, (byte)1), (LeviathanEvent.EventOvercurrent, (byte)4)], events);
+        Assert.Equal(1, stops);
+        Assert.Equal([(LeviathanEvent.EventStopInput, (byte)0), (LeviathanEvent.EventStopInput, (byte)1), (LeviathanEvent.EventOvercurrent, (byte)4)], events);
         lev.Disconnect();
     }
 
