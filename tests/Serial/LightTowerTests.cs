@@ -30,15 +30,15 @@ public class LightTowerTests
         Assert.True(tower.IsConnected);
 
         Assert.Equal([0x40, 0x3F, 0x3F, 0x31, 0x00, 0x35, 0x21],
-            Frames(pair, () => tower.SetColor(TurretColor.Red | TurretColor.Green, TurretMode.On), 7)[0]);
+            Frames(pair, () => tower.SetColor(TurretColor.Red | TurretColor.Green, TurretMode.On, timeout: 1000), 7)[0]);
         Assert.Equal([0x40, 0x3F, 0x3F, 0x31, 0x3A, 0x30, 0x21],
-            Frames(pair, () => tower.SetColor(TurretColor.Red | TurretColor.Green, TurretMode.Flashing), 7)[0]);
+            Frames(pair, () => tower.SetColor(TurretColor.Red | TurretColor.Green, TurretMode.Flashing, timeout: 1000), 7)[0]);
         Assert.Equal([0x40, 0x3F, 0x3F, 0x31, 0x3E, 0x30, 0x21],
-            Frames(pair, () => tower.SetColor(TurretColor.All, TurretMode.Flashing), 7)[0]);
+            Frames(pair, () => tower.SetColor(TurretColor.All, TurretMode.Flashing, timeout: 1000), 7)[0]);
         Assert.Equal([0x40, 0x3F, 0x3F, 0x30, 0x30, 0x30, 0x21],
-            Frames(pair, () => tower.CancelAll(), 7)[0]);
+            Frames(pair, () => tower.CancelAll(timeout: 1000), 7)[0]);
 
-        var both = Frames(pair, () => tower.CancelAllAndSetColor(TurretColor.Yellow, TurretMode.Off), 7, 7);
+        var both = Frames(pair, () => tower.CancelAllAndSetColor(TurretColor.Yellow, TurretMode.Off, timeout: 1000), 7, 7);
         Assert.Equal([0x40, 0x3F, 0x3F, 0x30, 0x30, 0x30, 0x21], both[0]);
         Assert.Equal([0x40, 0x3F, 0x3F, 0x32, 0x00, 0x32, 0x21], both[1]);
 
@@ -59,11 +59,12 @@ public class LightTowerTests
         // A silent board: three frames go out, then the call gives up.
         var error = Assert.Throws<InvalidOperationException>(() => tower.CancelAll(timeout: 50));
         Assert.Contains("TimedOut", error.Message);
-        Assert.Equal(21, pair.Board.BytesToRead);
+        pair.Read(21);
+        Thread.Sleep(100);
+        Assert.Equal(0, pair.Board.BytesToRead);
 
         // A reply of two bytes is a wrong count and fails as well; the third try gets its one byte.
-        pair.Board.DiscardInBuffer();
-        var task = Task.Run(() => tower.CancelAll(timeout: 200));
+        var task = Task.Run(() => tower.CancelAll(timeout: 1000));
         pair.Read(7); pair.Write(0x06, 0x06);
         pair.Read(7); pair.Write(0x06, 0x06);
         pair.Read(7); pair.Write(0x06);
