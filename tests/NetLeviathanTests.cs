@@ -63,7 +63,9 @@ public class NetLeviathanTests
 
         Assert.False(lev.IsConnected);
         Assert.False(raised);
-        Assert.Equal(10, hub.Requests.Count(r => r[2] == 0xFB));
+        // Counted in frames of 02 LEN payload 03 CHK: requests read together still count apart.
+        var fb = hub.Requests.Where(r => r[2] == 0xFB).ToList();
+        Assert.Equal(10 * (fb[0][1] + 4), fb.Sum(r => r.Length));
         Assert.Throws<InvalidOperationException>(() => lev.GetTemperature());
         lev.Disconnect();
         Assert.DoesNotContain(hub.Requests, r => r[2] == 0xFC);
