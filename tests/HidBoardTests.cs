@@ -69,6 +69,34 @@ public class HidBoardTests
         // Nothing answers at address 7: the board at address 3 is not taken.
         Assert.Throws<InvalidOperationException>(() => new Ampi().Connect(7));
     }
+
+    [Fact]
+    public void EveryConnectWatchesOnlyTheBoardItConnected()
+    {
+        var board = new HidBoard(0xAA, "hid-1-ampi-watch", 5, p => p);
+        var events = new List<string>();
+        var ampi = new Ampi();
+        var listed = Assert.Single(Ampi.Enumerate());
+        ampi.Inserted += (a, t) => events.Add($"ampi in {a}");
+        ampi.Removed += (a, t) => events.Add($"ampi out {a}");
+        listed.Inserted += (a, t) => events.Add($"listed in {a}");
+        listed.Removed += (a, t) => events.Add($"listed out {a}");
+
+        // A connect after a disconnect, and one on an enumerated board, each watch one device.
+        ampi.Connect(5);
+        ampi.Disconnect();
+        ampi.Connect(5);
+        listed.Connect(5);
+        events.Clear();
+
+        board.Dispose();
+        Assert.False(ampi.IsConnected);
+        Assert.Contains("not connected", Assert.Throws<InvalidOperationException>(() => ampi.ReadInfo()).Message);
+        board = new HidBoard(0xAA, "hid-1-ampi-watch", 5, p => p);
+        Assert.True(ampi.IsConnected && listed.IsConnected);
+        board.Dispose();
+        Assert.Equal(new[] { "ampi in 5", "ampi out 5", "ampi out 5", "listed in 5", "listed out 5", "listed out 5" }, events.Order());
+    }
 }
 
 [Collection("Hid")]

@@ -1,5 +1,6 @@
 using System.Text;
 using GALMEZA.Hardware.Devices;
+using GALMEZA.Hardware.Enums;
 using GALMEZA.Hardware.Protocols;
 using Xunit;
 
@@ -49,6 +50,8 @@ public class HidHeliosTests
     {
         using var board = new HidBoard(0x46, "hid-6-helios", 3, LinFirmware());
         var helios = new Helios();
+        var removed = new List<UsbBoardType>();
+        helios.Removed += (a, t) => removed.Add(t);
         helios.Connect(3);
 
         helios.ConfigureLIN(new LINConfiguration { ChannelMask = 0x03, Baudrate = 19200 });
@@ -75,6 +78,7 @@ public class HidHeliosTests
 
         helios.Disconnect();
         Assert.Equal(new byte[] { 0xA0, 0x00 }, board.Last);
+        Assert.Equal(UsbBoardType.Helios, Assert.Single(removed));
     }
 
     [Fact]

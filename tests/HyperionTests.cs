@@ -77,6 +77,8 @@ public class HyperionTests
     [Fact]
     public void ConnectsByAddressPastOtherHeadsAndReadsSensors()
     {
+        // Another FTDI adapter on the station, first on the list, never answers.
+        using var adapter = FT_Wrapper.AttachSimulatedDevice("FTDI-OTHER", _ => null);
         using var other = new HyperionHead(3);
         using var head = new HyperionHead(5);
         head.Readings = [(0x1234, 0x0056, 0x0789, 0xABCD), (1, 2, 3, 4)];
@@ -88,6 +90,7 @@ public class HyperionTests
             Assert.True(hyperion.IsConnected);
             Assert.Equal(head.Serial, hyperion.SerialNumber);
             Assert.Equal(5, hyperion.Address);
+            Assert.Equal(0u, FT_Wrapper.GetDeviceInfoDetails(0).Flags);
 
             var values = hyperion.ReadSensors();
 
@@ -231,6 +234,10 @@ public class HyperionTests
         Assert.False(hyperion.IsConnected);
         Assert.ThrowsAny<Exception>(() => hyperion.ReadSensors());
 
+        // A head that does not tell its address is left free for the next try.
+        head.Silent.Add(0x10);
+        Assert.Throws<InvalidOperationException>(() => hyperion.Connect(head.Serial));
+        head.Silent.Clear();
         hyperion.Connect(4);
         try
         {

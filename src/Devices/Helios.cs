@@ -54,6 +54,7 @@ namespace GALMEZA.Hardware.Devices
 			Name = "Nexora Helios";
 			IsConnected = false;
 			ProductId = 0x0046;
+			BoardType = Hardware.Enums.UsbBoardType.Helios;
 		}
 
 		private static String FormatCommand(byte command)

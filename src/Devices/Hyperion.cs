@@ -269,11 +269,24 @@ public class Hyperion : Device, IChromaSense
 			// Open the device.
 			Log.Debug("Opening device with SN '{SN}'", sn);
 			// The handle returned on a match is owned by the caller and stored in Handle. Every
-			// handle that does not match is closed before the next index is tried.
-			var handle = FT_Wrapper.OpenDeviceIndex(index);
+			// handle that does not match, or whose address can't be read, is closed before the
+			// next index is tried.
+			nint handle = nint.Zero;
+			int i2CAddress;
+			try
+			{
+				handle = FT_Wrapper.OpenDeviceIndex(index);
 
-			// Try to read the address from the device.
-			var i2CAddress = ReadAddressEx(handle);
+				// Try to read the address from the device.
+				i2CAddress = ReadAddressEx(handle);
+			}
+			catch (Exception ex)
+			{
+				Log.Debug(ex, "Could not read the address of device with SN '{SN}'", sn);
+				if (handle != nint.Zero)
+					FT_Wrapper.CloseDevice(handle);
+				continue;
+			}
 
 			// Validate if address is correct. If so, return.
 			if (i2CAddress == address)
@@ -347,8 +360,16 @@ public class Hyperion : Device, IChromaSense
 			{
 				Handle = FT_Wrapper.OpenDevice(serialNumber);
 				// The address comes from the device itself, so Address is valid even when
-				// connecting by serial number.
-				Address = ReadAddressEx(Handle);
+				// connecting by serial number. A device that does not answer is closed again.
+				try
+				{
+					Address = ReadAddressEx(Handle);
+				}
+				catch
+				{
+					FT_Wrapper.CloseDevice(Handle);
+					throw;
+				}
 				IsConnected = true;
 				SerialNumber = serialNumber;
 				ConnectionMode = ConnectionMode.BySerialNumber;

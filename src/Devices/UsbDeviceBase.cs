@@ -22,9 +22,6 @@ namespace GALMEZA.Hardware.Devices
         /// <summary>our UsbDevice</summary>
         protected HidDevice hidDev;
 
-        /// <summary>init flag</summary>
-        private bool Initialized;
-
         /// <summary>disposed</summary>
         protected bool Disposed;
 
@@ -95,7 +92,6 @@ namespace GALMEZA.Hardware.Devices
             // The HID constructor opens the device but leaves IsConnected false until Connect or
             // an insert event.
             this.IsConnected = false;
-            this.Initialized = false;
 
             // remember hid device
             hidDev = hidDevice;
@@ -117,7 +113,6 @@ namespace GALMEZA.Hardware.Devices
         protected UsbDeviceBase()
         {
             IsConnected = false;
-            Initialized = false;
         }
 
         #region Public
@@ -148,6 +143,13 @@ namespace GALMEZA.Hardware.Devices
                 // The first device with a matching address wins, and duplicates are ignored.
                 if (dev_addr == address)
                 {
+                    // the device it replaces is no longer watched
+                    if (hidDev != null)
+                    {
+                        hidDev.Inserted -= DeviceInserted;
+                        hidDev.Removed -= DeviceRemoved;
+                        hidDev.Dispose();
+                    }
                     hidDev = indhiddev;
                     hidDev.ReportId = ReportId;
                     Address = address;
@@ -162,12 +164,8 @@ namespace GALMEZA.Hardware.Devices
             }
 
             // now register event handlers
-            if (!Initialized)
-            {
-                hidDev.Inserted += DeviceInserted;
-                hidDev.Removed += DeviceRemoved;
-                Initialized = true;
-            }
+            hidDev.Inserted += DeviceInserted;
+            hidDev.Removed += DeviceRemoved;
 
             // now open device
             if (!hidDev.IsOpen)
