@@ -152,7 +152,7 @@ public class CanHarrierTests
         var hse = aquarius.HarrierSE;
 
         aquarius.SetOutput(3, true, Aquarius.OutputType.HarrierRelay, false, 2);
-        board.Expect(v == 1 ? 0xE2 : 0xE0, 0x40, 3, 1);
+        board.Expect(0xE2, 0x40, 3, 1);
         if (v == 1)
         {
             aquarius.SetOutput(0, false, Aquarius.OutputType.HarrierBsp, false, 2);

@@ -214,7 +214,7 @@ namespace GALMEZA.Hardware.Devices
         }
 
         /// <summary>
-        /// The address argument is not used here, so the relay command goes to the current Address.
+        /// The relay command goes to the given address for this one frame; Address is restored afterwards.
         /// </summary>
         public void SetRelay(int idx, bool state, int address)
         {
@@ -226,10 +226,19 @@ namespace GALMEZA.Hardware.Devices
             tx[txCount++] = state ? (byte)1 : (byte)0; ;
 
             byte[] rx;
-            // This uses a longer 5000 ms timeout than the 300 ms used by the other commands.
-            if (SendReceive(tx, txCount, out rx, 5000) != 2)
+            var curAddress = Address;
+            Address = address;
+            try
             {
-                throw new InvalidOperationException("Rx count is different than expected for relay state setting");
+                // This uses a longer 5000 ms timeout than the 300 ms used by the other commands.
+                if (SendReceive(tx, txCount, out rx, 5000) != 2)
+                {
+                    throw new InvalidOperationException("Rx count is different than expected for relay state setting");
+                }
+            }
+            finally
+            {
+                Address = curAddress;
             }
         }
 

@@ -294,7 +294,8 @@ namespace GALMEZA.Hardware.Devices
 
         public override bool IsAvailableAddress(int address)
         {
-            return IsDriverActive(address);
+            // An address outside the lamp's range is not available, so ApplyPatternSet skips it.
+            return address >= MinAddressValue && address <= MaxAddressValue && IsDriverActive(address);
         }
 
         public override IEnumerable<int> GetAvailableAddresses()

@@ -77,6 +77,9 @@ public class VisionLampTests
         Assert.Throws<InvalidOperationException>(() => lamp.SetGlobalDutyCycle(255));
         Assert.True(lamp.ApplyPatternSet([], false, out var applied));
         Assert.Empty(applied);
+        // An address outside 0..127 is not available: skipped, not thrown.
+        Assert.False(lamp.ApplyPatternSet([new LampPattern(200, "1 2 3 4 5 6 7 8")], false, out applied));
+        Assert.Empty(applied);
         Assert.Throws<InvalidOperationException>(() =>
             lamp.ApplyPatternSet([new LampPattern(null, "1 2 3 4 5 6 7 8")], false, out _));
     }
