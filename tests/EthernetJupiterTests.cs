@@ -1,5 +1,7 @@
 using GALMEZA.CommonModels.Enums;
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
 using GALMEZA.Hardware.Devices.Jupiter;
 using GALMEZA.Hardware.Models;
 using Xunit;
@@ -60,6 +62,27 @@ public class EthernetJupiterTests
         Assert.False(raised);
         Assert.Throws<JupiterCommandException>(() => jupiter.GetInputPort(IODeviceType.DigitalInputDevice, 0));
         jupiter.Disconnect();
+    }
+
+    [Fact]
+    public void ConnectAgainAfterAnUnansweredHandshakeConnectsAndDisconnectFreesThePcPort()
+    {
+        using var peer = new EthernetControllerPeer { Answer = _ => null };
+        var jupiter = new JupiterController("127.0.0.1", "127.0.0.1", peer.Port, peer.PcPort);
+        jupiter.Connect(true);
+        Assert.False(jupiter.IsConnected);
+
+        peer.Answer = _ => [1];
+        peer.Payloads.Clear();
+        jupiter.Connect(true);
+        Assert.True(jupiter.IsConnected);
+        Assert.Equal(0xFB, peer.Payloads.First()[0]);
+
+        jupiter.Disconnect();
+        // Nothing is left listening on the PC port.
+        var probe = new TcpListener(IPAddress.Any, peer.PcPort);
+        probe.Start();
+        probe.Stop();
     }
 
     [Fact]

@@ -72,6 +72,29 @@ public class NetLeviathanTests
     }
 
     [Fact]
+    public void ConnectAgainAfterTheHubRefusedConnectsAndDisconnectFreesThePcPort()
+    {
+        var refuse = true;
+        using var hub = new NetTcpDevice(req => Reply(refuse ? (byte)0x00 : req[2]));
+        var pcPort = NetTcpDevice.FreePort();
+        var lev = new LeviathanController(Loopback, Loopback, hub.Port, pcPort);
+        lev.Connect(true);
+        Assert.False(lev.IsConnected);
+
+        refuse = false;
+        while (hub.Requests.TryTake(out _)) { }
+        lev.Connect(true);
+        Assert.True(lev.IsConnected);
+        hub.Next(2, 0xFB);
+
+        lev.Disconnect();
+        // Nothing is left listening on the PC port.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, pcPort);
+        probe.Start();
+        probe.Stop();
+    }
+
+    [Fact]
     public void ReadsMeasurementsAndWritesSettings()
     {
         using var hub = Hub(new()

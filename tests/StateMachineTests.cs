@@ -26,6 +26,7 @@ public class StateMachineTests
         sm.EventUnitInserted += (s, nest) => seen.Add($"inserted {nest}");
         sm.EventUnitRemoved += (s, nest) => seen.Add($"removed {nest}");
         sm.EventUnknownSignal += (s, nest, signal) => seen.Add($"unknown {nest} {signal:X}");
+        ((IStateMachine)sm).EventCustomSignal += (s, nest, signal) => seen.Add($"custom {nest} {signal:X}");
 
         Assert.True(sm.Ready());
         Assert.Equal(Signal(0x64, 0), peer.Next());
@@ -49,6 +50,9 @@ public class StateMachineTests
         Assert.Equal(new[] { "parallel start 1", "start 1", "barcode 0", "inserted 1", "removed 1", "unknown 1 7777" }, seen);
         Assert.Equal("UnitRemovedN1", sm.NestStatus[1]);
         Assert.Equal("BarcodeRead", sm.NestStatus[0]);
+        // A listed signal with no per-nest event reaches IStateMachine's custom signal event.
+        peer.SendEvent(0, 0, 0, 0x00, 0x37, 1);
+        Assert.Equal("custom 1 37", seen[^1]);
 
         // The controller turns a signal down.
         peer.Answer = _ => [0];

@@ -79,6 +79,7 @@ namespace GALMEZA.Hardware.StateMachine
                     break;
                 default:
                     ParallelNestUnhandledSignalEvent?.Invoke(nest, signal);
+                    RaiseEventUnhandledSignal(signal, nest);
                     break;
             }
         }

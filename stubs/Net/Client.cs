@@ -38,7 +38,8 @@ namespace GALMEZA.Comm.Net.Sockets
 
         /// <summary>
         /// Opens the socket (for UDP this only fixes the remote end) and raises OnSocketConnect once it
-        /// can send. Blocking: the handlers have run when this returns, and a failure throws.
+        /// can send; a socket already open raises it again, so the owner's handshake runs again.
+        /// Blocking: the handlers have run when this returns, and a failure throws.
         /// Otherwise it runs in the background and a failure leaves the client unconnected.
         /// A negative connectionTimeout waits as long as the system does.
         /// </summary>
@@ -65,7 +66,11 @@ namespace GALMEZA.Comm.Net.Sockets
 
         private void Open(int connectionTimeout)
         {
-            if (IsConnected) return;
+            if (IsConnected)
+            {
+                OnSocketConnect?.Invoke(IP, Port);
+                return;
+            }
 
             var udp = Protocol == NetProtocols.NP_UDP;
             var socket = udp

@@ -39,10 +39,13 @@ namespace GALMEZA.Comm.Net.Sockets
 
         /// <summary>
         /// Binds the port and serves until StopListening; blocks the calling thread. Listening is true
-        /// while it serves. A port that cannot be bound leaves Listening false and returns.
+        /// while it serves. A port that cannot be bound leaves Listening false and returns; a server
+        /// already listening is not started twice.
         /// </summary>
         public void StartListening()
         {
+            if (Listening) return;
+
             var listener = UseUdp
                 ? new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
                 : new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
