@@ -89,7 +89,7 @@ public class NetLeviathanTests
 
         lev.Disconnect();
         // Nothing is left listening on the PC port.
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, pcPort);
+        var probe = new TcpListener(System.Net.IPAddress.Any, pcPort);
         probe.Start();
         probe.Stop();
     }
