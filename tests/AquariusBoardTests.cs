@@ -47,6 +47,9 @@ public class AquariusFalconTests
         falcon.DestroyOutputToggler(52);
         Assert.Equal("3.1", falcon.ReadVersion());
         Assert.Equal(new[] { "30F28605", "30F28604", "30F185", "30FB9134010000001F000003E8", "30F29234", "30F184" }, bus.Requests);
+
+        // Two callers at once: each frame goes to its own caller's address.
+        bus.AssertTogether(falcon, () => falcon.SetRelayState(3, true, true, 2), "32F480030101", falcon.SetAllOff, "30F190");
     }
 
     [Fact]
@@ -93,6 +96,8 @@ public class AquariusSparrowhawkTests
         Assert.Equal("S2", sparrowhawk.ReadVersion());
 
         Assert.Equal(new[] { "10F480000102", "13F4801F0001", "10F182", "10F3810301", "10F184" }, bus.Requests);
+
+        bus.AssertTogether(sparrowhawk, () => sparrowhawk.SetSenderState(31, false, true, 3), "13F4801F0001", sparrowhawk.SetAllOff, "10F182");
     }
 }
 
@@ -206,6 +211,8 @@ public class AquariusCernicaloTests
         Assert.Throws<ArgumentOutOfRangeException>(() => cernicalo.SetFET(0, true));
 
         Assert.Equal(new[] { "40323131", "43323830", "4234", "4033" }, bus.Requests);
+
+        bus.AssertTogether(cernicalo, () => cernicalo.SetFET(8, false, 3), "43323830", () => cernicalo.AllOutputsOn(2), "4234");
     }
 }
 
@@ -270,5 +277,7 @@ public class AquariusAlcotanTests
             "F0AF3631", "F0AE", "F1C0", "F1C1",
             "F086313330303137373030303E3A36303030303B3B3832323A", "F087", "F088",
         }, bus.Requests);
+
+        bus.AssertTogether(alcotan, () => alcotan.SetRelay(6, true, 1), "F1AF3631", () => alcotan.StopAcquisition(0), "F087");
     }
 }

@@ -1,4 +1,5 @@
 using GALMEZA.Hardware.Devices;
+using Xunit;
 
 namespace GALMEZA.Hardware.Tests;
 
@@ -42,6 +43,23 @@ internal sealed class AquariusBus : IDisposable
 
     /// <summary>Reply [address, ACK 0x02] to any request.</summary>
     public static byte[] Ack(byte[] request) => new byte[] { request[0], 0x02 };
+
+    /// <summary>
+    /// Runs each call 20 times, the two on two threads at once, and checks that every request of
+    /// each went out as given, to its own board, and that the board keeps its address.
+    /// </summary>
+    public void AssertTogether(AquariusBoard board, Action first, string firstRequest, Action second, string secondRequest)
+    {
+        var address = board.Address;
+        ClearRequests();
+        var other = new Thread(() => { for (var i = 0; i < 20; i++) second(); });
+        other.Start();
+        for (var i = 0; i < 20; i++) first();
+        other.Join();
+        Assert.Equal(20, Requests.Count(r => r == firstRequest));
+        Assert.Equal(20, Requests.Count(r => r == secondRequest));
+        Assert.Equal(address, board.Address);
+    }
 
     public static byte[] Frame(byte[] content)
     {

@@ -78,6 +78,9 @@ public class AquariusBusTests
         Assert.Equal(0x10, aquarius.SparrowHawk.Address);
         Assert.Equal(0xD0, aquarius.SnowOwl.Address);
         Assert.Equal(0x20, aquarius.Gavilan.Address);
+
+        // A reset at one address while the same board is driven at its own.
+        bus.AssertTogether(aquarius.Falcon, () => aquarius.SetDefault(Aquarius.AquariusBoards.Falcon, 2), "32F190", aquarius.Falcon.SetAllOff, "30F190");
     }
 
     [Fact]

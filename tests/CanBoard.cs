@@ -47,6 +47,22 @@ internal sealed class CanBoard : IDisposable
             Assert.True(_requests.TryTake(out _, 2000), "no request reached the board");
     }
 
+    /// <summary>
+    /// Runs each call 20 times, the two on two threads at once, and checks that every request of
+    /// each reached its own (address, command).
+    /// </summary>
+    public void AssertTogether(Action first, (int, byte) firstRequest, Action second, (int, byte) secondRequest)
+    {
+        var other = new Thread(() => { for (var i = 0; i < 20; i++) second(); });
+        other.Start();
+        for (var i = 0; i < 20; i++) first();
+        other.Join();
+        var seen = new List<(int, byte)>();
+        while (_requests.TryTake(out var request)) seen.Add((request.Address, request.Data[0]));
+        Assert.Equal(20, seen.Count(r => r == firstRequest));
+        Assert.Equal(20, seen.Count(r => r == secondRequest));
+    }
+
     private void ServeOne(PtyPair pty)
     {
         while (pty.Read(1)[0] != 0x02) { }

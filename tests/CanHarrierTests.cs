@@ -92,9 +92,12 @@ public class CanHarrierTests
     [Theory, InlineData(1), InlineData(2)]
     public void CanHarrier_MultiframeRequestReachesTheBoardWhole(int v)
     {
-        using var board = new CanBoard(req => req[0] == 26
-            ? CanReply(26, v, 0x7E8, 10, [0x10, 0x0A, 0x62, 0xF1, 0x90, 1, 2, 3], [0x21, 4, 5, 6, 7])
-            : [req[0]]);
+        using var board = new CanBoard(req => req[0] switch
+        {
+            26 => CanReply(26, v, 0x7E8, 10, [0x10, 0x0A, 0x62, 0xF1, 0x90, 1, 2, 3], [0x21, 4, 5, 6, 7]),
+            12 => [12, 0, 1, 0, 0, 7, 0xE8, 8, .. new byte[256 * 8]],
+            _ => [req[0]],
+        });
         var hse = board.Aquarius(v).HarrierSE;
         var payload = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
 
@@ -109,6 +112,13 @@ public class CanHarrierTests
         rx = hse.SendReceiveCANMultiframePayload(1, options, payload, Filter, v);
         board.Expect(0xE0, [26, 1, .. FilterBytes, 0, 0, 1, 0x2C, 0, 0, 7, 0xE0, 0, 20, .. payload]);
         Assert.Equal(0x7E8, rx.Frames[0].ID);
+
+        // From version 2 the frame count has 16 bits: 256 frames have a low byte of 0.
+        if (v == 2)
+        {
+            Assert.Equal(256, hse.ReadSlot(1, 4, v).NumFrames);
+            board.Expect(0xE0, 12, 1, 4);
+        }
 
         // Harrier SE 2 keeps its DLC and sends nothing.
         hse.SetCANMultiframeCustomDLC(1, 0x123);
@@ -165,6 +175,10 @@ public class CanHarrierTests
         Assert.True(hse.ReadInput(2));
         Assert.False(hse.ReadInput(1));
         board.Skip(3);
+
+        // Two callers at once: the relay goes to its address, the read to the board's own.
+        board.AssertTogether(() => hse.SetRelay(3, true, 2), (0xE2, 0x40), () => hse.ReadInputPort(), (0xE0, 0x42));
+        Assert.Equal(0xE0, hse.Address);
 
         hse.SetPWMFrequency(1000);
         board.Expect(0xE0, 0x60, 0x03, 0xE8);

@@ -234,6 +234,7 @@ public class Alcotan : AquariusBoard
 
         // Address is shared state. It is switched for this one call and restored in finally, even
         // when the send throws.
+        Monitor.Enter(addressLock);
         int bkpAddress = Address;
         try
         {
@@ -249,6 +250,7 @@ public class Alcotan : AquariusBoard
         finally
         {
             Address = bkpAddress;
+            Monitor.Exit(addressLock);
         }
     }
 
@@ -261,6 +263,7 @@ public class Alcotan : AquariusBoard
             (byte)AlcotanCmd.SetRelaysOff
         };
 
+        Monitor.Enter(addressLock);
         int bkpAddress = Address;
 
         try
@@ -277,6 +280,7 @@ public class Alcotan : AquariusBoard
         finally
         {
             Address = bkpAddress;
+            Monitor.Exit(addressLock);
         }
     }
 
@@ -297,6 +301,7 @@ public class Alcotan : AquariusBoard
             (byte)AlcotanCmd.ReadyCapturePulses
         };
 
+        Monitor.Enter(addressLock);
         int bkpAddress = Address;
         try
         {
@@ -318,6 +323,7 @@ public class Alcotan : AquariusBoard
         finally
         {
             Address = bkpAddress;
+            Monitor.Exit(addressLock);
         }
     }
 
@@ -335,6 +341,7 @@ public class Alcotan : AquariusBoard
         };
         AlcotanPulseCaptureResult value;
 
+        Monitor.Enter(addressLock);
         int bkpAddress = Address;
         try
         {
@@ -371,6 +378,7 @@ public class Alcotan : AquariusBoard
         finally
         {
             Address = bkpAddress;
+            Monitor.Exit(addressLock);
         }
     }
 

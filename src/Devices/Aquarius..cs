@@ -59,10 +59,9 @@ namespace GALMEZA.Hardware.Devices
 
         public Aquarius(string _COMport, int _baudrate, int harrierVersion = 1)
         {
-            // A bare port number like "3" becomes "COM3". The match is case-sensitive and only
-            // checks the prefix, so "com3" turns into "COMcom3". A null value makes Regex.IsMatch
-            // throw.
-            if (!Regex.IsMatch(_COMport, "^COM"))
+            // A bare port number like "3" becomes "COM3". The match ignores case and only checks
+            // the prefix, so "com3" stays as it is. A null value makes Regex.IsMatch throw.
+            if (!Regex.IsMatch(_COMport, "^COM", RegexOptions.IgnoreCase))
             {
                 _COMport = "COM" + _COMport;    
             }
@@ -445,6 +444,7 @@ namespace GALMEZA.Hardware.Devices
             // The board object keeps one Address, and this method borrows it for the reset. The
             // saved value is written back in the finally, so later calls are not left pointing at
             // the reset address even when OpenAllRelays throws.
+            Monitor.Enter(Gavilan.addressLock);
             int oldAddress = Gavilan.Address;
             Gavilan.Address = address;
             try
@@ -458,6 +458,7 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Gavilan.Address = oldAddress;
+                Monitor.Exit(Gavilan.addressLock);
             }
         }
 
@@ -475,6 +476,7 @@ namespace GALMEZA.Hardware.Devices
 
         private void SnowOwlDefaults(int address)
         {
+            Monitor.Enter(SnowOwl.addressLock);
             int oldAddress = SnowOwl.Address;
             SnowOwl.Address = address;
             try
@@ -488,11 +490,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 SnowOwl.Address = oldAddress;
+                Monitor.Exit(SnowOwl.addressLock);
             }
         }
 
         private void OwlDefaults(int address)
         {
+            Monitor.Enter(Owl.addressLock);
             int oldAddress = Owl.Address;
             Owl.Address = address;
             try
@@ -506,11 +510,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Owl.Address = oldAddress;
+                Monitor.Exit(Owl.addressLock);
             }
         }
 
         private void GrayOwlDefaults(int address)
         {
+            Monitor.Enter(GrayOwl.addressLock);
             int oldAddress = GrayOwl.Address;
             GrayOwl.Address = address;
             try
@@ -524,11 +530,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 GrayOwl.Address = oldAddress;
+                Monitor.Exit(GrayOwl.addressLock);
             }
         }
 
         private void BlackhawkDefaults(int address)
         {
+            Monitor.Enter(Blackhawk.addressLock);
             int oldAddress = Blackhawk.Address;
             try
             {
@@ -549,11 +557,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Blackhawk.Address = oldAddress;
+                Monitor.Exit(Blackhawk.addressLock);
             }
         }
 
         private void SparrowhawkDefaults(int address)
         {
+            Monitor.Enter(SparrowHawk.addressLock);
             int oldAddress = SparrowHawk.Address;
             SparrowHawk.Address = address;
             try
@@ -567,11 +577,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 SparrowHawk.Address = oldAddress;
+                Monitor.Exit(SparrowHawk.addressLock);
             }
         }
 
         private void FalconDefaults(int address)
         {
+            Monitor.Enter(Falcon.addressLock);
             int oldAddress = Falcon.Address;
             Falcon.Address = address;
             try
@@ -585,11 +597,13 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Falcon.Address = oldAddress;
+                Monitor.Exit(Falcon.addressLock);
             }
         }
 
         private void HarrierDefaults(int address)
         {
+            Monitor.Enter(((AquariusBoard)HarrierSE).addressLock);
             int oldAddress = HarrierSE.Address;
             HarrierSE.Address = address;
             try
@@ -619,6 +633,7 @@ namespace GALMEZA.Hardware.Devices
                 // or not. This finally covers both try blocks, since the first one has no finally
                 // of its own.
                 HarrierSE.Address = oldAddress;
+                Monitor.Exit(((AquariusBoard)HarrierSE).addressLock);
             }
         }
     }

@@ -10,6 +10,12 @@ public abstract class AquariusBoard : Device, IAquariusBoard
     internal GALMEZAPort galmeZaPort;
 
     protected int            _address;
+
+    /// <summary>
+    /// Held by a command that switches Address for one exchange, from the switch to the restore, so
+    /// other threads neither read nor change Address meanwhile.
+    /// </summary>
+    internal readonly object addressLock = new object();
     public    int            ACKTimeout          { get; set; }
     public    int            MaxRetries          { get; set; }
     public    bool           RetransmitBoardMssg { get; set; }
@@ -25,8 +31,8 @@ public abstract class AquariusBoard : Device, IAquariusBoard
 
     public override int Address
     {
-        get => _address;
-        set => SetAddress((byte)value);
+        get { lock (addressLock) return _address; }
+        set { lock (addressLock) SetAddress((byte)value); }
     }
 
     /// <summary>
@@ -59,6 +65,7 @@ public abstract class AquariusBoard : Device, IAquariusBoard
         txMssg[txCount++] = 0xFF;
 
         // Address points at the probed board only for the probe and is restored below.
+        Monitor.Enter(addressLock);
         var prevAddress = Address;
         Address = address;
         int rxCount;
@@ -92,6 +99,7 @@ public abstract class AquariusBoard : Device, IAquariusBoard
         finally
         {
             Address = prevAddress;
+            Monitor.Exit(addressLock);
         }
 
         // Present only when a second reply byte exists and its low nibble is 1.

@@ -135,6 +135,7 @@ public class Cernicalo : AquariusBoard
             };
 
         /* This block is in case of having multiple Cernicalo boards. */
+        Monitor.Enter(addressLock);
         int prevAddress = Address;
         try
         {
@@ -152,6 +153,7 @@ public class Cernicalo : AquariusBoard
         finally
         {
             Address = prevAddress;
+            Monitor.Exit(addressLock);
         }
     } // SetFET
 
@@ -163,6 +165,7 @@ public class Cernicalo : AquariusBoard
         var txBuffer = new byte[] { (byte)CernicaloCmd.AllFETOn };
 
         /* This block is in case of having multiple boards. */
+        Monitor.Enter(addressLock);
         int prevAddress = Address;
         try
         {
@@ -179,6 +182,7 @@ public class Cernicalo : AquariusBoard
         finally
         {
             Address = prevAddress;
+            Monitor.Exit(addressLock);
         }
     } // AllOutputsOn
 
@@ -190,6 +194,7 @@ public class Cernicalo : AquariusBoard
         var txBuffer = new byte[] { (byte)CernicaloCmd.AllFETOff };
 
         /* This block is in case of having multiple boards. */
+        Monitor.Enter(addressLock);
         int prevAddress = Address;
         try
         {
@@ -205,6 +210,7 @@ public class Cernicalo : AquariusBoard
         finally
         {
             Address = prevAddress;
+            Monitor.Exit(addressLock);
         }
     } // AllOutputsOff
 

@@ -194,6 +194,7 @@ namespace GALMEZA.Hardware.Devices
             byte[] txData = { 0xF4, (byte)FalconCmd.SET_RLY, (byte)index, st, op };
             // Address is swapped only for this exchange and restored in finally, even when the
             // send fails.
+            Monitor.Enter(addressLock);
             var origAddress = Address;
             try
             {
@@ -212,6 +213,7 @@ namespace GALMEZA.Hardware.Devices
             {
                 // Restore base address.
                 Address = origAddress;
+                Monitor.Exit(addressLock);
             }
         }
 
@@ -247,6 +249,7 @@ namespace GALMEZA.Hardware.Devices
             }
 
             byte[] txData = { 0xF4, (byte)FalconCmd.SET_SINK_OUT, (byte)index, st, op };
+            Monitor.Enter(addressLock);
             var origAddress = Address;
             try
             {
@@ -263,6 +266,7 @@ namespace GALMEZA.Hardware.Devices
             {
                 // Restore base address.
                 Address = origAddress;
+                Monitor.Exit(addressLock);
             }
         }
 
@@ -298,6 +302,7 @@ namespace GALMEZA.Hardware.Devices
             }
 
             byte[] txData = { 0xF4, (byte)FalconCmd.SET_SOURCE_OUT, (byte)index, st, op };
+            Monitor.Enter(addressLock);
             var origAddress = Address;
             try
             {
@@ -314,6 +319,7 @@ namespace GALMEZA.Hardware.Devices
             {
                 // Restore base address.
                 Address = origAddress;
+                Monitor.Exit(addressLock);
             }
         }
 

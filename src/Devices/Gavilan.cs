@@ -188,6 +188,7 @@ namespace GALMEZA.Hardware.Devices
             // gives 0x51.
             byte[] txData = { (byte)GavilanCommands.ChangeRelay, relayByte, state_byte };
             // Restored in finally even when the send throws.
+            Monitor.Enter(addressLock);
             var origAddress = Address;
             try
             {
@@ -204,6 +205,7 @@ namespace GALMEZA.Hardware.Devices
             {
                 // Restore base address.
                 Address = origAddress;
+                Monitor.Exit(addressLock);
             }
         }
 

@@ -56,6 +56,7 @@ public class GrayOwl : BaseOwl
 
         // The address override lasts for this one send. The finally block restores the previous
         // address whether or not the send fails.
+        Monitor.Enter(addressLock);
         var prevAdd = Address;
         try
         {
@@ -70,6 +71,7 @@ public class GrayOwl : BaseOwl
         finally
         {
             Address = prevAdd;
+            Monitor.Exit(addressLock);
         }
     }
 }

@@ -116,6 +116,7 @@ namespace GALMEZA.Hardware.Devices
         {
             // The board address is saved so the finally block can restore it. This makes the
             // address override apply to this one frame only.
+            Monitor.Enter(addressLock);
             var curAddress = Address;
             try
             {
@@ -139,6 +140,7 @@ namespace GALMEZA.Hardware.Devices
                 // This runs even when the send throws, so a failed call never leaves Address
                 // pointing at another board.
                 Address = curAddress;
+                Monitor.Exit(addressLock);
             }
         }
 
@@ -330,6 +332,7 @@ namespace GALMEZA.Hardware.Devices
         public void SetBSP(int index, bool state) => SetBSP(index, state, 0);
         public void SetBSP(int index, bool state, int address)
         {
+            Monitor.Enter(addressLock);
             var curAddress = Address;
             try
             {
@@ -360,6 +363,7 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Address = curAddress;
+                Monitor.Exit(addressLock);
             }
         }
 

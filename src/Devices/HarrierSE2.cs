@@ -86,6 +86,7 @@ namespace GALMEZA.Hardware.Devices
             byte[] rx;
             // The command goes to the probed address only for this probe; no answer, or a reply of
             // another length, reads as absent.
+            Monitor.Enter(addressLock);
             var curAddress = Address;
             Address = address;
             try
@@ -102,6 +103,7 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Address = curAddress;
+                Monitor.Exit(addressLock);
             }
             return true;
         }
@@ -226,6 +228,7 @@ namespace GALMEZA.Hardware.Devices
             tx[txCount++] = state ? (byte)1 : (byte)0; ;
 
             byte[] rx;
+            Monitor.Enter(addressLock);
             var curAddress = Address;
             Address = address;
             try
@@ -239,6 +242,7 @@ namespace GALMEZA.Hardware.Devices
             finally
             {
                 Address = curAddress;
+                Monitor.Exit(addressLock);
             }
         }
 

@@ -158,6 +158,7 @@ public class SparrowHawk : AquariusBoard
 
     // The board address is swapped only for this one command and is always restored, even if
     // sending throws.
+    Monitor.Enter(addressLock);
     var currentAddress = Address;
     try
     {
@@ -171,6 +172,7 @@ public class SparrowHawk : AquariusBoard
     finally
     {
       Address = currentAddress;
+      Monitor.Exit(addressLock);
     }
   }
 

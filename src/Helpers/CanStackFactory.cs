@@ -507,11 +507,6 @@ namespace GALMEZA.Hardware.Helpers
 			{
 				return result;
 			}
-			// A frame count of zero also gives an empty result, with no frames created.
-			if (rxMssg[2] == 0)
-			{
-				return result;
-			}
 			// rxCount is capped at the buffer length so that the bounds check below cannot read
 			// past the array.
 			int available = Math.Min(rxCount, rxMssg.Length);
@@ -527,6 +522,11 @@ namespace GALMEZA.Hardware.Helpers
 				}
 				numFrames |= rxMssg[3] << 8;
 				frameStart = 4;
+			}
+			// A frame count of zero also gives an empty result, with no frames created.
+			if (numFrames == 0)
+			{
+				return result;
 			}
 			// The check requires five header bytes (ID and DLC) plus eight bytes per frame; for
 			// instance version 1 with two frames needs 3 + 5 + 16 = 24 bytes.
