@@ -217,6 +217,7 @@ namespace GALMEZA.Hardware.Devices
 				SearchPortDuringConnectionAttempt = false;
 			}
 
+			_uart?.Close();
 			_uart = new Uart(ComPort, Baudrate, _commandResponseTerminator)
 			{
 				ReadTimeout = 2000,
@@ -229,7 +230,8 @@ namespace GALMEZA.Hardware.Devices
 
 			// The handshake and all later commands during connect run with ThrowExOnError off. A
 			// failing command is then only logged, so connect finishes even when the device
-			// rejects some setup. The flag stays false after Connect returns.
+			// rejects some setup. The caller's flag is restored when Connect returns.
+			bool throwExOnError = ThrowExOnError;
 			ThrowExOnError = false;
 			try
 			{
@@ -250,6 +252,7 @@ namespace GALMEZA.Hardware.Devices
 					Log.Warning("No nest regions to apply.");
 					// An empty or null region list leaves the strip with no layers at all after
 					// the clear above.
+					ThrowExOnError = throwExOnError;
 					return;
 				}
 				foreach (ChromaRegion r in PixelConfig.NestRegions)
@@ -259,6 +262,7 @@ namespace GALMEZA.Hardware.Devices
 					ApplyPreset(ChromaPresetType.Idle, r.Start, r.End, false);
 				}
 			}
+			ThrowExOnError = throwExOnError;
 		}
 
 
@@ -288,9 +292,11 @@ namespace GALMEZA.Hardware.Devices
 				if (ThrowExOnError)
 					throw;
 			}
-
-			// The port is closed even when the preset failed and ThrowExOnError is false.
-			_uart.Close();
+			finally
+			{
+				// The port is closed even when the preset failed.
+				_uart.Close();
+			}
 			Log.Information("Spectrum {Name} was killed", Name);
 		}
 		#endregion Connection
@@ -629,7 +635,7 @@ namespace GALMEZA.Hardware.Devices
 			// the trimmed payload, it is the echo and the real response is the next line.
 			if (response.Trim().Equals(payload.Trim()))
 				response = _uart.ReadLine(false);
-			return response.Trim();
+			return response?.Trim();
 		}
 
 		/// <summary>

@@ -180,6 +180,7 @@ namespace GALMEZA.Hardware.Devices
 
             // The "\r\n" line terminator matches the terminator that RunCommandBase appends to
             // every command. Each read or write may block for up to 4 s.
+            _uart?.Close();
             _uart = new Uart(ComPort, Baudrate, "\r\n")
             {
                 ReadTimeout = 4000,

@@ -58,14 +58,14 @@ namespace GALMEZA.Hardware.Models {
     }
 
     /// <summary>
-    /// Deep-copies presets and regions. Throws if basedOn.Presets or basedOn.NestRegions is null,
-    /// so call UpdateEditableData first on deserialized instances. RawRegions is not copied.
+    /// Deep-copies presets and regions. Throws if basedOn.Presets is null; null NestRegions, as in
+    /// <see cref="Default"/>, give an empty list. RawRegions is not copied.
     /// </summary>
     public ChromaConfigDescriptor(ChromaConfigDescriptor basedOn) {
       Presets = new ObservableCollection<ChromaPresetDescriptor>(
         basedOn.Presets.Select(preset => new ChromaPresetDescriptor(preset)));
       NestRegions = new ObservableCollection<ChromaRegion>(
-        basedOn.NestRegions.Select(region => new ChromaRegion(region)));
+        basedOn.NestRegions?.Select(region => new ChromaRegion(region)) ?? []);
     }
 
     public object Clone() {
@@ -77,10 +77,9 @@ namespace GALMEZA.Hardware.Models {
     /// </summary>
     /// <returns></returns>
     public Color GetDefaultColor() {
-      // FirstOrDefault returns null when there is no Default preset, so reading ColorStr then
-      // throws NullReferenceException.
+      // Without a Default preset the color string is null, which gives an empty color.
       return Utilities.ColorUtilities.StringToColor(
-        Presets.FirstOrDefault(p => p.Type == ChromaPresetType.Default).ColorStr
+        Presets.FirstOrDefault(p => p.Type == ChromaPresetType.Default)?.ColorStr
         );
     }
 

@@ -46,8 +46,10 @@ public class ChromaConfigTests
         Assert.Equal(ChromaPresetType.Default, Assert.Single(standard.Presets).Type);
         Assert.Null(standard.NestRegions);
         Assert.Equal(0, standard.LedCount);
+        Assert.Empty(((ChromaConfigDescriptor)standard.Clone()).NestRegions);
 
         var config = JsonConvert.DeserializeObject<ChromaConfigDescriptor>("""{"Regions":[[0,9],[1,2,3]],"Presets":[]}""");
+        Assert.Equal(Color.Empty, config.GetDefaultColor());
         Assert.Throws<InvalidOperationException>(config.UpdateEditableData);
     }
 
