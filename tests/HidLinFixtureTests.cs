@@ -75,6 +75,8 @@ public class HidHeliosTests
         Assert.Equal(data, longAnswer[1].Data);
         Assert.Equal(((byte)0x6E, (ushort)0x0001), (longAnswer[1].RSID, longAnswer[1].DID));
         Assert.Empty(longAnswer[0].Data);
+        var midAnswer = helios.SendReceiveLIN(1, new LIN_PDU(0x10) { SID = 0x2E, Size = 57, Data = data[..57] }, 100);
+        Assert.Equal(data[..57], midAnswer[1].Data);
 
         helios.Disconnect();
         Assert.Equal(new byte[] { 0xA0, 0x00 }, board.Last);

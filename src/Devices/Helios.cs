@@ -382,11 +382,11 @@ namespace GALMEZA.Hardware.Devices
 		public List<LIN_PDU> SendReceiveLIN(byte channel, LIN_PDU pdu, int timeout = 500)
 		{
 			List<LIN_PDU> vs = new List<LIN_PDU>();
-			// Payloads of 60 bytes or more take the chunked path (header, chunks of at most 54
-			// bytes, then queue send); smaller ones fit in one 64-byte report with the special
-			// service command. A null pdu throws here before LINServiceSpecial's own null check
-			// can run.
-			if (pdu.Size >= 60)
+			// Payloads over 54 bytes take the chunked path (header, chunks of at most 54 bytes,
+			// then queue send); smaller ones fit in one 64-byte report after the special service
+			// command's 10-byte header. A null pdu throws here before LINServiceSpecial's own null
+			// check can run.
+			if (pdu.Size > 54)
 			{
 				LINServiceSetHeader(channel, pdu);
 				LINServiceWriteChunks(channel, pdu);
@@ -456,7 +456,7 @@ namespace GALMEZA.Hardware.Devices
 			writeBuffer[j++] = pdu.NAD;
 			writeBuffer[j++] = pdu.SID;
 			writeBuffer[j++] = pdu.SpacingTime;
-			// Single size byte; callers reach here only with sizes under 60 from SendReceiveLIN,
+			// Single size byte; callers reach here only with sizes up to 54 from SendReceiveLIN,
 			// or 5 from SetLedState.
 			writeBuffer[j++] = (byte)pdu.Size;
 			// Device timeout is sent as a 32-bit big-endian value, e.g. 500 becomes 00 00 01 F4.
