@@ -147,5 +147,12 @@ public class HidE2ULTests
         Assert.Throws<ArgumentOutOfRangeException>(() => fixture.SetLEDsPattern(3));
         board.Dispose();
         Assert.Contains("not connected", Assert.Throws<InvalidOperationException>(() => fixture.LEDsOff()).Message);
+
+        // A Connect while it is away lets go of the old device: the board plugged back waits for the next Connect.
+        Assert.Throws<InvalidOperationException>(() => fixture.Connect(0x4E));
+        using var back = new HidBoard(0x4E, "hid-7-e2ul-bad", 0, FixtureFirmware());
+        Assert.False(fixture.IsConnected);
+        fixture.Connect(0x4E);
+        Assert.True(fixture.LEDsOn());
     }
 }

@@ -65,6 +65,14 @@ namespace GALMEZA.Hardware.Devices
                 return;
             }
 
+            // The device of an earlier Connect is no longer watched.
+            if (HidDev != null)
+            {
+                HidDev.Inserted -= DeviceInserted;
+                HidDev.Removed -= DeviceRemoved;
+                HidDev.Dispose();
+            }
+
             // Get PID.
             HidDev = HidDevices.Enumerate(vendorID: VendorId, pid)
                 .FirstOrDefault();
