@@ -18,6 +18,8 @@ internal sealed class HyperionHead : IDisposable
     public readonly HashSet<byte> Nack = new(), Silent = new();
     public List<(int R, int B, int I, int G)> Readings = new();
     public int Address;
+    /// <summary>The last Late bytes of a sensor frame arrive 100 ms after the rest.</summary>
+    public int Late;
     private IDisposable _attachment;
 
     public HyperionHead(int address)
@@ -52,7 +54,10 @@ internal sealed class HyperionHead : IDisposable
             case 0x39:
                 var data = Readings.SelectMany(v => new[] { v.R, v.B, v.I, v.G })
                     .SelectMany(x => new[] { (byte)x, (byte)(x >> 8) }).ToArray();
-                return [0x02, 0x38, (byte)(data.Length >> 8), (byte)data.Length, .. data];
+                byte[] frame = [0x02, 0x38, (byte)(data.Length >> 8), (byte)data.Length, .. data];
+                if (Late > 0)
+                    Task.Delay(100).ContinueWith(_ => FT_Wrapper.Arrive(Serial, frame[^Late..]));
+                return frame[..^Late];
             default: return [0xC6];
         }
     }
@@ -98,6 +103,10 @@ public class HyperionTests
             Assert.Equal((0x1234, 0x0056, 0x0789, 0xABCD, 0), (values[0].Red, values[0].Blue, values[0].Intensity, values[0].Green, values[0].Index));
             Assert.Equal((1, 2, 3, 4, 1), (values[1].Red, values[1].Blue, values[1].Intensity, values[1].Green, values[1].Index));
             Assert.False(other.Got(0x39));
+
+            // The reply is still arriving when its first byte is seen.
+            head.Late = 18;
+            Assert.Equal(values.Select(v => v.Green), hyperion.ReadSensors().Select(v => v.Green));
         }
         finally
         {

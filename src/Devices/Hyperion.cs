@@ -1048,8 +1048,8 @@ public class Hyperion : Device, IChromaSense
 				Thread.Sleep(50);
 			}
 
-			// Read the stream
-			var response = Receive(bytesToRead, 2000);
+			// Read the stream, at least its header.
+			var response = Receive(Math.Max(bytesToRead, 3u), 2000);
 
 			// Check if response length if at least as big as header
 			if (response.Count < 3)
@@ -1057,6 +1057,11 @@ public class Hyperion : Device, IChromaSense
 
 			// Calculate amount of bytes to read.
 			var length = (uint)response[1] * 256u + response[2];
+
+			// The reply may still be arriving when its first bytes are seen; the rest is read after them.
+			if (response.Count < 3 + length)
+				lock (_lock)
+					response.AddRange(FT_Wrapper.Read(Handle, 3 + length - (uint)response.Count));
 
 			// Copy bytes to new array
 			var buffer = new byte[length];

@@ -60,6 +60,19 @@ namespace GALMEZA.Comm.Usb.FTDI.FTD2XX
             return new Attachment(device);
         }
 
+        /// <summary>
+        /// Added for tests: bytes that a simulated device sends after its reply, as the rest of a
+        /// reply that is still arriving.
+        /// </summary>
+        public static void Arrive(string serialNumber, byte[] data)
+        {
+            lock (Sync)
+            {
+                Devices.Find(d => d.SerialNumber == serialNumber)?.Rx.AddRange(data);
+                Monitor.PulseAll(Sync);
+            }
+        }
+
         private static void Remove(SimulatedDevice device)
         {
             lock (Sync)
