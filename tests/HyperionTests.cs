@@ -144,7 +144,7 @@ public class HyperionTests
             hyperion.FirstColumn = 2;
             hyperion.LastColumn = 5;
             hyperion.Offset = 10;
-            Assert.Equal((10u, 13u), (hyperion.FirstColumn, hyperion.LastColumn));
+            Assert.Equal((10u, 13u, 10u), (hyperion.FirstColumn, hyperion.LastColumn, hyperion.Offset));
 
             hyperion.LastColumn = 1;
             hyperion.SetRowEnable(0, 0b101);

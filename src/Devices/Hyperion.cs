@@ -854,7 +854,7 @@ public class Hyperion : Device, IChromaSense
 	{
 		try
 		{
-			return FirstColumn * 32;
+			return FirstColumn;
 		}
 		catch (Exception ex)
 		{
