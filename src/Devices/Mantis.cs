@@ -107,7 +107,7 @@ public class Mantis : UsbDeviceBase
         // user the config to determine how many bytes to read
         var config = this.ReadConfig();
         // memory is read in bursts of half the buffer size
-        var reads = config.MemSize / config.BitAccess;
+        var reads = config.MemSize / (Defs.OUT_BUFF_SIZE / 2);
         var data = new List<byte[]>();
 
         var address = 0;
