@@ -83,27 +83,28 @@ public class HidDarkWizardTests
 {
     private static readonly byte[] Mac = { 0x02, 0, 0, 0, 0, 0x01 };
 
-    /// <summary>Ethernet bridge firmware: keeps the network config and answers a sent frame reversed.</summary>
-    private static Func<byte[], byte[]> BridgeFirmware(byte linkUp = 1, byte pingError = 0)
+    /// <summary>Ethernet bridge firmware: keeps the network config and answers a sent frame reversed, answerMs after it.</summary>
+    private static Func<byte[], byte[]> BridgeFirmware(byte linkUp = 1, byte pingError = 0, int answerMs = 0)
     {
         byte[] net = new byte[25];
         byte[] payload = Array.Empty<byte>();
+        long answered = 0;
         return p => p[0] switch
         {
             0x03 => new byte[] { 2, 5, (byte)'D', (byte)'W' },
             0x04 => Set(ref net, p, new byte[] { 0x04, 100 }),
             0x05 => new byte[] { 0x05, net[1], 0, net[23], net[24] }.Concat(net[3..23]).ToArray(),
-            0x02 => Set(ref payload, p[3..(3 + p[2])].Reverse().ToArray(), new byte[] { 0x02 }),
-            0x09 => new byte[] { 0x09, 1 },
+            0x02 => Set(ref answered, Environment.TickCount64 + answerMs, Set(ref payload, p[3..(3 + p[2])].Reverse().ToArray(), new byte[] { 0x02 })),
+            0x09 => new byte[] { 0x09, (byte)(Environment.TickCount64 >= answered ? 1 : 0) },
             0x0A => new byte[] { 0x0A, 1, linkUp, (byte)(linkUp == 1 ? 0 : 0x40), 0, 0 },
-            0x0D => new byte[] { (byte)payload.Length }.Concat(payload).ToArray(),
+            0x0D => Environment.TickCount64 < answered ? new byte[] { 0 } : new byte[] { (byte)payload.Length }.Concat(payload).ToArray(),
             0x06 => new byte[] { 0x06, 0, pingError },
             0x0B => new byte[] { 0x0B, 0, 0 }.Concat(Mac).Concat(Mac).Concat(p[2..6].Reverse()).ToArray(),
             _ => new byte[] { p[0] },
         };
     }
 
-    private static byte[] Set(ref byte[] field, byte[] value, byte[] reply)
+    private static byte[] Set<T>(ref T field, T value, byte[] reply)
     {
         field = value;
         return reply;
@@ -112,7 +113,7 @@ public class HidDarkWizardTests
     [Fact]
     public void ConfiguresBridgesFramesAndResolves()
     {
-        using var board = new HidBoard(67, "hid-5-dw", 1, BridgeFirmware());
+        using var board = new HidBoard(67, "hid-5-dw", 1, BridgeFirmware(answerMs: 300));
         var dw = new DarkWizard();
         dw.Connect(1);
 
@@ -126,7 +127,7 @@ public class HidDarkWizardTests
         var read = Assert.Single(dw.GetNetworkConfiguration(1));
         Assert.Equal((CONFIG_FLAGS.IS_VLAN, 12u, IPAddress.Loopback, mask), (read.Flags, read.VLANtag, read.IP, read.Mask));
 
-        var reply = dw.SendReceiveOverEth(new DW_ServerFrame(new byte[] { 1, 2, 3 }, new byte[3], true), 100);
+        var reply = dw.SendReceiveOverEth(new DW_ServerFrame(new byte[] { 1, 2, 3 }, new byte[3], true), 1000);
         Assert.Equal(new byte[] { 3, 2, 1 }, reply.RxData);
         Assert.Equal(0x0C, board.Last[0]);
 

@@ -299,10 +299,10 @@ public class DarkWizard : UsbDeviceBase
                     throw new InvalidOperationException("DW command was not accepted.");
 
                 // Wait/Check answer form the tcp server
-                var retryTimes = 10;
-                // Polls operation status at most about 11 times, 5 ms apart, then reads board
-                // status whether or not the operation finished.
-                while (!OperationFinished(timeout) && retryTimes-- > 0)
+                var deadline = Environment.TickCount64 + timeout;
+                // Polls operation status 5 ms apart until it finishes or the timeout runs out, then
+                // reads board status whether or not the operation finished.
+                while (!OperationFinished(timeout) && Environment.TickCount64 < deadline)
                     Thread.Sleep(5);
 
                 // The board status read also decides the outcome when polling ran out; the payload
