@@ -76,7 +76,7 @@ public class Mantis : UsbDeviceBase
         var data = new byte[Defs.OUT_BUFF_SIZE];
         data[0] = (byte)HostCommand.ProgramTarget;
         // bytes 2 -> ... contain the filename
-        data[1] = (byte) filename.Length;
+        data[1] = (byte) System.Text.Encoding.Default.GetByteCount(filename);
         var fnBytes = System.Text.Encoding.Default.GetBytes(filename);
         // The encoded name must fit in OUT_BUFF_SIZE - 2 bytes, or Array.Copy throws.
         System.Array.Copy(fnBytes, 0, data, 2, fnBytes.Length);
@@ -94,7 +94,7 @@ public class Mantis : UsbDeviceBase
         var data = new byte[Defs.OUT_BUFF_SIZE];
         data[0] = (byte)HostCommand.VerifyTarget;
         // bytes 2 -> ... contain the filename
-        data[1] = (byte) filename.Length;
+        data[1] = (byte) System.Text.Encoding.Default.GetByteCount(filename);
         var fnBytes = System.Text.Encoding.Default.GetBytes(filename);
         System.Array.Copy(fnBytes, 0, data, 2, fnBytes.Length);
 
@@ -263,7 +263,7 @@ public class Mantis : UsbDeviceBase
             {
                 case EepromProgrammerError.Parser:
                     desc.Append("Parser error: ");
-                    switch (response[0])
+                    switch (response[2])
                     {
                         case (int)BinFileParserErrors.None:
                             // shouldn't be returned by device
