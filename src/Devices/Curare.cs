@@ -240,7 +240,7 @@ namespace GALMEZA.Hardware.Devices
     {
       // Errors in this method are only written to the console, and the method returns without
       // throwing, so callers cannot detect a rejected or failed pulse.
-      if ((pin <= 8) && (period <= 65535))
+      if ((pin >= 1) && (pin <= 8) && (period <= 65535))
       {
         // Periods below ToggleMinimumPeriod return before anything is sent.
         if (period < ToggleMinimumPeriod)

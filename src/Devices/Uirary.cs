@@ -173,7 +173,7 @@ namespace GALMEZA.Hardware.Devices
         {
             // Out-of-range input is only reported on the console; nothing is sent and no exception
             // is thrown.
-            if(pin> 8 || period>0xFFFF)
+            if(pin < 1 || pin> 8 || period>0xFFFF)
             {
                 Console.WriteLine("Error. Entrada Incorrecta.");
                 return;
@@ -181,7 +181,6 @@ namespace GALMEZA.Hardware.Devices
                 
             // The period goes out big-endian in two bytes, e.g. 1000 = 0x03E8 gives 0x03 then
             // 0xE8. Pins are numbered from 1 on this side and sent 0-based, so pin 1 is sent as 0.
-            // Pin 0 or lower makes Convert.ToByte throw OverflowException.
             byte[] buffer = new byte[] // intput
             {
                 (byte)UiraryCmd.OutputPinToggleOnce, 
