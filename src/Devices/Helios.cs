@@ -709,9 +709,11 @@ namespace GALMEZA.Hardware.Devices
 				{
 					int read = SendReceive(array, 6 + size, out byte[] reply, 500);
 
-					// A zero-byte reply is not treated as an error here, unlike the other
-					// commands.
-					if (read > 0 && reply != null)
+					if (read == 0)
+					{
+						throw new InvalidOperationException("Could not write/read to the HID endpoint.");
+					}
+					else if (read > 0 && reply != null)
 					{
 						byte i = 0;
 						if (reply[i++] != (byte)CMD.CMD_LIN_SERVICE_WRITE_CHUNK)
