@@ -343,23 +343,29 @@ namespace GALMEZA.Hardware.Devices
             if (this.Disposed)
                 return;
 
-            // dispose underlying device
-            if (hidDev != null && hidDev.IsConnected)
+            try
             {
-                // Shutdown runs only while the device is still attached, before it is disposed.
-                Shutdown();
+                // dispose underlying device
+                if (hidDev != null && hidDev.IsConnected)
+                {
+                    // Shutdown runs only while the device is still attached, before it is disposed;
+                    // the device is disposed even when Shutdown throws.
+                    Shutdown();
+                }
             }
+            finally
+            {
+                // dispose device
+                hidDev?.Dispose();
+                // Removed fires even when no device was ever connected, reporting the current Address.
+                hidDev = null;
 
-            // dispose device
-            hidDev?.Dispose();
-            // Removed fires even when no device was ever connected, reporting the current Address.
-            hidDev = null;
+                // fire removed
+                DeviceRemoved();
 
-            // fire removed
-            DeviceRemoved();
-
-            // now we are disposed
-            Disposed = true;
+                // now we are disposed
+                Disposed = true;
+            }
         }
 
         #endregion
