@@ -232,9 +232,13 @@ public class Hyperion : Device, IChromaSense
 		// calls straight away.
 		IsConnected = false;
 
-		// Handle keeps its old value after this close. Only a later Connect replaces it.
-		if (Handle != nint.Zero)
-			FT_Wrapper.CloseDevice(Handle);
+		// The handle is closed after any transfer in flight and cleared, so it is not closed again.
+		lock (_lock)
+		{
+			if (Handle != nint.Zero)
+				FT_Wrapper.CloseDevice(Handle);
+			Handle = nint.Zero;
+		}
 
 		// Fire event.
 		OnRemoved?.Invoke(SerialNumber, Address);
@@ -368,6 +372,7 @@ public class Hyperion : Device, IChromaSense
 				catch
 				{
 					FT_Wrapper.CloseDevice(Handle);
+					Handle = nint.Zero;
 					throw;
 				}
 				IsConnected = true;
@@ -393,6 +398,7 @@ public class Hyperion : Device, IChromaSense
 		// Close connection.
 		if (Handle != nint.Zero)
 			FT_Wrapper.CloseDevice(Handle);
+		Handle = nint.Zero;
 
 		// Stop watcher
 		_deviceNotification.Stop();
