@@ -75,6 +75,8 @@ public class HidHeliosTests
         Assert.Equal(data, longAnswer[1].Data);
         Assert.Equal(((byte)0x6E, (ushort)0x0001), (longAnswer[1].RSID, longAnswer[1].DID));
         Assert.Empty(longAnswer[0].Data);
+        var midAnswer = helios.SendReceiveLIN(1, new LIN_PDU(0x10) { SID = 0x2E, Size = 57, Data = data[..57] }, 100);
+        Assert.Equal(data[..57], midAnswer[1].Data);
 
         helios.Disconnect();
         Assert.Equal(new byte[] { 0xA0, 0x00 }, board.Last);
@@ -145,5 +147,12 @@ public class HidE2ULTests
         Assert.Throws<ArgumentOutOfRangeException>(() => fixture.SetLEDsPattern(3));
         board.Dispose();
         Assert.Contains("not connected", Assert.Throws<InvalidOperationException>(() => fixture.LEDsOff()).Message);
+
+        // A Connect while it is away lets go of the old device: the board plugged back waits for the next Connect.
+        Assert.Throws<InvalidOperationException>(() => fixture.Connect(0x4E));
+        using var back = new HidBoard(0x4E, "hid-7-e2ul-bad", 0, FixtureFirmware());
+        Assert.False(fixture.IsConnected);
+        fixture.Connect(0x4E);
+        Assert.True(fixture.LEDsOn());
     }
 }

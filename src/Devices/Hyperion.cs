@@ -232,9 +232,13 @@ public class Hyperion : Device, IChromaSense
 		// calls straight away.
 		IsConnected = false;
 
-		// Handle keeps its old value after this close. Only a later Connect replaces it.
-		if (Handle != nint.Zero)
-			FT_Wrapper.CloseDevice(Handle);
+		// The handle is closed after any transfer in flight and cleared, so it is not closed again.
+		lock (_lock)
+		{
+			if (Handle != nint.Zero)
+				FT_Wrapper.CloseDevice(Handle);
+			Handle = nint.Zero;
+		}
 
 		// Fire event.
 		OnRemoved?.Invoke(SerialNumber, Address);
@@ -368,6 +372,7 @@ public class Hyperion : Device, IChromaSense
 				catch
 				{
 					FT_Wrapper.CloseDevice(Handle);
+					Handle = nint.Zero;
 					throw;
 				}
 				IsConnected = true;
@@ -393,6 +398,7 @@ public class Hyperion : Device, IChromaSense
 		// Close connection.
 		if (Handle != nint.Zero)
 			FT_Wrapper.CloseDevice(Handle);
+		Handle = nint.Zero;
 
 		// Stop watcher
 		_deviceNotification.Stop();
@@ -854,7 +860,7 @@ public class Hyperion : Device, IChromaSense
 	{
 		try
 		{
-			return FirstColumn * 32;
+			return FirstColumn;
 		}
 		catch (Exception ex)
 		{
@@ -1048,8 +1054,8 @@ public class Hyperion : Device, IChromaSense
 				Thread.Sleep(50);
 			}
 
-			// Read the stream
-			var response = Receive(bytesToRead, 2000);
+			// Read the stream, at least its header.
+			var response = Receive(Math.Max(bytesToRead, 3u), 2000);
 
 			// Check if response length if at least as big as header
 			if (response.Count < 3)
@@ -1057,6 +1063,11 @@ public class Hyperion : Device, IChromaSense
 
 			// Calculate amount of bytes to read.
 			var length = (uint)response[1] * 256u + response[2];
+
+			// The reply may still be arriving when its first bytes are seen; the rest is read after them.
+			if (response.Count < 3 + length)
+				lock (_lock)
+					response.AddRange(FT_Wrapper.Read(Handle, 3 + length - (uint)response.Count));
 
 			// Copy bytes to new array
 			var buffer = new byte[length];
