@@ -137,7 +137,9 @@ public class NetLeviathanTests
         lev.SetOffset(true);
         Assert.Equal([1], Payload(hub.Next(2, (byte)LeviathanCMD.SET_OFFSET)));
         lev.SetDateTime(new LeviathanDateTime(24, 5, 3, 5, 9, 7, 2));
-        Assert.Equal([24, 5, 3, 5, 9, 7, 2], Payload(hub.Next(2, (byte)LeviathanCMD.SET_DATE_TIME)));
+        var date = hub.Next(2, (byte)LeviathanCMD.SET_DATE_TIME);
+        Assert.Equal([24, 5, 3, 5, 9, 7, 2], Payload(date));
+        Assert.Equal(0, (byte)(date[..^2].Sum(b => b) + date[^1]));   // the checksum covers STX, LEN and payload
         lev.EnableEvents();
         hub.Next(2, (byte)LeviathanCMD.ENABLE_EVENTS);
         lev.DisableEvents();

@@ -56,9 +56,8 @@ namespace GALMEZA.Hardware.Models
 
       txFrame.Add(MessageEnd);
 
-      // The checksum covers only the first len bytes of the frame, counting from STX, not header
-      // plus payload. For len 1: STX and the length byte only.
-      byte checksum = CalculateChecksum(txFrame, len);
+      // The checksum covers STX, the length byte and the payload (len + 2 bytes), not ETX.
+      byte checksum = CalculateChecksum(txFrame, len + 2);
       txFrame.Add(checksum);
 
       // txCount is rewritten to the full frame size: payload + 4.
