@@ -135,13 +135,16 @@ public class EthernetJupiterTests
         var jupiter = new JupiterController("127.0.0.1", "127.0.0.1", peer.Port, peer.PcPort);
         jupiter.SetChromaConfig(TwoNests());
         jupiter.SetGammaCorrectionConfig(true);
+        peer.Answer = p => p[0] == 0x81 ? [0] : [1];   // a refused clear on connect is only logged
 
         jupiter.Connect(true);
+        Assert.True(jupiter.IsConnected);
         Assert.Equal(0xFB, peer.Next()[0]);
         Assert.Equal(new byte[] { 0x84, 1 }, peer.Next());
         Assert.Equal(new byte[] { 0x81 }, peer.Next());
         Assert.Equal(new byte[] { 0x82, 0, 0, 0, 0, 9, 0, 0, 255 }, peer.Next());
         Assert.Equal(new byte[] { 0x82, 0, 0, 10, 0, 19, 0, 0, 255 }, peer.Next());
+        peer.Answer = _ => [1];
 
         jupiter.CreateLightingLayer(ChromaFXType.Wave, 0, 300, Color.FromArgb(1, 2, 3), 1);
         Assert.Equal(new byte[] { 0x83, 1, 4, 0, 0, 1, 0x2C, 1, 2, 3 }, peer.Next());

@@ -58,8 +58,12 @@ public class EthernetVenenoProTests
         using var peer = new EthernetControllerPeer();
         var veneno = new VenenoProController("127.0.0.1", "127.0.0.1", peer.Port, peer.PcPort);
         veneno.SetChromaConfig(EthernetJupiterTests.TwoNests());
+        // The board refuses to clear its layers: the idle presets still follow, and the link is
+        // still closed (FC, F0).
+        peer.Answer = p => p[0] == 0x81 ? [0] : [1];
 
         veneno.Connect(true);
+        Assert.True(veneno.IsConnected);
         Assert.Equal(0xFB, peer.Next()[0]);
         Assert.Equal(new byte[] { 0x84, 0 }, peer.Next());
         Assert.Equal(new byte[] { 0x81 }, peer.Next());
@@ -68,8 +72,6 @@ public class EthernetVenenoProTests
         veneno.CreateLightingLayer(ChromaFXType.Fire, 5, 6, System.Drawing.Color.White, 0);
         Assert.Equal(new byte[] { 0x83, 0, 15, 0, 5, 0, 6, 255, 255, 255 }, peer.Next());
 
-        // The board refuses to clear its layers: the link is still closed (FC, F0).
-        peer.Answer = p => p[0] == 0x81 ? [0] : [1];
         veneno.Disconnect();
         Assert.Equal(new byte[] { 0x81 }, peer.Next());
         Assert.Equal(new byte[] { 0xFC }, peer.Next());

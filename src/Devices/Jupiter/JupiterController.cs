@@ -85,7 +85,14 @@ public class JupiterController : VenenoEthernetDeviceBase
 	/// </summary>
 	private void ApplyConnectedSpectrumLayerPreset()
 	{
-		DeleteAllLightingLayers();
+		try
+		{
+			DeleteAllLightingLayers();
+		}
+		catch (Exception ex)
+		{
+			Log.Error(ex, "Could not delete lighting layers during initialization.");
+		}
 
 		if (PixelConfig == null)
 		{

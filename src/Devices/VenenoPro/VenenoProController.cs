@@ -92,7 +92,14 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	private void ApplyConnectedSpectrumLayerPreset()
 	{
-		DeleteAllLightingLayers();
+		try
+		{
+			DeleteAllLightingLayers();
+		}
+		catch (Exception ex)
+		{
+			Log.Error(ex, "Could not delete lighting layers during initialization.");
+		}
 
 		// Unlike the disconnect path, a missing config here is not replaced by the default;
 		// nothing is applied.

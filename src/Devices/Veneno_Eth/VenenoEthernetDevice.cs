@@ -121,8 +121,15 @@ namespace GALMEZA.Hardware.Devices.Veneno_Eth
 
         private void ApplyConnectedSpectrumLayerPreset()
         {
-            // This is outside the try below, so a failure here propagates out of Connect.
-            DeleteAllLightingLayers();
+            // A failure here is only logged, so Connect still applies the idle presets.
+            try
+            {
+                DeleteAllLightingLayers();
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Could not delete lighting layers during initialization.");
+            }
 
             // Apply default preset in initialization
             PixelConfig ??= ChromaConfigDescriptor.Default();
