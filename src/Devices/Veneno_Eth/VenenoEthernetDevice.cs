@@ -86,21 +86,19 @@ namespace GALMEZA.Hardware.Devices.Veneno_Eth
                 return;
             }
 
-            // Layers are cleared first so the default preset is not drawn over existing layers.
-            // This call is outside the try below, so its exception leaves Disconnect before the
-            // base call.
-            DeleteAllLightingLayers();
-
-            if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
-            {
-                Log.Warning("No nest regions to apply before disconnection.");
-                return;
-            }
-
-            // A failing region stops the loop. The error is logged and not rethrown, so
-            // disconnection continues.
+            // A failure here, or in a region, is logged and not rethrown, so disconnection
+            // continues. A failing region stops the loop.
             try
             {
+                // Layers are cleared first so the default preset is not drawn over existing layers.
+                DeleteAllLightingLayers();
+
+                if (PixelConfig.NestRegions == null || !PixelConfig.NestRegions.Any())
+                {
+                    Log.Warning("No nest regions to apply before disconnection.");
+                    return;
+                }
+
                 // clearAllLayers is false because all layers were already deleted above, so each
                 // region adds one layer.
                 foreach (ChromaRegion region in PixelConfig.NestRegions)
