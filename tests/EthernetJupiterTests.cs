@@ -95,7 +95,7 @@ public class EthernetJupiterTests
         {
             0x21 => [1, 0x5A],
             0x10 => [1, 0x02, 0x10],
-            0x12 => [1, 1],
+            0x12 or 0x23 => [1, 1],
             _ => [1],
         };
 
@@ -105,7 +105,7 @@ public class EthernetJupiterTests
         Assert.Equal(new byte[] { 0x21, 3, 2 }, peer.Next());
         jupiter.SetOutputBit(2, dout, 6, true);
         Assert.Equal(new byte[] { 0x22, 3, 2, 6, 1 }, peer.Next());
-        jupiter.GetOutputBit(2, dout, 6);
+        Assert.True(jupiter.GetOutputBit(2, dout, 6));
         Assert.Equal(new byte[] { 0x23, 3, 2, 6 }, peer.Next());
         jupiter.SetOutputToggle(2, dout, 6);
         Assert.Equal(new byte[] { 0x24, 3, 2, 6 }, peer.Next());

@@ -190,9 +190,9 @@ public class JupiterController : VenenoEthernetDeviceBase
 	}
 
 	/// <summary>
-	/// Returns nothing; the reply length is not checked, only its first byte, which must equal 1.
+	/// Reply is two bytes: status 1, then the bit, where any nonzero value reads as true.
 	/// </summary>
-	public void GetOutputBit(int address, IODeviceType type, int index)
+	public bool GetOutputBit(int address, IODeviceType type, int index)
 	{
 		try
 		{
@@ -204,11 +204,16 @@ public class JupiterController : VenenoEthernetDeviceBase
 			span[num++] = (byte)type;
 			span[num++] = (byte)address;
 			span[num++] = (byte)index;
-			SendReceive(span, num, out response, 500);
+			if (SendReceive(span, num, out response, 500) != 2)
+			{
+				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
+			}
 			if (response[0] != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
+
+			return response[1] != 0;
 		}
 		catch (Exception result)
 		{
