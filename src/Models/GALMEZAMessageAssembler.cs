@@ -29,9 +29,9 @@ namespace GALMEZA.Hardware.Models {
     public static int AssembleMessage(byte payload, Span<byte> destination, bool addEtxChk = false) {
       // Calculate total message length: STX (1 byte) + COMM_LEN (2 bytes) + payload (1 byte) + ETX (1 byte) + CHKSUM (1 byte)
       const int dataLength = 1;
-      // Evaluates to 5. The guard therefore requires room for ETX and checksum even when addEtxChk
-      // is false.
-      const int totalLength = 3 + dataLength + 1; // STX + COMM_LEN + payload + ETX + CHKSUM
+      // Evaluates to 6, with ETX at 4 and the checksum at 5. The guard therefore requires room for
+      // ETX and checksum even when addEtxChk is false.
+      const int totalLength = 3 + dataLength + 2; // STX + COMM_LEN + payload + ETX + CHKSUM
       
       if (destination.Length < totalLength)
         throw new ArgumentException("Destination buffer too small.", nameof(destination));
@@ -70,13 +70,13 @@ namespace GALMEZA.Hardware.Models {
       destination[index++] = MessageStart;
       destination[index++] = (byte)dataLen;
       try {
-        // The payload lands at index 2, yet index advances by dataLen and the reader expects data
-        // at 3. Exceptions here are logged and swallowed, so a partly filled frame is still
-        // returned.
-        payload.CopyTo(destination[index..]);
+        // The first dataLen payload bytes land at index 2, while the reader expects data at 3. A
+        // failed copy is logged and thrown again, so no partly filled frame is returned.
+        payload[..dataLen].CopyTo(destination[index..]);
       }
       catch (Exception ex) {
         Log.Error(ex, "something broke");
+        throw;
       }
       index += dataLen;
       if (addEtxChk) {
@@ -108,9 +108,7 @@ namespace GALMEZA.Hardware.Models {
         throw new InvalidOperationException("RX message too small.");
       }
       if (rx[0] != MessageStart) {
-        // The log slice needs 4 bytes, so a 3-byte rx with a bad STX throws ArgumentOutOfRange
-        // before the intended error.
-        Log.Error("Invalid STX sequence: {RX}", Convert.ToHexString(rx[0..(ControlBytesCount+1)]));
+        Log.Error("Invalid STX sequence: {RX}", Convert.ToHexString(rx[0..ControlBytesCount]));
         throw new InvalidOperationException($"Invalid STX byte: {rx[0]}");
       }
       int datalen = rx[1];
@@ -135,15 +133,17 @@ namespace GALMEZA.Hardware.Models {
       }
 
       if (rx[0] != MessageStart) {
-        Log.Error("Invalid STX sequence: {RX}", Convert.ToHexString(rx[0..(ControlBytesCount+1)]));
+        Log.Error("Invalid STX sequence: {RX}", Convert.ToHexString(rx[0..ControlBytesCount]));
         throw new InvalidOperationException($"Invalid STX byte: {rx[0]}");
       }
 
       int dataLen = rx[1];
       if (dataLen == 0) { return 0; }
 
-      // The payload buffer is checked, but rx is not checked for holding 3+dataLen bytes. A short
-      // rx makes Slice throw.
+      // Needs 3 header bytes plus dataLen in rx, and dataLen bytes of room in payload.
+      if (rx.Length < ControlBytesCount + dataLen) {
+        throw new InvalidOperationException("RX message truncated.");
+      }
       if (payload.Length < dataLen) {
         throw new ArgumentException("Payload buffer too small.", nameof(payload));
       }
