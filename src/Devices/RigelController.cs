@@ -448,9 +448,9 @@ public partial class RigelController : Device
     Span<byte> outMessage = stackalloc byte[8];
     Span<byte> inMessage = stackalloc byte[256];
     var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, outMessage);
-    RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
+    var rxCount = RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
 
-    return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
+    return GALMEZAMessageAssembler.DisassembleMessage(inMessage[..rxCount], payload);
   }
 
   private int SendReceive(Span<byte> tx, Span<byte> payload, int timeout = 1000, int retries = 3)
@@ -462,8 +462,8 @@ public partial class RigelController : Device
     Span<byte> outMessage = stackalloc byte[tx.Length + 4];
     Span<byte> inMessage = stackalloc byte[256];
     var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, -1, outMessage);
-    RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
+    var rxCount = RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
 
-    return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
+    return GALMEZAMessageAssembler.DisassembleMessage(inMessage[..rxCount], payload);
   }
 }

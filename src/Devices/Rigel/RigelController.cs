@@ -238,7 +238,7 @@ namespace GALMEZA.Hardware.Devices.Rigel {
 
         /// <summary>
         /// Each attempt uses a fixed 1000 ms socket timeout. A failed attempt is logged and
-        /// retried; if every attempt throws, the count stays 0 and no exception reaches the caller.
+        /// retried; if every attempt throws, the count stays 0, and decoding no bytes then throws.
         /// </summary>
         private int RetriedSendReceive(int retries, Span<byte> txFrame, int txCount, Span<byte> rx) {
             var rxCount = 0;
@@ -267,7 +267,7 @@ namespace GALMEZA.Hardware.Devices.Rigel {
                 Span<byte> rx = stackalloc byte[256];
                 var txCount = GALMEZAMessageAssembler.AssembleMessage(tx, txFrame);
                 var rxCount = RetriedSendReceive(retries, txFrame, txCount, rx);
-                var len = GALMEZAMessageAssembler.DisassembleMessage(rx, payload);
+                var len = GALMEZAMessageAssembler.DisassembleMessage(rx[..rxCount], payload);
                 return len;
             }
         }
