@@ -247,7 +247,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 		catch (Exception result)
 		{
 			Log.Error(result, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
+			throw new JupiterCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
 		}
 	}
 
