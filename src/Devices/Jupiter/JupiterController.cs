@@ -523,7 +523,8 @@ public class JupiterController : VenenoEthernetDeviceBase
 			DeleteAllLightingLayers();
 		}
 
-		var preset = PixelConfig.Presets.FirstOrDefault(p => p.Type == chromaPreset);
+		var preset = PixelConfig?.Presets.FirstOrDefault(p => p.Type == chromaPreset)
+			?? throw new InvalidOperationException($"No {chromaPreset} preset in the configuration.");
 		var fx = preset.Fx;
 		var color = ColorUtilities.StringToColor(preset.ColorStr);
 		CreateLightingLayer(fx, start, end, color);

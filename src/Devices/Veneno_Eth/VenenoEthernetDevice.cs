@@ -335,7 +335,8 @@ namespace GALMEZA.Hardware.Devices.Veneno_Eth
             if (clearAllLayers)
                 DeleteAllLightingLayers();
 
-            var preset = PixelConfig.Presets.FirstOrDefault(p => p.Type == chromaPreset);
+            var preset = PixelConfig?.Presets.FirstOrDefault(p => p.Type == chromaPreset)
+                ?? throw new InvalidOperationException($"No {chromaPreset} preset in the configuration.");
             ChromaFXType fx = preset.Fx;
             Color color = ColorUtilities.StringToColor(preset.ColorStr);
 
