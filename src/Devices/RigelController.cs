@@ -79,8 +79,8 @@ public partial class RigelController : Device
     Log.Verbose("connected to Rigel device @ {Ip}:{Port}", ip, port);
     IsConnected = true;
     backgroundTaskTerminated = false;
-    // A fresh semaphore and thread are made on every connect. The previous thread has already left
-    // its loop because disconnect set the terminate flag.
+    // A fresh semaphore and thread are made on every connect. A previous thread still sleeping
+    // leaves its loop at its next check, as it is no longer keepAliveThread.
     connectionSem = new SemaphoreSlim(0, 1);
     keepAliveThread = new Thread(KeepAliveTasks)
     {
@@ -119,7 +119,7 @@ public partial class RigelController : Device
   /// </summary>
   private void KeepAliveTasks(object? obj)
   {
-    while (!backgroundTaskTerminated)
+    while (!backgroundTaskTerminated && keepAliveThread == Thread.CurrentThread)
     {
       // Parks the thread until the semaphore is released while the device is not connected.
       if (!IsConnected)

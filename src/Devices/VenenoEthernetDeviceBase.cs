@@ -239,7 +239,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
 
         Name = DeviceBaseName;
         // Background thread, so it does not keep the process alive; it exits when
-        // BackgroundTaskTerminated becomes true.
+        // BackgroundTaskTerminated becomes true or a newer keep-alive thread replaces it.
         _keepAliveThread = new Thread(KeepAliveTasks)
         {
             IsBackground = true
@@ -268,7 +268,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
     private void KeepAliveTasks()
     {
         var mssg = "a";
-        while (!BackgroundTaskTerminated)
+        while (!BackgroundTaskTerminated && _keepAliveThread == Thread.CurrentThread)
         {
             if (!IsConnected)
             {

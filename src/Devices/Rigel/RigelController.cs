@@ -65,11 +65,12 @@ namespace GALMEZA.Hardware.Devices.Rigel {
             }
         }
         /// <summary>
-        /// Echoes every 2.5 s until a disconnect sets the terminate flag. A failed echo is only
-        /// logged, so one bad reply does not stop the loop.
+        /// Echoes every 2.5 s until a disconnect sets the terminate flag or a reconnect starts a
+        /// newer keep-alive thread. A failed echo is only logged, so one bad reply does not stop
+        /// the loop.
         /// </summary>
         private void KeepAliveTasks(object obj) {
-            while (!backgroundTaskTerminated) {
+            while (!backgroundTaskTerminated && keepAliveThread == Thread.CurrentThread) {
                 if (!IsConnected) {
                     // The semaphore starts at 0 and nothing shown releases it, so this wait blocks
                     // until some other code calls Release.
