@@ -256,7 +256,7 @@ public class LeviathanController : Device
     /// </summary>
     public void Connect(bool blocking = false)
     {
-        if (IsConnected)
+        if (IsConnected && _leviathanServer.Listening)
         {
             return;
         }
