@@ -25,9 +25,8 @@ public struct LeviathanDateTime
     public byte _second;
 
     /// <summary>
-    /// Convert.ToByte throws OverflowException for values outside 0 to 255. The exception is logged
-    /// rather than rethrown. Fields assigned before the failing value keep their value, and the
-    /// rest stay 0.
+    /// Convert.ToByte throws OverflowException for values outside 0 to 255, for example a
+    /// four-digit year. The exception is logged and thrown again, so no partial date is made.
     /// </summary>
     public LeviathanDateTime(int year, int month, int day, int dayOfWeek, int hour, int minute, int second)
     {
@@ -52,6 +51,7 @@ public struct LeviathanDateTime
         catch (Exception ex)
         {
             Log.Error(ex, "Error creating Leviathan DateTime");
+            throw;
         }
     }
 
