@@ -223,13 +223,13 @@ namespace GALMEZA.Hardware.StateMachine
         }
 
         /// <summary>
-        /// Renumbers the signal elements 0, 1, 2 and so on in their current id order, then saves.
-        /// Non-signal children of the root are dropped by ReplaceAll.
+        /// Renumbers the signal elements 0, 1, 2 and so on in their current id order (any without an
+        /// id first), then saves. Non-signal children of the root are dropped by ReplaceAll.
         /// </summary>
         static void OrderById()
         {
             int idCount = 0;
-            var ordereredElements = sigElement.Descendants("signal").OrderBy(item => (int)item.Attribute("id"));
+            var ordereredElements = sigElement.Descendants("signal").OrderBy(item => (int?)item.Attribute("id"));
             foreach (var element in ordereredElements)
             {
                 element.SetAttributeValue("id", idCount++);
