@@ -79,8 +79,8 @@ public partial class RigelController : Device
     Log.Verbose("connected to Rigel device @ {Ip}:{Port}", ip, port);
     IsConnected = true;
     backgroundTaskTerminated = false;
-    // A fresh semaphore and thread are made on every connect. The previous thread has already left
-    // its loop because disconnect set the terminate flag.
+    // A fresh semaphore and thread are made on every connect. A previous thread still sleeping
+    // leaves its loop at its next check, as it is no longer keepAliveThread.
     connectionSem = new SemaphoreSlim(0, 1);
     keepAliveThread = new Thread(KeepAliveTasks)
     {
@@ -119,7 +119,7 @@ public partial class RigelController : Device
   /// </summary>
   private void KeepAliveTasks(object? obj)
   {
-    while (!backgroundTaskTerminated)
+    while (!backgroundTaskTerminated && keepAliveThread == Thread.CurrentThread)
     {
       // Parks the thread until the semaphore is released while the device is not connected.
       if (!IsConnected)
@@ -448,9 +448,9 @@ public partial class RigelController : Device
     Span<byte> outMessage = stackalloc byte[8];
     Span<byte> inMessage = stackalloc byte[256];
     var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, outMessage);
-    RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
+    var rxCount = RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
 
-    return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
+    return GALMEZAMessageAssembler.DisassembleMessage(inMessage[..rxCount], payload);
   }
 
   private int SendReceive(Span<byte> tx, Span<byte> payload, int timeout = 1000, int retries = 3)
@@ -462,8 +462,8 @@ public partial class RigelController : Device
     Span<byte> outMessage = stackalloc byte[tx.Length + 4];
     Span<byte> inMessage = stackalloc byte[256];
     var frameSize = GALMEZAMessageAssembler.AssembleMessage(tx, -1, outMessage);
-    RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
+    var rxCount = RetriedSendReceive(retries, outMessage, frameSize, inMessage, timeout);
 
-    return GALMEZAMessageAssembler.DisassembleMessage(inMessage, payload);
+    return GALMEZAMessageAssembler.DisassembleMessage(inMessage[..rxCount], payload);
   }
 }

@@ -85,7 +85,14 @@ public class JupiterController : VenenoEthernetDeviceBase
 	/// </summary>
 	private void ApplyConnectedSpectrumLayerPreset()
 	{
-		DeleteAllLightingLayers();
+		try
+		{
+			DeleteAllLightingLayers();
+		}
+		catch (Exception ex)
+		{
+			Log.Error(ex, "Could not delete lighting layers during initialization.");
+		}
 
 		if (PixelConfig == null)
 		{
@@ -183,9 +190,9 @@ public class JupiterController : VenenoEthernetDeviceBase
 	}
 
 	/// <summary>
-	/// Returns nothing; the reply length is not checked, only its first byte, which must equal 1.
+	/// Reply is two bytes: status 1, then the bit, where any nonzero value reads as true.
 	/// </summary>
-	public void GetOutputBit(int address, IODeviceType type, int index)
+	public bool GetOutputBit(int address, IODeviceType type, int index)
 	{
 		try
 		{
@@ -197,11 +204,16 @@ public class JupiterController : VenenoEthernetDeviceBase
 			span[num++] = (byte)type;
 			span[num++] = (byte)address;
 			span[num++] = (byte)index;
-			SendReceive(span, num, out response, 500);
+			if (SendReceive(span, num, out response, 500) != 2)
+			{
+				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
+			}
 			if (response[0] != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
+
+			return response[1] != 0;
 		}
 		catch (Exception result)
 		{
@@ -235,7 +247,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 		catch (Exception result)
 		{
 			Log.Error(result, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
+			throw new JupiterCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
 		}
 	}
 
@@ -511,7 +523,8 @@ public class JupiterController : VenenoEthernetDeviceBase
 			DeleteAllLightingLayers();
 		}
 
-		var preset = PixelConfig.Presets.FirstOrDefault(p => p.Type == chromaPreset);
+		var preset = PixelConfig?.Presets.FirstOrDefault(p => p.Type == chromaPreset)
+			?? throw new InvalidOperationException($"No {chromaPreset} preset in the configuration.");
 		var fx = preset.Fx;
 		var color = ColorUtilities.StringToColor(preset.ColorStr);
 		CreateLightingLayer(fx, start, end, color);

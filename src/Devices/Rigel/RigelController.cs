@@ -65,11 +65,12 @@ namespace GALMEZA.Hardware.Devices.Rigel {
             }
         }
         /// <summary>
-        /// Echoes every 2.5 s until a disconnect sets the terminate flag. A failed echo is only
-        /// logged, so one bad reply does not stop the loop.
+        /// Echoes every 2.5 s until a disconnect sets the terminate flag or a reconnect starts a
+        /// newer keep-alive thread. A failed echo is only logged, so one bad reply does not stop
+        /// the loop.
         /// </summary>
         private void KeepAliveTasks(object obj) {
-            while (!backgroundTaskTerminated) {
+            while (!backgroundTaskTerminated && keepAliveThread == Thread.CurrentThread) {
                 if (!IsConnected) {
                     // The semaphore starts at 0 and nothing shown releases it, so this wait blocks
                     // until some other code calls Release.
@@ -238,7 +239,7 @@ namespace GALMEZA.Hardware.Devices.Rigel {
 
         /// <summary>
         /// Each attempt uses a fixed 1000 ms socket timeout. A failed attempt is logged and
-        /// retried; if every attempt throws, the count stays 0 and no exception reaches the caller.
+        /// retried; if every attempt throws, the count stays 0, and decoding no bytes then throws.
         /// </summary>
         private int RetriedSendReceive(int retries, Span<byte> txFrame, int txCount, Span<byte> rx) {
             var rxCount = 0;
@@ -267,7 +268,7 @@ namespace GALMEZA.Hardware.Devices.Rigel {
                 Span<byte> rx = stackalloc byte[256];
                 var txCount = GALMEZAMessageAssembler.AssembleMessage(tx, txFrame);
                 var rxCount = RetriedSendReceive(retries, txFrame, txCount, rx);
-                var len = GALMEZAMessageAssembler.DisassembleMessage(rx, payload);
+                var len = GALMEZAMessageAssembler.DisassembleMessage(rx[..rxCount], payload);
                 return len;
             }
         }

@@ -92,7 +92,14 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	private void ApplyConnectedSpectrumLayerPreset()
 	{
-		DeleteAllLightingLayers();
+		try
+		{
+			DeleteAllLightingLayers();
+		}
+		catch (Exception ex)
+		{
+			Log.Error(ex, "Could not delete lighting layers during initialization.");
+		}
 
 		// Unlike the disconnect path, a missing config here is not replaced by the default;
 		// nothing is applied.
@@ -536,7 +543,8 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			DeleteAllLightingLayers();
 		}
 
-		var preset = PixelConfig.Presets.FirstOrDefault(p => p.Type == chromaPreset);
+		var preset = PixelConfig?.Presets.FirstOrDefault(p => p.Type == chromaPreset)
+			?? throw new InvalidOperationException($"No {chromaPreset} preset in the configuration.");
 		var fx = preset.Fx;
 		var color = ColorUtilities.StringToColor(preset.ColorStr);
 		CreateLightingLayer(fx, start, end, color);
