@@ -38,6 +38,8 @@ public class EthernetJupiterTests
         SpinWait.SpinUntil(() => peer.Payloads.Any(p => p[0] == 0xFA), 3000);
         Assert.Contains(peer.Payloads, p => p.SequenceEqual(new byte[] { 0xFA, (byte)'a' }));
 
+        // The board refuses to clear its layers: the link is still closed (FC, F0).
+        peer.Answer = p => p[0] == 0x81 ? [0] : [1];
         jupiter.Disconnect();
 
         Assert.False(jupiter.IsConnected);
