@@ -52,13 +52,19 @@ internal sealed class AquariusBus : IDisposable
     {
         var address = board.Address;
         ClearRequests();
+        RunTogether(first, second);
+        Assert.Equal(20, Requests.Count(r => r == firstRequest));
+        Assert.Equal(20, Requests.Count(r => r == secondRequest));
+        Assert.Equal(address, board.Address);
+    }
+
+    /// <summary>Runs each call 20 times, the two on two threads at once.</summary>
+    public static void RunTogether(Action first, Action second)
+    {
         var other = new Thread(() => { for (var i = 0; i < 20; i++) second(); });
         other.Start();
         for (var i = 0; i < 20; i++) first();
         other.Join();
-        Assert.Equal(20, Requests.Count(r => r == firstRequest));
-        Assert.Equal(20, Requests.Count(r => r == secondRequest));
-        Assert.Equal(address, board.Address);
     }
 
     public static byte[] Frame(byte[] content)

@@ -53,10 +53,7 @@ internal sealed class CanBoard : IDisposable
     /// </summary>
     public void AssertTogether(Action first, (int, byte) firstRequest, Action second, (int, byte) secondRequest)
     {
-        var other = new Thread(() => { for (var i = 0; i < 20; i++) second(); });
-        other.Start();
-        for (var i = 0; i < 20; i++) first();
-        other.Join();
+        AquariusBus.RunTogether(first, second);
         var seen = new List<(int, byte)>();
         while (_requests.TryTake(out var request)) seen.Add((request.Address, request.Data[0]));
         Assert.Equal(20, seen.Count(r => r == firstRequest));
