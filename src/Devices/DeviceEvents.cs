@@ -64,8 +64,8 @@ public class DeviceConnectionEventArgs : EventArgs
     /// </summary>
     public DeviceConnectionEventArgs(string ip, int port, object context = null) : this(0)
     {
-        // The chained constructor leaves Address at 0. Context is assigned again with the same
-        // value.
+        // The chained constructor leaves Address at 0 and sets Context to null; Context is then
+        // set here.
         Ip = ip;
         Port = port;
         Context = context;

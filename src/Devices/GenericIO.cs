@@ -129,8 +129,8 @@ namespace GALMEZA.Hardware.Devices
         }
 
         /// <summary>
-        /// State always starts off. Each assignment here raises PropertyChanged, but no one has
-        /// subscribed yet during construction.
+        /// State always starts off. An assignment here that changes a value raises PropertyChanged,
+        /// but no one has subscribed yet during construction.
         /// </summary>
         public GenericIO(string id, string address, string hwIdx, string alias, string device, string IOtype)
         {
