@@ -14,7 +14,7 @@ internal static class AquariusAddresses
     internal const int FalconAddress = 0x30;
     internal const int CernicaloAddress = 0x40;
     internal const int OwlAddress = 0xB0;
-    internal const int SnowlOwlAddress = 0xD0;
+    internal const int SnowOwlAddress = 0xD0;
     internal const int BlackhawkAddress = 0xE0;
     internal const int HarrierSEAddress = 0xE0;
     internal const int HarrierSE2Address = 0xE0;
