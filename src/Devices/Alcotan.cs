@@ -79,8 +79,8 @@ public class Alcotan : AquariusBoard
 
     internal Alcotan()
     {
-        BaseAddress = 0xF0;
-        _address = 0xF0;
+        BaseAddress = AquariusAddresses.AlcotanAddress;
+        _address = AquariusAddresses.AlcotanAddress;
 
         ACKTimeout = 1000; //ms
         MaxRetries = 4;

@@ -35,10 +35,10 @@ public abstract class BaseOwl : AquariusBoard
     public BaseOwl()
     {
         // Default bus address. Derived classes may set it again.
-        BaseAddress = 0xB0;
+        BaseAddress = AquariusAddresses.OwlAddress;
 
         // Config
-        _address = 0xB0;
+        _address = AquariusAddresses.OwlAddress;
         ACKTimeout = 1000;
         MaxRetries = 4;
         RetransmitBoardMssg = false;

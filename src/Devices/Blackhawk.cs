@@ -58,8 +58,8 @@ public class Blackhawk : AquariusBoard
     {
         // Both the base and the current address start at 0xE0. Cernicalo's SetFET and its
         // all-output methods change Address temporarily and then restore it.
-        BaseAddress = 0xE0;
-        _address = 0xE0;
+        BaseAddress = AquariusAddresses.BlackhawkAddress;
+        _address = AquariusAddresses.BlackhawkAddress;
 
         ACKTimeout = 1000;
         MaxRetries = 4;

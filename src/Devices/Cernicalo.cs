@@ -38,8 +38,8 @@ public class Cernicalo : AquariusBoard
 
     internal Cernicalo()
     {
-        BaseAddress = 0x40;
-        _address = 0x40;
+        BaseAddress = AquariusAddresses.CernicaloAddress;
+        _address = AquariusAddresses.CernicaloAddress;
 
         ACKTimeout = 1000;
         MaxRetries = 4;

@@ -44,7 +44,7 @@ namespace GALMEZA.Hardware.Devices
         {
             // Kept as the default target. The overloads without an address send to address 0
             // instead.
-            BaseAddress = 0x30; // 7 bit with 8th bit always on (1)
+            BaseAddress = AquariusAddresses.FalconAddress; // 7 bit with 8th bit always on (1)
             _address = BaseAddress;
             ACKTimeout = 1000;
             MaxRetries = 4;

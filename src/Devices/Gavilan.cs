@@ -44,7 +44,7 @@ namespace GALMEZA.Hardware.Devices
         internal Gavilan()
         {
             // Kept as the default target. The overloads without an address send to address 0.
-            BaseAddress = 0x20; // 7 bit with 8th bit always on (1)
+            BaseAddress = AquariusAddresses.GavilanAddress; // 7 bit with 8th bit always on (1)
             _address = BaseAddress;
             ACKTimeout = 1000;
             MaxRetries = 4;

@@ -19,8 +19,8 @@ namespace GALMEZA.Hardware.Devices
         private volatile int usingResource;
         internal HarrierSE()
         {
-            BaseAddress = 0xE0;
-            _address = 0xE0;
+            BaseAddress = AquariusAddresses.HarrierSEAddress;
+            _address = AquariusAddresses.HarrierSEAddress;
             ACKTimeout = 1000;
             MaxRetries = 4;
             // This generation asks the port to retransmit board messages; HarrierSE2 sets this to

@@ -64,8 +64,8 @@ namespace GALMEZA.Hardware.Devices
 
         internal HarrierSE2()
         {
-            _address = 0xE0;
-            BaseAddress = 0xE0;
+            _address = AquariusAddresses.HarrierSE2Address;
+            BaseAddress = AquariusAddresses.HarrierSE2Address;
             ACKTimeout = 1000;
             MaxRetries = 5;
             RetransmitBoardMssg = false;

@@ -45,12 +45,12 @@ public class Milvus : AquariusBoard
     internal Milvus()
     {
         // Set object properties
-        BaseAddress = 0x00;
+        BaseAddress = AquariusAddresses.MilvusAddress;
         // Holds raw 12-bit readings. The voltage getters read only indices 0-31.
         ADCvalues = new int[64];
 
         // Config
-        _address = 0x00;
+        _address = AquariusAddresses.MilvusAddress;
         // All transfers share these settings: ACK wait in ms and retry count.
         ACKTimeout = 1000;
         MaxRetries = 4;

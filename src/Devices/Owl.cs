@@ -16,10 +16,10 @@ public class Owl : BaseOwl
     internal Owl() : base()
     {
         // Set object properties
-        BaseAddress = 0xB0;
+        BaseAddress = AquariusAddresses.OwlAddress;
 
         // Config
-        _address = 0xB0;
+        _address = AquariusAddresses.OwlAddress;
 
         OwlType = OwlType.Owl;
     }

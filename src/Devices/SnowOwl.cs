@@ -33,10 +33,10 @@ public class SnowOwl : AquariusBoard
     internal SnowOwl()
     {
         // Set object properties
-        BaseAddress = 0xD0;
+        BaseAddress = AquariusAddresses.SnowOwlAddress;
 
         // Config
-        _address = 0xD0;
+        _address = AquariusAddresses.SnowOwlAddress;
         ACKTimeout = 1000;
         MaxRetries = 4;
         RetransmitBoardMssg = false;

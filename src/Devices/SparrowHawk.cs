@@ -27,8 +27,8 @@ public class SparrowHawk : AquariusBoard
   /// </summary>
   internal SparrowHawk()
   {
-    BaseAddress = 0x10;
-    _address = 0x10;
+    BaseAddress = AquariusAddresses.SparrowhawkAddress;
+    _address = AquariusAddresses.SparrowhawkAddress;
     ACKTimeout = 1000;
     MaxRetries = 4;
     RetransmitBoardMssg = false;
