@@ -62,7 +62,7 @@ public class Hazard : CanStackBase
     /// </summary>
     public Hazard()
     {
-        BaseAddress = Convert.ToByte(AquariusAddresses.HazardAddress);
+        BaseAddress = AquariusAddresses.HazardAddress;
         _address = BaseAddress;
         ACKTimeout = 1000;
         MaxRetries = 4;
