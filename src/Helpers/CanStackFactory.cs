@@ -20,7 +20,7 @@ namespace GALMEZA.Hardware.Helpers
 			int len = 0;
 			// Multi-byte fields are written most significant byte first, so a Timeout of 1000 goes
 			// out as 0x03, 0xE8.
-			data[len++] = 0;
+			data[len++] = (byte)CanCommands.CMD_CAN_CONFIGURE;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)config.Baudrate;
 			data[len++] = (byte)(config.UseRTR ? 1 : 0);
@@ -48,7 +48,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 1;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_FRAME;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)(outFrame.ID >> 24);
 			data[len++] = (byte)(outFrame.ID >> 16);
@@ -71,7 +71,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 2;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_PERIODIC_FRAME;
 			data[len++] = (byte)canChannel;
 			// The slot number comes before the period, which the receiver uses to tell periodic
 			// transmissions apart.
@@ -95,7 +95,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[64];
 			int len = 0;
-			data[len++] = 28;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_PERIODIC_CNTER;
 			data[len++] = (byte)canChannel;
 			data[len++] = outFrame.Slot;
 			data[len++] = (byte)(outFrame.Period >> 8);
@@ -118,7 +118,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[32];
 			int len = 0;
-			data[len++] = 27;
+			data[len++] = (byte)CanCommands.CMD_CAN_ADD_DIAGNOSTIC_IDS;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)(txId >> 24);
 			data[len++] = (byte)(txId >> 16);
@@ -135,7 +135,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 6;
+			data[len++] = (byte)CanCommands.CMD_CAN_RECEIVE_FRAME;
 			data[len++] = (byte)canChannel;
 			data[len++] = myFilter.Mask;
 			data[len++] = (byte)(myFilter.Retick ? 1 : 0);
@@ -160,7 +160,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 11;
+			data[len++] = (byte)CanCommands.CMD_CAN_RECEIVE_ASYNC;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)slot;
 			data[len++] = myFilter.Mask;
@@ -184,7 +184,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 12;
+			data[len++] = (byte)CanCommands.CMD_CAN_READ_ASYNC_SLOT;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)slot;
 			return new Tuple<byte[], int>(data, len);
@@ -202,7 +202,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 5;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_RECEIVE;
 			data[len++] = (byte)canChannel;
 			data[len++] = myFilter.Mask;
 			data[len++] = (byte)(myFilter.Retick ? 1 : 0);
@@ -236,7 +236,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[4096];
 			int len = 0;
-			data[len++] = 26;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_RECEIVE_MF;
 			data[len++] = canChannel;
 			data[len++] = myFilter.Mask;
 			data[len++] = (byte)(myFilter.Retick ? 1 : 0);
@@ -297,7 +297,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[22 + payload.Length];
 			int len = 0;
-			data[len++] = 26;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_RECEIVE_MF;
 			data[len++] = canChannel;
 			data[len++] = myFilter.Mask;
 			data[len++] = (byte)(myFilter.Retick ? 1 : 0);
@@ -326,7 +326,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 29;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_CAN_FD;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)(outFrame.ID >> 24);
 			data[len++] = (byte)(outFrame.ID >> 16);
@@ -345,7 +345,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 30;
+			data[len++] = (byte)CanCommands.CMD_CAN_SEND_PERIODIC_CAN_FD;
 			data[len++] = (byte)canChannel;
 			data[len++] = outFrame.Slot;
 			data[len++] = (byte)(outFrame.Period >> 8);
@@ -363,7 +363,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[32];
 			int len = 0;
-			data[len++] = 20;
+			data[len++] = (byte)CanCommands.CMD_CAN_SET_CUSTOM_DLC;
 			data[len++] = canChannel;
 			data[len++] = (byte)(newDLC >> 8);
 			data[len++] = (byte)newDLC;
@@ -374,7 +374,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[16];
 			int len = 0;
-			data[len++] = 9;
+			data[len++] = (byte)CanCommands.CMD_CAN_DELETE_SLOT;
 			data[len++] = canChannel;
 			data[len++] = (byte)slot;
 			return new Tuple<byte[], int>(data, len);
@@ -384,7 +384,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[8];
 			int len = 0;
-			data[len++] = 10;
+			data[len++] = (byte)CanCommands.CMD_CAN_DELETE_ALL_SLOTS;
 			return new Tuple<byte[], int>(data, len);
 		}
 
@@ -392,7 +392,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[16];
 			int len = 0;
-			data[len++] = 21;
+			data[len++] = (byte)CanCommands.CMD_CAN_SLOT_STATUS;
 			data[len++] = (byte)canChannel;
 			data[len++] = (byte)slot;
 			return new Tuple<byte[], int>(data, len);
@@ -410,7 +410,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[255];
 			int len = 0;
-			data[len++] = 23;
+			data[len++] = (byte)CanCommands.CMD_CAN_LOCK_MESSAGE;
 			// The slot is written before the channel here, the reverse of the order in the other
 			// slot commands.
 			data[len++] = outFrame.Slot;
@@ -444,7 +444,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[127];
 			int len = 0;
-			data[len++] = 24;
+			data[len++] = (byte)CanCommands.CMD_CAN_WRITE_MEMORY;
 			data[len++] = canChannel;
 			data[len++] = outFrame.Slot;
 			data[len++] = (byte)(outFrame.ID >> 24);
@@ -470,7 +470,7 @@ namespace GALMEZA.Hardware.Helpers
 			}
 			byte[] data = new byte[4096];
 			int len = 0;
-			data[len++] = 22;
+			data[len++] = (byte)CanCommands.CMD_CAN_SET_TESTMODE;
 			data[len++] = canChannel;
 			// Only the first frame's period is sent; the periods of the other three are ignored.
 			data[len++] = (byte)(outFrames[0].Period >> 8);
@@ -493,7 +493,7 @@ namespace GALMEZA.Hardware.Helpers
 		{
 			byte[] data = new byte[16];
 			int len = 0;
-			data[len++] = 25;
+			data[len++] = (byte)CanCommands.CMD_CAN_STOP_TESTMODE;
 			data[len++] = canChannel;
 			return new Tuple<byte[], int>(data, len);
 		}
