@@ -130,9 +130,8 @@ public class Blackhawk : AquariusBoard
         byte placeholder = 0;
         try
         {
-            // The raw code 0x04 matches BLACKHAWK_CMD.CMD_SET_DEFAULT. The frame length is 1, so
-            // the rest of the 8-byte buffer is never sent.
-            dataTx[placeholder++] = 0x04;
+            // The frame length is 1, so the rest of the 8-byte buffer is never sent.
+            dataTx[placeholder++] = (byte)BLACKHAWK_CMD.CMD_SET_DEFAULT;
 
             // Send msg from PC to chip.
             SendReceive(dataTx, placeholder, out _, 500);

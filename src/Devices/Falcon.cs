@@ -120,7 +120,7 @@ namespace GALMEZA.Hardware.Devices
         public string ReadVersion()
         {
             // Command
-            byte[] txData = { 0xF1, 0x84 };
+            byte[] txData = { 0xF1, (byte)FalconCmd.FW_INFO };
             // In every Falcon frame here the first byte's low nibble equals the number of bytes
             // after it; for example, 0xF1 is followed by one command byte.
             try

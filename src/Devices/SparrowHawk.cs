@@ -84,7 +84,7 @@ public class SparrowHawk : AquariusBoard
   public string ReadVersion()
   {
     // The first byte counts the bytes that follow in the command, here one.
-    var txMssg = new byte[] { 0xF1, 0x84 };
+    var txMssg = new byte[] { 0xF1, (byte)SPARROWHAWK_CMD.COMMAND_FW_INFO };
 
     try
     {
@@ -150,7 +150,7 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF4,
-      0x80, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_SENDER,
       (byte)index,
       on_off,
       (byte)mode
@@ -186,7 +186,7 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF3,
-      0x81, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_REFERENCE,
       (byte)reference,
       (byte)channel
     };
@@ -209,7 +209,7 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF1,
-      0x82, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_ALL_OFF,
     };
 
     try
