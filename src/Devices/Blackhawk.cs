@@ -106,11 +106,11 @@ public class Blackhawk : AquariusBoard
             rxMssg = null;
             // The return value is the received byte count. It is passed back to the caller only
             // after the RX fix-up, which may change it.
-            var offset = galmeZaPort.SendReceive(ref txMssg, txCount, ref rxMssg, options);
+            var rxCount = galmeZaPort.SendReceive(ref txMssg, txCount, ref rxMssg, options);
 
-            MessageAssembler.FixGALMEZAFormatForRX(ref rxMssg, ref offset);
+            MessageAssembler.FixGALMEZAFormatForRX(ref rxMssg, ref rxCount);
 
-            return offset;
+            return rxCount;
         }
         finally
         {
@@ -127,14 +127,14 @@ public class Blackhawk : AquariusBoard
     public void SetDefault()
     {
         var dataTx = new byte[0x08];
-        byte placeholder = 0;
+        byte txCount = 0;
         try
         {
             // The frame length is 1, so the rest of the 8-byte buffer is never sent.
-            dataTx[placeholder++] = (byte)BLACKHAWK_CMD.CMD_SET_DEFAULT;
+            dataTx[txCount++] = (byte)BLACKHAWK_CMD.CMD_SET_DEFAULT;
 
             // Send msg from PC to chip.
-            SendReceive(dataTx, placeholder, out _, 500);
+            SendReceive(dataTx, txCount, out _, 500);
         }
         catch (Exception ex)
         {
@@ -149,52 +149,52 @@ public class Blackhawk : AquariusBoard
     public void ConfigureCAN(CanStackConfig config)
     {
         // This is far larger than needed. Only the first 17 bytes, from the command through the
-        // separation time, are sent, because the length passed is placeholder.
+        // separation time, are sent, because the length passed is txCount.
         var dataTx = new byte[0xFF];
-        byte placeholder = 0;
+        byte txCount = 0;
         try
         {
             // Command
-            dataTx[placeholder++] = (byte)BLACKHAWK_CMD.CMD_CAN_CONFIGURE;
+            dataTx[txCount++] = (byte)BLACKHAWK_CMD.CMD_CAN_CONFIGURE;
 
             // Channel
-            dataTx[placeholder++] = 0;
+            dataTx[txCount++] = 0;
 
             // Baudrate
-            dataTx[placeholder++] = (byte)config.Baudrate;
+            dataTx[txCount++] = (byte)config.Baudrate;
 
             // RTR config
-            dataTx[placeholder++] = (byte)(config.UseRTR ? 1 : 0);
+            dataTx[txCount++] = (byte)(config.UseRTR ? 1 : 0);
 
             // Flow control
-            dataTx[placeholder++] = (byte)(config.UseFlowControl ? 1 : 0);
+            dataTx[txCount++] = (byte)(config.UseFlowControl ? 1 : 0);
 
             // WaitForFCTimeout
-            dataTx[placeholder++] = (byte)(config.WaitTimeoutFinish ? 1 : 0);
+            dataTx[txCount++] = (byte)(config.WaitTimeoutFinish ? 1 : 0);
 
             // Timeout, byte order: most significant byte first (big endian). 
-            dataTx[placeholder++] = (byte)(config.Timeout >> 8);
+            dataTx[txCount++] = (byte)(config.Timeout >> 8);
             // Only the low 16 bits of Timeout are sent. For example, 1000 is sent as 0x03 0xE8,
             // and anything above 65535 wraps.
-            dataTx[placeholder++] = (byte)config.Timeout;
+            dataTx[txCount++] = (byte)config.Timeout;
 
             // ID, byte order: most significant byte first (big endian).
-            dataTx[placeholder++] = (byte)(config.ID >> 24);
-            dataTx[placeholder++] = (byte)(config.ID >> 16);
-            dataTx[placeholder++] = (byte)(config.ID >> 8);
-            dataTx[placeholder++] = (byte)config.ID;
+            dataTx[txCount++] = (byte)(config.ID >> 24);
+            dataTx[txCount++] = (byte)(config.ID >> 16);
+            dataTx[txCount++] = (byte)(config.ID >> 8);
+            dataTx[txCount++] = (byte)config.ID;
 
             // Delay ACK after FC 
-            dataTx[placeholder++] = (byte)(config.DelayACK_FC ? 1 : 0);
+            dataTx[txCount++] = (byte)(config.DelayACK_FC ? 1 : 0);
 
             // Legacy MF RX
-            dataTx[placeholder++] = (byte)(config.LegacyMFRX ? 1 : 0);
+            dataTx[txCount++] = (byte)(config.LegacyMFRX ? 1 : 0);
 
             // Separation Time
-            dataTx[placeholder++] = config.SeparationTime;
+            dataTx[txCount++] = config.SeparationTime;
 
             // Send msg from PC to chip.
-            SendReceive(dataTx, placeholder, out _, config.Timeout + 50);
+            SendReceive(dataTx, txCount, out _, config.Timeout + 50);
         }
         catch (Exception ex)
         {

@@ -134,9 +134,9 @@ public abstract class CanStackBase : AquariusBoard, ICanStack
         try
         {
             (byte[] txBuffer, int txCount) = CanStackFactory.TxReadSlot(canChannel, slot);
-            var offset = SendReceive(txBuffer, txCount, out var rxData, 300);
+            var rxCount = SendReceive(txBuffer, txCount, out var rxData, 300);
             // The raw buffer and its byte count are passed on. Parsing depends on canStackVersion.
-            return CanStackFactory.GetCanStackFrame(rxData, offset, canStackVersion);
+            return CanStackFactory.GetCanStackFrame(rxData, rxCount, canStackVersion);
         }
         catch (Exception ex)
         {
