@@ -153,7 +153,7 @@ public class SparrowHawk : AquariusBoard
       (byte)SPARROWHAWK_CMD.COMMAND_SENDER,
       (byte)index,
       on_off,
-      (byte)mode
+      mode
     };
 
     // The board address is swapped only for this one command and is always restored, even if
