@@ -339,7 +339,6 @@ public class Alcotan : AquariusBoard
         {
             (byte)AlcotanCmd.ReadPulses
         };
-        AlcotanPulseCaptureResult value;
 
         Monitor.Enter(addressLock);
         int bkpAddress = Address;
@@ -367,9 +366,7 @@ public class Alcotan : AquariusBoard
 
             // The record takes the negative count first, so the argument order differs from the
             // decode order.
-            value = new AlcotanPulseCaptureResult(valueNeg, valuePos);
-
-            return value;
+            return new AlcotanPulseCaptureResult(valueNeg, valuePos);
         }
         catch (Exception ex)
         {

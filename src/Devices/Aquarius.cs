@@ -166,13 +166,12 @@ namespace GALMEZA.Hardware.Devices
         private IHarrierSE GetHarrierSE(int harrierVersion)
         {
             HarrierSEVersion = harrierVersion;
-            IHarrierSE harrierSE = harrierVersion switch
+            return harrierVersion switch
             {
                 1 => new HarrierSE(),
                 2 => new HarrierSE2(),
                 _ => throw new InvalidOperationException($"Invalid HarrierSE version: {harrierVersion}")
             };
-            return harrierSE;
         }
 
         public void Connect()

@@ -142,7 +142,7 @@ public class Cernicalo : AquariusBoard
             // Address is switched only for this exchange and restored in finally, even if the
             // exchange fails. The default of 0 differs from the board's 0x40 base address.
             Address = address;
-            var counter = SendReceive(txBuffer, 3, out _, 300);
+            SendReceive(txBuffer, 3, out _, 300);
             return;
         }
         catch (Exception ex)
@@ -172,7 +172,7 @@ public class Cernicalo : AquariusBoard
             // This is the same temporary address switch as in SetFET. The previous Address is
             // always restored.
             Address = address;
-            var counter = SendReceive(txBuffer, 1, out _, 300);
+            SendReceive(txBuffer, 1, out _, 300);
             return;
         }
         catch (Exception ex)
@@ -200,7 +200,7 @@ public class Cernicalo : AquariusBoard
         {
             // This is the same temporary address switch. The one-byte command takes no arguments.
             Address = address;
-            var counter = SendReceive(txBuffer, 1, out _, 300);
+            SendReceive(txBuffer, 1, out _, 300);
             return;
         }
         catch (Exception ex)

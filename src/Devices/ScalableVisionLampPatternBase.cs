@@ -70,8 +70,7 @@ public abstract class ScalableVisionLampPatternBase : VisionLampPatternBase<int>
 
     private IReadOnlyList<int> GetRescaledCollection(IReadOnlyList<int> collection)
     {
-        var scaledValues = collection.Select(ScaleToNonPercentageFormat).ToList();
-        return scaledValues;
+        return collection.Select(ScaleToNonPercentageFormat).ToList();
     }
 
 
@@ -96,7 +95,6 @@ public abstract class ScalableVisionLampPatternBase : VisionLampPatternBase<int>
     protected static IReadOnlyList<int> GetClampedCollection(IEnumerable<int> collection, int minValue,
         int maxValue)
     {
-        var validatedCollection = collection.Select(v => Math.Clamp(value: v, minValue, maxValue)).ToList();
-        return validatedCollection;
+        return collection.Select(v => Math.Clamp(value: v, minValue, maxValue)).ToList();
     }
 }
