@@ -544,10 +544,10 @@ namespace GALMEZA.Hardware.Devices
 
             // An empty line is sent first. Whatever the lamp answers to it is thrown away by the
             // flush after the delay.
-            var clrfSendSuccess = ReconnectOnError ?
+            var crlfSendSuccess = ReconnectOnError ?
                 SendStringWithReconnect("\r\n") :
                 SendStringSingleRequest("\r\n");
-            if (!clrfSendSuccess)
+            if (!crlfSendSuccess)
             {
                 throw new InvalidOperationException("Could not send CRLF to Vision Lamp before actual send-receive command.");
             }
