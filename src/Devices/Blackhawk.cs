@@ -56,8 +56,8 @@ public class Blackhawk : AquariusBoard
 
     internal Blackhawk()
     {
-        // Both the base and the current address start at 0xE0. Cernicalo's SetFET and its
-        // all-output methods change Address temporarily and then restore it.
+        // Both the base and the current address start at 0xE0. Aquarius.SetDefault changes
+        // Address temporarily and then restores it.
         BaseAddress = AquariusAddresses.BlackhawkAddress;
         _address = AquariusAddresses.BlackhawkAddress;
 
