@@ -96,7 +96,7 @@ public abstract class BaseOwl : AquariusBoard
         try
         {
             // check if already sent the GALMEZA header
-            if (txMssg[0] != 0x99)
+            if (txMssg[0] != (byte)OWL_CMD.COMMAND_CHANGE_BAUDRATE)
             {
                 // Messages whose first byte is 0x99 are sent as given. All others are reformatted
                 // first, so SetBaudrate bypasses the formatter.
@@ -119,7 +119,7 @@ public abstract class BaseOwl : AquariusBoard
     public void SetBaudrate(COMM_BAUDRATE baudrate)
     {
         // requisition
-        byte[] txMssg = [0x99, (byte)(0xF0 | (byte)baudrate)];
+        byte[] txMssg = [(byte)OWL_CMD.COMMAND_CHANGE_BAUDRATE, (byte)(0xF0 | (byte)baudrate)];
 
         try
         {
