@@ -44,7 +44,7 @@ namespace GALMEZA.Hardware.Devices
         {
             // Kept as the default target. The overloads without an address send to address 0
             // instead.
-            BaseAddress = 0x30; // 7 bit with 8th bit always on (1)
+            BaseAddress = AquariusAddresses.FalconAddress; // 7 bit with 8th bit always on (1)
             _address = BaseAddress;
             ACKTimeout = 1000;
             MaxRetries = 4;
@@ -120,7 +120,7 @@ namespace GALMEZA.Hardware.Devices
         public string ReadVersion()
         {
             // Command
-            byte[] txData = { 0xF1, 0x84 };
+            byte[] txData = { 0xF1, (byte)FalconCmd.FW_INFO };
             // In every Falcon frame here the first byte's low nibble equals the number of bytes
             // after it; for example, 0xF1 is followed by one command byte.
             try

@@ -27,8 +27,8 @@ public class SparrowHawk : AquariusBoard
   /// </summary>
   internal SparrowHawk()
   {
-    BaseAddress = 0x10;
-    _address = 0x10;
+    BaseAddress = AquariusAddresses.SparrowhawkAddress;
+    _address = AquariusAddresses.SparrowhawkAddress;
     ACKTimeout = 1000;
     MaxRetries = 4;
     RetransmitBoardMssg = false;
@@ -84,7 +84,7 @@ public class SparrowHawk : AquariusBoard
   public string ReadVersion()
   {
     // The first byte counts the bytes that follow in the command, here one.
-    var txMssg = new byte[] { 0xF1, 0x84 };
+    var txMssg = new byte[] { 0xF1, (byte)SPARROWHAWK_CMD.COMMAND_FW_INFO };
 
     try
     {
@@ -150,10 +150,10 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF4,
-      0x80, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_SENDER,
       (byte)index,
       on_off,
-      (byte)mode
+      mode
     };
 
     // The board address is swapped only for this one command and is always restored, even if
@@ -186,7 +186,7 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF3,
-      0x81, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_REFERENCE,
       (byte)reference,
       (byte)channel
     };
@@ -209,7 +209,7 @@ public class SparrowHawk : AquariusBoard
     var txMssg = new byte[]
     {
       0xF1,
-      0x82, // Hex command
+      (byte)SPARROWHAWK_CMD.COMMAND_ALL_OFF,
     };
 
     try
