@@ -95,7 +95,7 @@ public class Ampi : UsbDeviceBase
     /// </remarks>
     public int ReadAddress()
     {
-      const byte cmd = 0x08;
+      const byte cmd = (byte)Devices.Enums.AmpiCmd.GetAddress;
       var dataToSend = new Byte[] { cmd };
 
       var rc = SendReceive(dataToSend, 1, out var response);
@@ -124,7 +124,7 @@ public class Ampi : UsbDeviceBase
     public string? ReadInfo()
     {
       // Ampi: CMD_GET_INFO = 0x09 / 0x09 
-      const byte cmd = 0x09;
+      const byte cmd = (byte)Devices.Enums.AmpiCmd.GetInfo;
 
       // The buffer is 64 bytes, but the length passed is 1, so only the command byte is part of
       // the request.
@@ -167,7 +167,7 @@ public class Ampi : UsbDeviceBase
     {
       try
       {
-        const byte cmd = 0x01;
+        const byte cmd = (byte)Devices.Enums.AmpiCmd.ReadInputs;
         var dataToSend = new Byte[] { cmd };
 
         var sent = SendReceive(dataToSend, 1, out var response);

@@ -98,7 +98,7 @@ namespace GALMEZA.Hardware.Devices
       // index2 counts the bytes written and is then passed as the send length, giving 3 bytes:
       // command, pin, state.
       var index2 = 0;
-      request[index2++] = 0x01;
+      request[index2++] = (byte)CurareCmd.OutputPinSet;
       // The pin index here is 0-based, so 2 selects the third output, unlike OutputPinToggleOnce,
       // which takes 1-based pins. The cast keeps only the low 8 bits.
       request[index2++] = (byte)(index);
@@ -122,7 +122,7 @@ namespace GALMEZA.Hardware.Devices
       var request = new byte[64];
 
       var idx2 = 0;
-      request[idx2++] = 0x02;
+      request[idx2++] = (byte)CurareCmd.OutputPortSet;
       // Only the low 8 bits of port are sent, so 0x105 becomes 0x05. Bit n drives pin n, so 0x05
       // switches on pins 0 and 2 and switches off the rest.
       request[idx2++] = (byte)port;
@@ -144,7 +144,7 @@ namespace GALMEZA.Hardware.Devices
       var request = new byte[64];
 
       var index2 = 0;
-      request[index2++] = 0x03;
+      request[index2++] = (byte)CurareCmd.OutputPortGet;
 
       var sent = SendReceive(request, index2, out var response);
       if (sent == 0)
@@ -172,7 +172,7 @@ namespace GALMEZA.Hardware.Devices
     public int ReadAddress()
     {
       // Curare: CMD_GET_ADDRESS = 0x08 / 0x28 ==> Address is in Response (idx1)
-      const byte cmd = 0x08;
+      const byte cmd = (byte)CurareCmd.GetAddress;
 
       var request = new byte[64];
       var idx1 = 0;
@@ -198,7 +198,7 @@ namespace GALMEZA.Hardware.Devices
     public string? ReadInfo()
     {
       // Curare: CMD_GET_INFO = 0x09
-      const byte cmd = 0x09;
+      const byte cmd = (byte)CurareCmd.GetInfo;
 
       var request = new byte[64];
       request[0] = cmd;
@@ -252,7 +252,7 @@ namespace GALMEZA.Hardware.Devices
         // The period goes out big-endian. For example, 1000 ms = 0x03E8 becomes bytes 0x03, 0xE8.
         // The 1-based pin is shifted to 0-based, so pin 3 is sent as 2. Convert.ToByte turns the
         // state into 1 or 0.
-        var dataToSend = new Byte[] { 0x0A, Convert.ToByte((period & 0xFF00) >> 8), Convert.ToByte((period & 0xFF)), Convert.ToByte((pin - 1)), Convert.ToByte(state) };
+        var dataToSend = new Byte[] { (byte)CurareCmd.OutputPinToggleOnce, Convert.ToByte((period & 0xFF00) >> 8), Convert.ToByte((period & 0xFF)), Convert.ToByte((pin - 1)), Convert.ToByte(state) };
 
         SendReceive(dataToSend, dataToSend.Length, out var response);
 
