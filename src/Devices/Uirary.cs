@@ -42,8 +42,7 @@ namespace GALMEZA.Hardware.Devices
         {
             var devs = HidDevices.Enumerate(VendorId, 171);
             // Select is deferred, so every iteration of the result creates new Uirary instances.
-            var rr = devs.Select(x => new Uirary(x));
-            return rr;
+            return devs.Select(x => new Uirary(x));
         }
         // ==========================================================
         // MODULE COMMANDS
