@@ -135,10 +135,10 @@ namespace GALMEZA.Hardware.Devices
             int dev_addr = -1;
 
             // try to find the device with the vid and pid and the desired address
-            foreach (var indhiddev in hidDevs)
+            foreach (var candidate in hidDevs)
             {
                 // get device address
-                dev_addr = indhiddev.GetDeviceAddress();
+                dev_addr = candidate.GetDeviceAddress();
 
                 // The first device with a matching address wins, and duplicates are ignored.
                 if (dev_addr == address)
@@ -150,7 +150,7 @@ namespace GALMEZA.Hardware.Devices
                         hidDev.Removed -= DeviceRemoved;
                         hidDev.Dispose();
                     }
-                    hidDev = indhiddev;
+                    hidDev = candidate;
                     hidDev.ReportId = ReportId;
                     Address = address;
                     break;
@@ -278,13 +278,13 @@ namespace GALMEZA.Hardware.Devices
                 }
 
                 // the received data byte count
-                int rChNum = readData.Length;
+                int rxCount = readData.Length;
 
                 // format incoming data
-                HidDevice.FormatReceivedMessage(ref readData, ref rChNum);
+                HidDevice.FormatReceivedMessage(ref readData, ref rxCount);
 
                 // return bytecount
-                return rChNum;
+                return rxCount;
             }
         }
 
