@@ -99,7 +99,7 @@ public class DarkWizard : UsbDeviceBase
         // bytes, 2 flag bytes and 4 timeout bytes: 14 bytes.
         var ipBytes = serverConfig.IP.GetAddressBytes();
         Array.ConstrainedCopy(ipBytes, 0, data, dataLength, ipBytes.Length);
-        dataLength += (byte)ipBytes.Length;
+        dataLength += ipBytes.Length;
 
         // Port goes big-endian, high byte first; 45320 is sent as 0xB1, 0x08.
         data[dataLength++] = (byte)(serverConfig.Port >> 8);
@@ -155,15 +155,15 @@ public class DarkWizard : UsbDeviceBase
         data[dataLength++] = (byte)netIdx;
 
         Array.ConstrainedCopy(ipBytes, 0, data, dataLength, ipBytes.Length);
-        dataLength += (byte)ipBytes.Length;
+        dataLength += ipBytes.Length;
         Array.ConstrainedCopy(maskBytes, 0, data, dataLength, maskBytes.Length);
-        dataLength += (byte)maskBytes.Length;
+        dataLength += maskBytes.Length;
         Array.ConstrainedCopy(gateBytes, 0, data, dataLength, gateBytes.Length);
-        dataLength += (byte)gateBytes.Length;
+        dataLength += gateBytes.Length;
         Array.ConstrainedCopy(dns1Bytes, 0, data, dataLength, dns1Bytes.Length);
-        dataLength += (byte)dns1Bytes.Length;
+        dataLength += dns1Bytes.Length;
         Array.ConstrainedCopy(dns2Bytes, 0, data, dataLength, dns2Bytes.Length);
-        dataLength += (byte)dns2Bytes.Length;
+        dataLength += dns2Bytes.Length;
         // Only the low 16 bits of VLANtag are sent, high byte first; higher bits are dropped.
         data[dataLength++] = (byte)(netConfig.VLANtag >> 8);
         data[dataLength++] = (byte)(netConfig.VLANtag);
@@ -287,7 +287,7 @@ public class DarkWizard : UsbDeviceBase
         // The payload follows the three header bytes, so a TxData longer than 61 bytes does not
         // fit the 64-byte frame.
         Array.ConstrainedCopy(outFrame.TxData, 0, data, dataLength, outFrame.TxData.Length);
-        dataLength += (byte)outFrame.TxData.Length;
+        dataLength += outFrame.TxData.Length;
 
         try
         {
@@ -570,12 +570,12 @@ public class DarkWizard : UsbDeviceBase
         data[dataLength++] = DW.CMD_ARP_RESOLVE;
         data[dataLength++] = (byte)netIdx;
         Array.ConstrainedCopy(destIP, 0, data, dataLength, destIP.Length);
-        dataLength += (byte)destIP.Length;
+        dataLength += destIP.Length;
         data[dataLength++] = (byte)context.Config;
         Array.ConstrainedCopy(sourceIP, 0, data, dataLength, sourceIP.Length);
-        dataLength += (byte)sourceIP.Length;
+        dataLength += sourceIP.Length;
         Array.ConstrainedCopy(sourceMAC, 0, data, dataLength, sourceMAC.Length);
-        dataLength += (byte)sourceMAC.Length;
+        dataLength += sourceMAC.Length;
 
         if (SendReceive(data, dataLength, out var rcvData, timeout) == 0)
             throw new InvalidOperationException("DW ARPresolve write/read operation failed.");
