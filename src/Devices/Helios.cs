@@ -135,7 +135,7 @@ namespace GALMEZA.Hardware.Devices
 
 		public double GetCurrent()
 		{
-			return (double)ReadCurrent() / 1000.0;
+			return ReadCurrent() / 1000.0;
 		}
 
 		public int GetCurrentScaled()
@@ -365,7 +365,7 @@ namespace GALMEZA.Hardware.Devices
 					// First byte after the echo is the ASCII string length.
 					int num = reply[j++];
 					Byte[] array2 = new byte[num];
-					Array.Copy(reply, (int)j, array2, 0, num);
+					Array.Copy(reply, j, array2, 0, num);
 					return Encoding.ASCII.GetString(array2);
 				}
 			}
@@ -565,7 +565,7 @@ namespace GALMEZA.Hardware.Devices
 					int sizeToRead = remainingLen > 54 ? 54 : remainingLen;
 					// Index and size are sent as single bytes, so indexes past 255 wrap on the
 					// wire while the local copy offset keeps counting.
-					readRet = LINdataGetChunk((int)i, (ushort)index, (ushort)sizeToRead);
+					readRet = LINdataGetChunk(i, index, sizeToRead);
 					Array.Copy(readRet.Data, 0, ret[i].Data, index, sizeToRead);
 					remainingLen -= sizeToRead;
 					index += sizeToRead;
@@ -693,7 +693,7 @@ namespace GALMEZA.Hardware.Devices
 			{
 				// 54 data bytes plus the 6-byte chunk header stay within the 64-byte report.
 				size = full > 54 ? 54 : full; //Limit the buffer size.
-				array[0] = (byte)(byte)CMD.CMD_LIN_SERVICE_WRITE_CHUNK;
+				array[0] = (byte)CMD.CMD_LIN_SERVICE_WRITE_CHUNK;
 				array[1] = (byte)channel;
 				array[2] = (byte)(index >> 8);
 				array[3] = (byte)(index);
@@ -750,7 +750,7 @@ namespace GALMEZA.Hardware.Devices
 		{
 			Byte[] writeBuffer = new byte[64];
 			int j = 0;
-			writeBuffer[j++] = (byte)(byte)CMD.CMD_LIN_SERVICE_QUEUE_SEND;
+			writeBuffer[j++] = (byte)CMD.CMD_LIN_SERVICE_QUEUE_SEND;
 			writeBuffer[j++] = (byte)channel;
 			writeBuffer[j++] = (byte)(timeout >> 24);
 			writeBuffer[j++] = (byte)(timeout >> 16);
@@ -775,7 +775,7 @@ namespace GALMEZA.Hardware.Devices
 					{
 						// Same response types as the special service: 0xF0 for chunked, 0xFF for
 						// inline.
-						byte rspType = (byte)reply[j++];
+						byte rspType = reply[j++];
 						if (rspType == 0xF0)
 						{
 							return CopyMultipleLINdata(reply, j);
