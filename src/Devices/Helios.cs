@@ -13,7 +13,7 @@ namespace GALMEZA.Hardware.Devices
 		/// <summary>
 		/// Command bytes sent as the first report byte; every reply echoes it back in byte 0.
 		/// </summary>
-		public new enum CMD : int
+		public enum CMD : int
 		{
 			// MCU Control (0XA..)
 			SET_VBATT = 0xA0,
