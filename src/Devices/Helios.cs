@@ -69,13 +69,13 @@ namespace GALMEZA.Hardware.Devices
 				throw new NullReferenceException(nameof(config));
 			}
 
-			Byte[] array = new byte[64];
+			Byte[] writeBuffer = new byte[64];
 			byte j = 0;
-			array[j++] = (byte)CMD.CMD_LIN_CONFIGURE;
-			array[j++] = config.ChannelMask;
-			array[j++] = (byte)(config.Baudrate >> 8);
-			array[j++] = (byte)(config.Baudrate);
-			array[j++] = (byte)(config.UseEnhancedChecksum ? 1 : 0);
+			writeBuffer[j++] = (byte)CMD.CMD_LIN_CONFIGURE;
+			writeBuffer[j++] = config.ChannelMask;
+			writeBuffer[j++] = (byte)(config.Baudrate >> 8);
+			writeBuffer[j++] = (byte)(config.Baudrate);
+			writeBuffer[j++] = (byte)(config.UseEnhancedChecksum ? 1 : 0);
 
 
 			try
@@ -83,7 +83,7 @@ namespace GALMEZA.Hardware.Devices
 				// The host-side wait is the device timeout plus 20%, so the device can time out
 				// and report first; 250 ms gives a 300 ms read timeout. Integer math: timeout *
 				// 120 overflows for values above about 17.8 million.
-				int read = SendReceive(array, j, out byte[] reply, ((timeout * 120) / 100));  //120% margin.
+				int read = SendReceive(writeBuffer, j, out byte[] reply, ((timeout * 120) / 100));  //120% margin.
 
 				if (read == 0)
 				{
@@ -145,13 +145,13 @@ namespace GALMEZA.Hardware.Devices
 
 		private int ReadCurrent()
 		{
-			Byte[] array = new byte[64];
+			Byte[] writeBuffer = new byte[64];
 			int j = 0;
-			array[j++] = (byte)CMD.READ_CURRENT;
+			writeBuffer[j++] = (byte)CMD.READ_CURRENT;
 
 			try
 			{
-				int read = SendReceive(array, j, out byte[] reply, 500);
+				int read = SendReceive(writeBuffer, j, out byte[] reply, 500);
 
 				if (read == 0)
 				{
@@ -344,12 +344,12 @@ namespace GALMEZA.Hardware.Devices
 
 		public string GetFirmwareInfo()
 		{
-			Byte[] array = new byte[64];
+			Byte[] writeBuffer = new byte[64];
 			byte j = 0;
-			array[j++] = (byte)CMD.FW_INFO;
+			writeBuffer[j++] = (byte)CMD.FW_INFO;
 			try
 			{
-				int read = SendReceive(array, j, out byte[] reply, 500);
+				int read = SendReceive(writeBuffer, j, out byte[] reply, 500);
 
 				if (read == 0)
 				{
@@ -363,10 +363,10 @@ namespace GALMEZA.Hardware.Devices
 						throw new InvalidOperationException($"Echo failed. exp: {FormatCommand((byte)CMD.FW_INFO)}, rcvd: {FormatCommand(reply[0])}.");
 					}
 					// First byte after the echo is the ASCII string length.
-					int num = reply[j++];
-					Byte[] array2 = new byte[num];
-					Array.Copy(reply, j, array2, 0, num);
-					return Encoding.ASCII.GetString(array2);
+					int length = reply[j++];
+					Byte[] infoBytes = new byte[length];
+					Array.Copy(reply, j, infoBytes, 0, length);
+					return Encoding.ASCII.GetString(infoBytes);
 				}
 			}
 			catch (Exception e)
@@ -381,7 +381,7 @@ namespace GALMEZA.Hardware.Devices
 		/// </summary>
 		public List<LIN_PDU> SendReceiveLIN(byte channel, LIN_PDU pdu, int timeout = 500)
 		{
-			List<LIN_PDU> vs = new List<LIN_PDU>();
+			List<LIN_PDU> responses = new List<LIN_PDU>();
 			// Payloads over 54 bytes take the chunked path (header, chunks of at most 54 bytes,
 			// then queue send); smaller ones fit in one 64-byte report after the special service
 			// command's 10-byte header. A null pdu throws here before LINServiceSpecial's own null
@@ -392,7 +392,7 @@ namespace GALMEZA.Hardware.Devices
 				LINServiceWriteChunks(channel, pdu);
 				try
 				{
-					vs = LINServiceQueueSend(channel, timeout);
+					responses = LINServiceQueueSend(channel, timeout);
 				}
 				catch
 				{
@@ -401,9 +401,9 @@ namespace GALMEZA.Hardware.Devices
 			}
 			else
 			{
-				vs = LINServiceSpecial(channel, pdu, timeout);
+				responses = LINServiceSpecial(channel, pdu, timeout);
 			}
-			return vs;
+			return responses;
 		}
 
 		public List<HeliosLinChannelError> SendNormalCommunicationFrame(HeliosLinChannel channel, byte frameID, byte[] data, int timeout = 500)
@@ -685,7 +685,7 @@ namespace GALMEZA.Hardware.Devices
 
 		private void LINServiceWriteChunks(int channel, LIN_PDU pdu)
 		{
-			Byte[] array = new byte[64];
+			Byte[] writeBuffer = new byte[64];
 			int full = pdu.Size;
 			int size;
 			int index = 0;
@@ -693,21 +693,21 @@ namespace GALMEZA.Hardware.Devices
 			{
 				// 54 data bytes plus the 6-byte chunk header stay within the 64-byte report.
 				size = full > 54 ? 54 : full; //Limit the buffer size.
-				array[0] = (byte)CMD.CMD_LIN_SERVICE_WRITE_CHUNK;
-				array[1] = (byte)channel;
-				array[2] = (byte)(index >> 8);
-				array[3] = (byte)(index);
-				array[4] = (byte)(size >> 8);
-				array[5] = (byte)(size);
+				writeBuffer[0] = (byte)CMD.CMD_LIN_SERVICE_WRITE_CHUNK;
+				writeBuffer[1] = (byte)channel;
+				writeBuffer[2] = (byte)(index >> 8);
+				writeBuffer[3] = (byte)(index);
+				writeBuffer[4] = (byte)(size >> 8);
+				writeBuffer[5] = (byte)(size);
 				// Index advances only after the copy, so each chunk's header carries its start
 				// offset.
-				Array.Copy(pdu.Data, index, array, 6, size);
+				Array.Copy(pdu.Data, index, writeBuffer, 6, size);
 				full -= size;
 				index += size;
 
 				try
 				{
-					int read = SendReceive(array, 6 + size, out byte[] reply, 500);
+					int read = SendReceive(writeBuffer, 6 + size, out byte[] reply, 500);
 
 					if (read == 0)
 					{
@@ -803,16 +803,16 @@ namespace GALMEZA.Hardware.Devices
 		{
 			try
 			{
-				byte[] array = new byte[64];
+				byte[] writeBuffer = new byte[64];
 				int j = 0;
-				array[j++] = (byte)CMD.LIN_CONFIG_TIMEOUT;
-				array[j++] = (byte)(timeout >> 24);
-				array[j++] = (byte)(timeout >> 16);
-				array[j++] = (byte)(timeout >> 8);
-				array[j++] = (byte)(timeout);
+				writeBuffer[j++] = (byte)CMD.LIN_CONFIG_TIMEOUT;
+				writeBuffer[j++] = (byte)(timeout >> 24);
+				writeBuffer[j++] = (byte)(timeout >> 16);
+				writeBuffer[j++] = (byte)(timeout >> 8);
+				writeBuffer[j++] = (byte)(timeout);
 				// Zero or negative read counts both count as failure here, so reply is only read
 				// after a positive count.
-				if (SendReceive(array, j, out byte[] reply, 500) <= 0)
+				if (SendReceive(writeBuffer, j, out byte[] reply, 500) <= 0)
 				{
 					throw new InvalidOperationException("Could not write/read to the HID endpoint.");
 				}
@@ -831,10 +831,10 @@ namespace GALMEZA.Hardware.Devices
 		{
 			try
 			{
-				byte[] array = new byte[64];
+				byte[] writeBuffer = new byte[64];
 				int j = 0;
-				array[j++] = (byte)CMD.SYSTEM_RESET;
-				SendReceive(array, j, out byte[]? _, 500);
+				writeBuffer[j++] = (byte)CMD.SYSTEM_RESET;
+				SendReceive(writeBuffer, j, out byte[]? _, 500);
 			}
 			catch (Exception e)
 			{
@@ -846,10 +846,10 @@ namespace GALMEZA.Hardware.Devices
 		{
 			try
 			{
-				byte[] array = new byte[64];
+				byte[] writeBuffer = new byte[64];
 				int j = 0;
-				array[j++] = (byte)CMD.SYSTEM_RESET;
-				SendReceive(array, j, out byte[]? _, 500);
+				writeBuffer[j++] = (byte)CMD.SYSTEM_RESET;
+				SendReceive(writeBuffer, j, out byte[]? _, 500);
 			}
 			catch (Exception)
 			{
