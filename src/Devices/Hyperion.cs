@@ -626,11 +626,11 @@ public class Hyperion : Device, IChromaSense
 			(byte)(memoryAddress & 0xFF),
 		};
 
-		var bytesLow  = (byte)((values.Length & 0xFF00) >> 8);
-		var bytesHigh = (byte)(values.Length & 0xFF);
+		var lengthHigh = (byte)((values.Length & 0xFF00) >> 8);
+		var lengthLow  = (byte)(values.Length & 0xFF);
 
-		payload.Add(bytesLow);
-		payload.Add(bytesHigh);
+		payload.Add(lengthHigh);
+		payload.Add(lengthLow);
 
 		foreach (byte value in values)
 			payload.Add(value);
@@ -648,11 +648,11 @@ public class Hyperion : Device, IChromaSense
 			(byte)(memoryAddress & 0xFF),
 		};
 		 
-		var bytesLow  = (byte)((bytesToRead & 0xFF00) >> 8);
-		var bytesHigh = (byte)(bytesToRead & 0xFF);
+		var lengthHigh = (byte)((bytesToRead & 0xFF00) >> 8);
+		var lengthLow  = (byte)(bytesToRead & 0xFF);
 
-		payload.Add(bytesLow);
-		payload.Add(bytesHigh);
+		payload.Add(lengthHigh);
+		payload.Add(lengthLow);
 
 		// The reply is one status byte followed by the requested bytes, hence the +1.
 		return SendReceive(payload, (uint)bytesToRead + 1);
@@ -839,12 +839,12 @@ public class Hyperion : Device, IChromaSense
 			if (offset > 192)
 				throw new ArgumentOutOfRangeException(nameof(offset), offset, "Offset value must be between 0 and 192.");
 
-			var columns = FirstColumn;
-			var paid    = LastColumn;
+			var first   = FirstColumn;
+			var last    = LastColumn;
 			FirstColumn = offset;
 			// Keeps the width of the column range. Example: first = 2, last = 5, offset = 10 gives
 			// first = 10 and last = 13.
-			LastColumn  = offset + paid - columns;
+			LastColumn  = offset + last - first;
 		}
 		catch (Exception ex)
 		{
