@@ -571,7 +571,7 @@ public class Hyperion : Device, IChromaSense
 	{
 		var payload = new List<byte> { 0x10 };
 		var response = SendReceive(payload);
-		return (byte)((int)response[1] & 0xF);
+		return (byte)(response[1] & 0xF);
 	}
 
 
@@ -1062,7 +1062,7 @@ public class Hyperion : Device, IChromaSense
 				throw new InvalidOperationException($"Header response length is different than expected. rcvd: {response.Count}, exp: {3}");
 
 			// Calculate amount of bytes to read.
-			var length = (uint)response[1] * 256u + response[2];
+			var length = response[1] * 256u + response[2];
 
 			// The reply may still be arriving when its first bytes are seen; the rest is read after them.
 			if (response.Count < 3 + length)
