@@ -412,15 +412,15 @@ public class HyperionConfigurator
         bool isIncrementing = prevValue < newValue;
 
         // first perform cleanup, then copy values
-        uint valueOne = (uint)columns, valueTwo = (uint)rows;
+        uint columnsToCopy = (uint)columns, rowsToCopy = (uint)rows;
 
         switch (rowOrColum)
         {
             case Matrix.Rows:
-                valueTwo = isIncrementing ? (uint)rows : newValue;
+                rowsToCopy = isIncrementing ? (uint)rows : newValue;
                 break;
             case Matrix.Columns:
-                valueOne = isIncrementing ? (uint)columns : newValue;
+                columnsToCopy = isIncrementing ? (uint)columns : newValue;
                 break;
             default:
                 throw new InvalidOperationException("Value is not a Row nor a Column.");
@@ -428,9 +428,9 @@ public class HyperionConfigurator
 
         _matrixHasChanges = true;
 
-        for (uint c = 0; c < valueOne; c++)
+        for (uint c = 0; c < columnsToCopy; c++)
         {
-            for (uint r = 0; r < valueTwo; r++)
+            for (uint r = 0; r < rowsToCopy; r++)
             {
                 EnabledSensorsArray[r, c] = sensorsCopy[r, c];
             }
