@@ -100,24 +100,24 @@ namespace GALMEZA.Hardware.Devices
 
 		public void SetRelayLatch(int latch)
 		{
-			byte[] d = new byte[64];
-			d[0] = 0x0C;
+			byte[] txData = new byte[64];
+			txData[0] = 0x0C;
 			// The latch goes out high byte first, so 0x0203 becomes 0x02, 0x03. Bits above 16 are
 			// dropped.
-			d[1] = (byte)(latch >> 8);
-			d[2] = (byte)latch;
-			SendReceive(d, 3, out byte[] rx, 1000);
+			txData[1] = (byte)(latch >> 8);
+			txData[2] = (byte)latch;
+			SendReceive(txData, 3, out byte[] rx, 1000);
 		}
 
 		public void SetRelayBit(int idx, bool state)
 		{
 			if (idx < 0 || idx > 9) { throw new ArgumentOutOfRangeException(nameof(idx), idx, "Index must be in the range [0, 9]."); }
 
-			byte[] d = new byte[64];
-			d[0] = 0x0D;
-			d[1] = (byte)idx;
-			d[2] = (byte)(state ? 1 : 0);
-			SendReceive(d, 3, out byte[] rx, 1000);
+			byte[] txData = new byte[64];
+			txData[0] = 0x0D;
+			txData[1] = (byte)idx;
+			txData[2] = (byte)(state ? 1 : 0);
+			SendReceive(txData, 3, out byte[] rx, 1000);
 		}
 
 		/// <summary>
@@ -129,21 +129,21 @@ namespace GALMEZA.Hardware.Devices
 
 		public void WriteConfig(UsbBoardEepromConfig config)
 		{
-			byte[] d = new byte[64];
+			byte[] txData = new byte[64];
 			// This byte layout matches the offsets ReadConfig parses, so a config that was read
 			// can be written back. Only the low 16 bits of MemSize and PageSize are sent.
-			d[0] = 0x0B;
-			d[1] = (byte)config.EepromCommType;
-			d[2] = (byte)(config.MemSize >> 8);
-			d[3] = (byte)config.MemSize;
-			d[4] = config.BitAccess;
-			d[5] = (byte)(config.PageSize >> 8);
-			d[6] = (byte)config.PageSize;
-			d[7] = config.UseWordAddress ? (byte)0x01 : (byte)0x00;
-			d[8] = (byte)config.EepromAccessType;
-			d[9] = (byte)config.EepromEndianness;
+			txData[0] = 0x0B;
+			txData[1] = (byte)config.EepromCommType;
+			txData[2] = (byte)(config.MemSize >> 8);
+			txData[3] = (byte)config.MemSize;
+			txData[4] = config.BitAccess;
+			txData[5] = (byte)(config.PageSize >> 8);
+			txData[6] = (byte)config.PageSize;
+			txData[7] = config.UseWordAddress ? (byte)0x01 : (byte)0x00;
+			txData[8] = (byte)config.EepromAccessType;
+			txData[9] = (byte)config.EepromEndianness;
 
-			SendReceive(d, 10, out byte[] rx, 8000);
+			SendReceive(txData, 10, out byte[] rx, 8000);
 		}
 
 		
