@@ -113,10 +113,9 @@ public class Mantis : UsbDeviceBase
         var address = 0;
         for (var i = 0; i < reads; ++i)
         {
-            var ba = address;
             // Address advances by the count the device actually returned, so a short reply does
             // not leave a gap before the next request.
-            var len = this.ReadTargetChunk(ba, Defs.OUT_BUFF_SIZE / 2, out var chunk);
+            var len = this.ReadTargetChunk(address, Defs.OUT_BUFF_SIZE / 2, out var chunk);
             data.Add(chunk);
             address += len;
         }
@@ -173,15 +172,15 @@ public class Mantis : UsbDeviceBase
 
         this.SendReceive(data, 1, out var response, Defs.STD_TIMEOUT);
         // Sizes are big-endian in the same byte positions WriteConfig uses: 0x10, 0x00 gives 4096.
-        var memSize = ((int)response[2] << 8) | response[3];
-        var pageSize = ((int)response[5] << 8) | response[6];
+        var memSize = (response[2] << 8) | response[3];
+        var pageSize = (response[5] << 8) | response[6];
 
         return new UsbBoardEepromConfig(
             (EepromCommType) response[1],
             memSize,
             response[4],
             pageSize,
-            response[7] == (byte) 1,
+            response[7] == 1,
             (EepromAccessType) response[8],
             (EepromEndianness) response[9]
         );
@@ -227,7 +226,7 @@ public class Mantis : UsbDeviceBase
         if(response != 2)
             throw new InvalidOperationException($"Two bytes were expected in read input command.");
 
-        return inputResp[1] != (byte)0;
+        return inputResp[1] != 0;
     }
 
     /// <summary>
