@@ -160,7 +160,7 @@ public class Ampi : UsbDeviceBase
     /// </summary>
     /// <returns>The 12-bit input value (0-4095), or -1 if the read fails.</returns>
     /// <remarks>
-    /// Sends command 0x01 (ReadInput) and parses a 12-bit value from the response.
+    /// Sends command 0x01 (ReadInputs) and parses a 12-bit value from the response.
     /// The value is built from bytes 0-1 as (response[0] &lt;&lt; 8) | response[1]; values above 0xFFF yield -1.
     /// </remarks>
     public int ReadInputs()
