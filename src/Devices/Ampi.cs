@@ -95,7 +95,7 @@ public class Ampi : UsbDeviceBase
     /// </remarks>
     public int ReadAddress()
     {
-      const byte cmd = 0x08;
+      const byte cmd = (byte)Devices.Enums.AmpiCmd.GetAddress;
       var dataToSend = new Byte[] { cmd };
 
       var rc = SendReceive(dataToSend, 1, out var response);
@@ -124,7 +124,7 @@ public class Ampi : UsbDeviceBase
     public string? ReadInfo()
     {
       // Ampi: CMD_GET_INFO = 0x09 / 0x09 
-      const byte cmd = 0x09;
+      const byte cmd = (byte)Devices.Enums.AmpiCmd.GetInfo;
 
       // The buffer is 64 bytes, but the length passed is 1, so only the command byte is part of
       // the request.
@@ -160,14 +160,14 @@ public class Ampi : UsbDeviceBase
     /// </summary>
     /// <returns>The 12-bit input value (0-4095), or -1 if the read fails.</returns>
     /// <remarks>
-    /// Sends command 0x01 (ReadInput) and parses a 12-bit value from the response.
+    /// Sends command 0x01 (ReadInputs) and parses a 12-bit value from the response.
     /// The value is built from bytes 0-1 as (response[0] &lt;&lt; 8) | response[1]; values above 0xFFF yield -1.
     /// </remarks>
     public int ReadInputs()
     {
       try
       {
-        const byte cmd = 0x01;
+        const byte cmd = (byte)Devices.Enums.AmpiCmd.ReadInputs;
         var dataToSend = new Byte[] { cmd };
 
         var sent = SendReceive(dataToSend, 1, out var response);

@@ -571,7 +571,7 @@ public class Hyperion : Device, IChromaSense
 	{
 		var payload = new List<byte> { 0x10 };
 		var response = SendReceive(payload);
-		return (byte)((int)response[1] & 0xF);
+		return (byte)(response[1] & 0xF);
 	}
 
 
@@ -626,11 +626,11 @@ public class Hyperion : Device, IChromaSense
 			(byte)(memoryAddress & 0xFF),
 		};
 
-		var bytesLow  = (byte)((values.Length & 0xFF00) >> 8);
-		var bytesHigh = (byte)(values.Length & 0xFF);
+		var lengthHigh = (byte)((values.Length & 0xFF00) >> 8);
+		var lengthLow  = (byte)(values.Length & 0xFF);
 
-		payload.Add(bytesLow);
-		payload.Add(bytesHigh);
+		payload.Add(lengthHigh);
+		payload.Add(lengthLow);
 
 		foreach (byte value in values)
 			payload.Add(value);
@@ -648,11 +648,11 @@ public class Hyperion : Device, IChromaSense
 			(byte)(memoryAddress & 0xFF),
 		};
 		 
-		var bytesLow  = (byte)((bytesToRead & 0xFF00) >> 8);
-		var bytesHigh = (byte)(bytesToRead & 0xFF);
+		var lengthHigh = (byte)((bytesToRead & 0xFF00) >> 8);
+		var lengthLow  = (byte)(bytesToRead & 0xFF);
 
-		payload.Add(bytesLow);
-		payload.Add(bytesHigh);
+		payload.Add(lengthHigh);
+		payload.Add(lengthLow);
 
 		// The reply is one status byte followed by the requested bytes, hence the +1.
 		return SendReceive(payload, (uint)bytesToRead + 1);
@@ -839,12 +839,12 @@ public class Hyperion : Device, IChromaSense
 			if (offset > 192)
 				throw new ArgumentOutOfRangeException(nameof(offset), offset, "Offset value must be between 0 and 192.");
 
-			var columns = FirstColumn;
-			var paid    = LastColumn;
+			var first   = FirstColumn;
+			var last    = LastColumn;
 			FirstColumn = offset;
 			// Keeps the width of the column range. Example: first = 2, last = 5, offset = 10 gives
 			// first = 10 and last = 13.
-			LastColumn  = offset + paid - columns;
+			LastColumn  = offset + last - first;
 		}
 		catch (Exception ex)
 		{
@@ -1062,7 +1062,7 @@ public class Hyperion : Device, IChromaSense
 				throw new InvalidOperationException($"Header response length is different than expected. rcvd: {response.Count}, exp: {3}");
 
 			// Calculate amount of bytes to read.
-			var length = (uint)response[1] * 256u + response[2];
+			var length = response[1] * 256u + response[2];
 
 			// The reply may still be arriving when its first bytes are seen; the rest is read after them.
 			if (response.Count < 3 + length)
