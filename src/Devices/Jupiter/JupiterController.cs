@@ -182,10 +182,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not set gamma correction. Operation resulted in fail");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set gamma correction to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not st gamma correction to jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set gamma correction to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not st gamma correction to jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -215,10 +215,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output bit to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not set output bit to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output bit to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not set output bit to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -244,10 +244,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not set output bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -272,10 +272,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 			return response[1];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get output port to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not get output port to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get output port to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not get output port to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -299,10 +299,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not write output port. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output port to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not set output port to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output port to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not set output port to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -326,10 +326,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not toggle output. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not toggle output to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not toggle output to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -358,10 +358,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 			return (response[1] << 8) | response[2];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input port to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not get input port to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input port to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not get input port to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -390,10 +390,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input bit to Jupiter @ {Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not get input bit to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input bit to Jupiter @ {Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not get input bit to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -435,10 +435,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not create lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not create lighting layer to Jupiter @{Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not create lighting layer to Jupiter @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not create lighting layer to Jupiter @{Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not create lighting layer to Jupiter @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -459,12 +459,12 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not delete all lighting layers. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
 			// Unlike the VenenoPro controller, the address is logged here, but the text still
 			// names a byte-count fault whatever the cause.
-			Log.Error(result, "Could not delete all lighting layers to Jupiter @{Ip}:{Port}. More or less than 1 bytes received.", IP, Port);
-			throw new JupiterCommandException($"Could not delete all lighting layers to Jupiter @ {IP}:{Port}. More or less than 1 bytes received.", result);
+			Log.Error(ex, "Could not delete all lighting layers to Jupiter @{Ip}:{Port}. More or less than 1 bytes received.", IP, Port);
+			throw new JupiterCommandException($"Could not delete all lighting layers to Jupiter @ {IP}:{Port}. More or less than 1 bytes received.", ex);
 		}
 	}
 
@@ -486,10 +486,10 @@ public class JupiterController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not delete lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
-			throw new JupiterCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
+			throw new JupiterCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", ex);
 		}
 	}
 

@@ -197,10 +197,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not set gamma correction. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set gamma correction to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set gamma correction to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set gamma correction to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set gamma correction to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -230,10 +230,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get output bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get output bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get output bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -263,10 +263,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -293,10 +293,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 			return response[1];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get output port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get output port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get output port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get output port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -319,10 +319,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not write output port. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set output port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -345,10 +345,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not toggle output. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not toggle output to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not toggle output to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -376,10 +376,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 			return response[1];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get input port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get input port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -404,10 +404,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get input bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get input bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -451,10 +451,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not create lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not create lighting layer to veneno @{Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not create lighting layer to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not create lighting layer to veneno @{Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not create lighting layer to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -475,12 +475,12 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not delete all lighting layers. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
 			// This message carries no address and always says a byte-count fault, whatever the
 			// real cause was.
-			Log.Error(result, "Could not delete all lighting layers. More or less than 1 bytes received.");
-			throw new VenenoCommandException("Could not delete all lighting layers. More or less than 1 bytes received.", result);
+			Log.Error(ex, "Could not delete all lighting layers. More or less than 1 bytes received.");
+			throw new VenenoCommandException("Could not delete all lighting layers. More or less than 1 bytes received.", ex);
 		}
 	}
 
@@ -502,10 +502,10 @@ public class VenenoProController : VenenoEthernetDeviceBase
 				throw new InvalidOperationException("Could not delete lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
