@@ -167,13 +167,13 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
+			byte[] tx = new byte[8];
+			int count = 0;
 			// Frame: command, then 1 or 0 for the state; the reply must be exactly one status byte
 			// equal to 1.
-			span[num++] = 132;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 132;
+			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received");
 			}
@@ -197,14 +197,14 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 35;
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 35;
 			// The device-type byte comes before the address in every Jupiter I/O frame.
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
 			}
@@ -228,14 +228,14 @@ public class JupiterController : VenenoEthernetDeviceBase
 		{
 			byte[] response;
 			// The five-byte frame is command, type, address, index, state.
-			byte[] span = new byte[5];
-			int num = 0;
-			span[num++] = 34;
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[5];
+			int count = 0;
+			tx[count++] = 34;
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
 			}
@@ -256,12 +256,12 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 33;
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 33;
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output port. More or less than 2 bytes received.");
 			}
@@ -284,13 +284,13 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 32;
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			span[num++] = portValue;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 32;
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			tx[count++] = portValue;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output port. More or less than 1 bytes received.");
 			}
@@ -311,13 +311,13 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 36;
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 36;
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not toggle output. More or less than 1 byte received.");
 			}
@@ -339,15 +339,15 @@ public class JupiterController : VenenoEthernetDeviceBase
 	/// </summary>
 	public int GetInputPort(IODeviceType type, int address)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
-		span[num++] = 16;
-		span[num++] = (byte)type;
-		span[num++] = (byte)address;
+		byte[] tx = new byte[8];
+		int count = 0;
+		tx[count++] = 16;
+		tx[count++] = (byte)type;
+		tx[count++] = (byte)address;
 		try
 		{
 			byte[] response;
-			if (SendReceive(span, num, out response, 500) != 3)
+			if (SendReceive(tx, count, out response, 500) != 3)
 			{
 				throw new InvalidOperationException("Could not read input port. More or less than 2 bytes received.");
 			}
@@ -373,13 +373,13 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 18;
-			span[num++] = (byte)type;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 18;
+			tx[count++] = (byte)type;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read input bit. More or less than 2 bytes received.");
 			}
@@ -403,30 +403,30 @@ public class JupiterController : VenenoEthernetDeviceBase
 	/// </summary>
 	public void CreateLightingLayer(ChromaFXType fx, int start, int end, Color color, int? nestIndex = default)
 	{
-		byte[] span = new byte[16];
-		int num = 0;
+		byte[] tx = new byte[16];
+		int count = 0;
 		V32Commands command = (nestIndex != null) ? V32Commands.CreateLightingLayerIndexed : V32Commands.CreateLightingLayer;
 
 		try
 		{
 			byte[] response;
-			span[num++] = (byte)command;
+			tx[count++] = (byte)command;
 			if (nestIndex != null)
 			{
-				span[num++] = (byte)nestIndex;
+				tx[count++] = (byte)nestIndex;
 			}
-			span[num++] = (byte)fx;
+			tx[count++] = (byte)fx;
 			// Values above 65535 lose their high bits; for example 70000 goes out as 0x11, 0x70,
 			// which is 4464.
-			span[num++] = (byte)(start >> 8);
-			span[num++] = (byte)start;
-			span[num++] = (byte)(end >> 8);
-			span[num++] = (byte)end;
-			span[num++] = color.R;
-			span[num++] = color.G;
-			span[num++] = color.B;
+			tx[count++] = (byte)(start >> 8);
+			tx[count++] = (byte)start;
+			tx[count++] = (byte)(end >> 8);
+			tx[count++] = (byte)end;
+			tx[count++] = color.R;
+			tx[count++] = color.G;
+			tx[count++] = color.B;
 
-			if (SendReceive(span, num, out response, 500) != 1)
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. More or less than 1 bytes received.");
 			}
@@ -444,13 +444,13 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 	public void DeleteAllLightingLayers()
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 129;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 129;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
 			}
@@ -470,14 +470,14 @@ public class JupiterController : VenenoEthernetDeviceBase
 
 	public void DeleteLightingLayer(int layerIdx)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 128;
-			span[num++] = (byte)layerIdx;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 128;
+			tx[count++] = (byte)layerIdx;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. More or less than 1 bytes received.");
 			}

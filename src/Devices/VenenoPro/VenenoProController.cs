@@ -182,13 +182,13 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
+			byte[] tx = new byte[8];
+			int count = 0;
 			// Frame: command byte, then one byte that is 1 to enable and 0 to disable. The reply
 			// must be exactly one status byte equal to 1.
-			span[num++] = 132;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 132;
+			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received.");
 			}
@@ -212,14 +212,14 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 35;
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 35;
 			// Address and index are cast to byte, so values outside 0 to 255 wrap, for example 256
 			// becomes 0.
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
 			}
@@ -248,13 +248,13 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		{
 			byte[] response;
 			// The frame is exactly four bytes long: command, address, index, state.
-			byte[] span = new byte[4];
-			int num = 0;
-			span[num++] = 34;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[4];
+			int count = 0;
+			tx[count++] = 34;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
 			}
@@ -278,11 +278,11 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 33;
-			span[num++] = (byte)address;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 33;
+			tx[count++] = (byte)address;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output port. More or less than 2 bytes received.");
 			}
@@ -305,12 +305,12 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 32;
-			span[num++] = (byte)address;
-			span[num++] = portValue;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 32;
+			tx[count++] = (byte)address;
+			tx[count++] = portValue;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output port. More or less than 1 bytes received.");
 			}
@@ -331,12 +331,12 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 36;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 36;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not toggle output. More or less than 1 byte received.");
 			}
@@ -358,14 +358,14 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	public byte GetInputPort(int address)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
-		span[num++] = 16;
-		span[num++] = (byte)address;
+		byte[] tx = new byte[8];
+		int count = 0;
+		tx[count++] = 16;
+		tx[count++] = (byte)address;
 		try
 		{
 			byte[] response;
-			if (SendReceive(span, num, out response, 500) != 2)
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read input port. More or less than 2 bytes received.");
 			}
@@ -388,12 +388,12 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 18;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = 18;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read input bit. More or less than 2 bytes received.");
 			}
@@ -417,32 +417,32 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	public void CreateLightingLayer(ChromaFXType fx, int start, int end, Color color, int? nestIndex = default)
 	{
-		byte[] span = new byte[16];
-		int num = 0;
+		byte[] tx = new byte[16];
+		int count = 0;
 
 		V32Commands command = (nestIndex != null) ? V32Commands.CreateLightingLayerIndexed : V32Commands.CreateLightingLayer;
 
 		try
 		{
 			byte[] response;
-			span[num++] = (byte)command;
+			tx[count++] = (byte)command;
 			if (nestIndex != null)
 			{
-				span[num++] = (byte)nestIndex;
+				tx[count++] = (byte)nestIndex;
 			}
-			span[num++] = (byte)fx;
+			tx[count++] = (byte)fx;
 			// Start and end are sent big-endian in two bytes each; for example 300 goes out as
 			// 0x01, 0x2C. Values above 65535 lose their high bits.
-			span[num++] = (byte)(start >> 8);
-			span[num++] = (byte)start;
-			span[num++] = (byte)(end >> 8);
-			span[num++] = (byte)end;
+			tx[count++] = (byte)(start >> 8);
+			tx[count++] = (byte)start;
+			tx[count++] = (byte)(end >> 8);
+			tx[count++] = (byte)end;
 			// Only RGB is sent; the alpha channel of the colour is dropped.
-			span[num++] = color.R;
-			span[num++] = color.G;
-			span[num++] = color.B;
+			tx[count++] = color.R;
+			tx[count++] = color.G;
+			tx[count++] = color.B;
 
-			if (SendReceive(span, num, out response, 500) != 1)
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. More or less than 1 bytes received.");
 			}
@@ -460,13 +460,13 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 	public void DeleteAllLightingLayers()
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 129;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 129;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
 			}
@@ -486,14 +486,14 @@ public class VenenoProController : VenenoEthernetDeviceBase
 
 	public void DeleteLightingLayer(int layerIdx)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 128;
-			span[num++] = (byte)layerIdx;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = 128;
+			tx[count++] = (byte)layerIdx;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. More or less than 1 bytes received.");
 			}
