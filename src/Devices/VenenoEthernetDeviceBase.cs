@@ -303,7 +303,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
             var ipBytes = System.Net.IPAddress.Parse(pcIp).GetAddressBytes();
 
             // Payload type:
-            tx[count++] = 251;
+            tx[count++] = (byte)V32Commands.ClientSetParameter;
             Array.Copy(ipBytes, 0, tx, 1, 4);
             count += 4;
             tx[count++] = (byte) (PCPort >> 8);
@@ -328,7 +328,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 252;
+            tx[count++] = (byte)V32Commands.ClientStop;
             _ = SendReceive(tx, count, out _, 500);
         }
         catch (Exception ex)
@@ -344,7 +344,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 240;
+            tx[count++] = (byte)V32Commands.Shutdown;
             _ = SendReceive(tx, count, out _, 500);
         }
         catch (Exception ex)
@@ -361,7 +361,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         // byte per character.
         var tx = new byte[echo.Length + 1];
         var count = 0;
-        tx[count++] = 250;
+        tx[count++] = (byte)V32Commands.Echo;
         var ascii = System.Text.Encoding.Default.GetBytes(echo);
         Array.Copy(ascii, 0, tx, count, ascii.Length);
         count += ascii.Length;
@@ -387,7 +387,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 3;
+            tx[count++] = (byte)V32Commands.SMstart;
             _ = SendReceive(tx, count, out _, 500);
         }
         catch (Exception ex)
@@ -408,7 +408,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
             {
                 var tx = new byte[8];
                 var count = 0;
-                tx[count++] = 5;
+                tx[count++] = (byte)V32Commands.SMsignalSet;
                 // The signal is sent big-endian, followed by the nest byte: 6 bytes in all.
                 tx[count++] = (byte)(signal >> 24);
                 tx[count++] = (byte)(signal >> 16);
@@ -454,7 +454,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
 
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 64;
+            tx[count++] = (byte)V32Commands.RamMemoryReadByte;
             // Only the low byte of the address is sent, so addresses above 255 wrap around.
             tx[count++] = (byte) address;
             var rxCount = SendReceive(tx, count, out var rxMssg, 500);
@@ -485,7 +485,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
 
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 65;
+            tx[count++] = (byte)V32Commands.RamMemoryWriteByte;
             tx[count++] = (byte) address;
             tx[count++] = (byte) value;
             tx[count++] = (byte) (value >> 8);
@@ -518,7 +518,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
 
             var tx = new byte[8 + length * 4];
             var count = 0;
-            tx[count++] = 66;
+            tx[count++] = (byte)V32Commands.RamMemoryReadArray;
             tx[count++] = (byte) address; // address
             tx[count++] = (byte) length;
             var rxCount = SendReceive(tx, count, out var rxMssg, 500);
@@ -575,7 +575,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8 + 4 * length];
             var count = 0;
-            tx[count++] = 67;
+            tx[count++] = (byte)V32Commands.RamMemoryWriteArray;
             tx[count++] = (byte) address; // address
             tx[count++] = (byte) length;
             for (var i = 0; i < length; i++)
@@ -601,7 +601,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 68;
+            tx[count++] = (byte)V32Commands.RamMemoryClear;
             _ = SendReceive(tx, count, out _, 500);
         }
         catch (Exception ex)
@@ -625,7 +625,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 249;
+            tx[count++] = (byte)V32Commands.InvokeBootloader;
             _ = SendReceive(tx, count, out _, 500);
         }
         catch (Exception ex)
@@ -641,7 +641,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
         {
             var tx = new byte[8];
             var count = 0;
-            tx[count++] = 17;
+            tx[count++] = (byte)V32Commands.SetInputEvent;
             // 1 enables and 0 disables input-change events, which arrive through OnInputChangeEv.
             tx[count++] = (byte) (enabled ? 1 : 0);
             _ = SendReceive(tx, count, out _, 500);

@@ -171,7 +171,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			int count = 0;
 			// Frame: command, then 1 or 0 for the state; the reply must be exactly one status byte
 			// equal to 1.
-			tx[count++] = 132;
+			tx[count++] = (byte)V32Commands.SetGammaCorrection;
 			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
@@ -199,7 +199,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 35;
+			tx[count++] = (byte)V32Commands.GetOutputBit;
 			// The device-type byte comes before the address in every Jupiter I/O frame.
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
@@ -230,7 +230,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			// The five-byte frame is command, type, address, index, state.
 			byte[] tx = new byte[5];
 			int count = 0;
-			tx[count++] = 34;
+			tx[count++] = (byte)V32Commands.SetOutputBit;
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
@@ -258,7 +258,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 33;
+			tx[count++] = (byte)V32Commands.GetOutputPort;
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			if (SendReceive(tx, count, out response, 500) != 2)
@@ -286,7 +286,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 32;
+			tx[count++] = (byte)V32Commands.SetOutputPort;
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			tx[count++] = portValue;
@@ -313,7 +313,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 36;
+			tx[count++] = (byte)V32Commands.ToggleOutput;
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
@@ -341,7 +341,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 	{
 		byte[] tx = new byte[8];
 		int count = 0;
-		tx[count++] = 16;
+		tx[count++] = (byte)V32Commands.GetInputPort;
 		tx[count++] = (byte)type;
 		tx[count++] = (byte)address;
 		try
@@ -375,7 +375,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 18;
+			tx[count++] = (byte)V32Commands.GetInputBit;
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
@@ -449,7 +449,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			tx[count++] = 129;
+			tx[count++] = (byte)V32Commands.DeleteAllLightingLayers;
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
@@ -475,7 +475,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			tx[count++] = 128;
+			tx[count++] = (byte)V32Commands.DeleteLightingLayerIndexed;
 			tx[count++] = (byte)layerIdx;
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{

@@ -186,7 +186,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			int count = 0;
 			// Frame: command byte, then one byte that is 1 to enable and 0 to disable. The reply
 			// must be exactly one status byte equal to 1.
-			tx[count++] = 132;
+			tx[count++] = (byte)V32Commands.SetGammaCorrection;
 			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
@@ -214,7 +214,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 35;
+			tx[count++] = (byte)V32Commands.GetOutputBit;
 			// Address and index are cast to byte, so values outside 0 to 255 wrap, for example 256
 			// becomes 0.
 			tx[count++] = (byte)address;
@@ -250,7 +250,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			// The frame is exactly four bytes long: command, address, index, state.
 			byte[] tx = new byte[4];
 			int count = 0;
-			tx[count++] = 34;
+			tx[count++] = (byte)V32Commands.SetOutputBit;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
 			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
@@ -280,7 +280,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 33;
+			tx[count++] = (byte)V32Commands.GetOutputPort;
 			tx[count++] = (byte)address;
 			if (SendReceive(tx, count, out response, 500) != 2)
 			{
@@ -307,7 +307,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 32;
+			tx[count++] = (byte)V32Commands.SetOutputPort;
 			tx[count++] = (byte)address;
 			tx[count++] = portValue;
 			if (SendReceive(tx, count, out response, 500) != 1)
@@ -333,7 +333,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 36;
+			tx[count++] = (byte)V32Commands.ToggleOutput;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
 			if (SendReceive(tx, count, out response, 500) != 1)
@@ -360,7 +360,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	{
 		byte[] tx = new byte[8];
 		int count = 0;
-		tx[count++] = 16;
+		tx[count++] = (byte)V32Commands.GetInputPort;
 		tx[count++] = (byte)address;
 		try
 		{
@@ -390,7 +390,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			byte[] response;
 			byte[] tx = new byte[8];
 			int count = 0;
-			tx[count++] = 18;
+			tx[count++] = (byte)V32Commands.GetInputBit;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
 			if (SendReceive(tx, count, out response, 500) != 2)
@@ -465,7 +465,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			tx[count++] = 129;
+			tx[count++] = (byte)V32Commands.DeleteAllLightingLayers;
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
@@ -491,7 +491,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			tx[count++] = 128;
+			tx[count++] = (byte)V32Commands.DeleteLightingLayerIndexed;
 			tx[count++] = (byte)layerIdx;
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
