@@ -172,7 +172,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			// Frame: command, then 1 or 0 for the state; the reply must be exactly one status byte
 			// equal to 1.
 			tx[count++] = (byte)V32Commands.SetGammaCorrection;
-			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			tx[count++] = (byte)(state ? 1 : 0);
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received");
@@ -234,7 +234,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			tx[count++] = (byte)type;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
-			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			tx[count++] = (byte)(state ? 1 : 0);
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");

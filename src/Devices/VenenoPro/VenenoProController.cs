@@ -187,7 +187,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			// Frame: command byte, then one byte that is 1 to enable and 0 to disable. The reply
 			// must be exactly one status byte equal to 1.
 			tx[count++] = (byte)V32Commands.SetGammaCorrection;
-			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			tx[count++] = (byte)(state ? 1 : 0);
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received.");
@@ -253,7 +253,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			tx[count++] = (byte)V32Commands.SetOutputBit;
 			tx[count++] = (byte)address;
 			tx[count++] = (byte)index;
-			tx[count++] = ((!state) ? ((byte)0) : ((byte)1));
+			tx[count++] = (byte)(state ? 1 : 0);
 			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
