@@ -177,7 +177,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. Operation resulted in fail");
 			}
@@ -208,7 +208,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
@@ -239,7 +239,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
@@ -265,7 +265,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read output port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("unable to read port from device, failure has been reported");
 			}
@@ -294,7 +294,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not write output port. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output port. Operation resulted in fail.");
 			}
@@ -321,7 +321,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not toggle output. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not toggle output. Operation resulted in fail.");
 			}
@@ -351,7 +351,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read input port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input port. Operation resulted in fail.");
 			}
@@ -383,7 +383,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read input bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input bit. Operation resulted in fail.");
 			}
@@ -430,7 +430,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not create lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. Operation resulted in fail.");
 			}
@@ -454,7 +454,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. Operation resulted in fail.");
 			}
@@ -481,7 +481,7 @@ public class JupiterController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. Operation resulted in fail.");
 			}

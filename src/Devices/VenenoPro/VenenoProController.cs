@@ -192,7 +192,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. Operation resulted in fail.");
 			}
@@ -223,7 +223,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read output bit. Operation resulted in fail.");
 			}
@@ -258,7 +258,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
@@ -286,7 +286,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read output port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read output port. Operation resulted in fail.");
 			}
@@ -314,7 +314,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not write output port. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output port. Operation resulted in fail.");
 			}
@@ -340,7 +340,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not toggle output. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not toggle output. Operation resulted in fail.");
 			}
@@ -369,7 +369,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read input port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input port. Operation resulted in fail.");
 			}
@@ -397,7 +397,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not read input bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input bit. Operation resulted in fail.");
 			}
@@ -446,7 +446,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not create lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. Operation resulted in fail.");
 			}
@@ -470,7 +470,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. Operation resulted in fail.");
 			}
@@ -497,7 +497,7 @@ public class VenenoProController : VenenoEthernetDeviceBase
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. Operation resulted in fail.");
 			}
