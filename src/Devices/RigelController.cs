@@ -179,7 +179,7 @@ public partial class RigelController : Device
     // Frames under 128 bytes go on the stack; larger ones are allocated on the heap.
     Span<byte> tx = length < 128 ? stackalloc byte[length] : new byte[length];
     Span<byte> rx = length < 128 ? stackalloc byte[length] : new byte[length];
-    tx[0] = 0xfa;
+    tx[0] = (byte)RigelCommands.Echo;
     encoding.GetBytes(value.AsSpan(), tx[1..]);
     SendReceive(tx, rx, 1000, 3);
     // The reply is compared from its first byte, with no leading function byte, against the echoed
@@ -196,7 +196,7 @@ public partial class RigelController : Device
     var payloadLength = 1 + 4 + tx1Len + tx2Len + rxLen;
     Span<byte> tx = stackalloc byte[payloadLength];
     Span<byte> rx = stackalloc byte[payloadLength];
-    tx[0] = 0x11;
+    tx[0] = (byte)RigelCommands.SendTestModeRequest;
     tx[1] = (byte)tx1Len;
     tx[2] = (byte)tx2Len;
     tx[3] = (byte)rxLen;
@@ -215,7 +215,7 @@ public partial class RigelController : Device
     // 16-bit period, all big-endian. Data must be at most 255 bytes.
     Span<byte> payload = stackalloc byte[7 + 2 + data.Length];
     Span<byte> response = stackalloc byte[256];
-    payload[0] = 0x13;
+    payload[0] = (byte)RigelCommands.SendPeriodicUds;
     payload[1] = 1;
     payload[2] = (byte)(id >> 8 & byte.MaxValue);
     payload[3] = (byte)(id & byte.MaxValue);
@@ -231,7 +231,7 @@ public partial class RigelController : Device
 
   public void StopPeriodicUds()
   {
-    byte func = 0x15;
+    byte func = (byte)RigelCommands.StopPeriodicUds;
     Span<byte> response = stackalloc byte[64];
     SendReceive(func, response);
     CheckGenericResponse(response);
@@ -239,7 +239,7 @@ public partial class RigelController : Device
 
   public void SetDefaults()
   {
-    byte func = 0xF0;
+    byte func = (byte)RigelCommands.SetDefaults;
     Span<byte> response = stackalloc byte[64];
     SendReceive(func, response);
     CheckGenericResponse(response);
@@ -253,7 +253,7 @@ public partial class RigelController : Device
     var length = data.Length + 1;
     Span<byte> payload = stackalloc byte[frameSize];
     Span<byte> response = stackalloc byte[16];
-    payload[0] = 0x16;
+    payload[0] = (byte)RigelCommands.SendUds;
     payload[1] = (byte)(data.Length + 5);
     payload[2] = (byte)offset;
     payload[3] = 0x00;
@@ -277,7 +277,7 @@ public partial class RigelController : Device
     var length = data.Length + 1;
     Span<byte> payload = stackalloc byte[frameSize];
     Span<byte> response = stackalloc byte[256];
-    payload[0] = 0x12;
+    payload[0] = (byte)RigelCommands.SendReceiveUds;
     payload[1] = (byte)(data.Length + 5);
     payload[2] = (byte)options.Offset;
     payload[3] = (byte)((options.Timeout >> 8) & 0xFF);
@@ -320,7 +320,7 @@ public partial class RigelController : Device
 
   public void SpiReset()
   {
-    byte func = 0x14;
+    byte func = (byte)RigelCommands.SpiReset;
     Span<byte> response = stackalloc byte[64];
     SendReceive(func, response);
     CheckGenericResponse(response);
@@ -328,7 +328,7 @@ public partial class RigelController : Device
 
   public string GetVersion()
   {
-    byte func = 0xFB;
+    byte func = (byte)RigelCommands.GetVersion;
     Span<byte> response = stackalloc byte[128];
 
     if (SendReceive(func, response) == 0)
@@ -340,7 +340,7 @@ public partial class RigelController : Device
 
   public void MetReset()
   {
-    byte func = 0x20;
+    byte func = (byte)RigelCommands.MetReset;
     Span<byte> response = stackalloc byte[64];
     SendReceive(func, response);
     CheckGenericResponse(response);
@@ -348,7 +348,7 @@ public partial class RigelController : Device
 
   public void MetGetData(Span<byte> rxData)
   {
-    byte func = 0x2F;
+    byte func = (byte)RigelCommands.MetGetData;
     Span<byte> response = stackalloc byte[256];
     SendReceive(func, response);
     CheckGenericResponse(response);
@@ -386,7 +386,7 @@ public partial class RigelController : Device
     string imagePath = mountPoint + "/" + filename;
     // A full turn maps to 0x10000. For example, 90 degrees gives 0x4000.
     var angleInt = (int)(NormalizeAngle(rotation) / 360 * 0x10000);
-    payload[0] = 0x30;
+    payload[0] = (byte)RigelCommands.GpuShowBitmap;
     payload[1] = (byte)imagePath.Length;
     payload[2] = (byte)((address >> 0x18) & 0xFF);
     payload[3] = (byte)((address >> 0x10) & 0xFF);
