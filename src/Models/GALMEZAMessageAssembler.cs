@@ -118,7 +118,7 @@ namespace GALMEZA.Hardware.Models {
       if (rx.Length < ControlBytesCount + datalen) {
         throw new InvalidOperationException("RX message truncated.");
       }
-      return rx.Slice(3, datalen);
+      return rx.Slice(ControlBytesCount, datalen);
     }
     
     /// <summary>
@@ -148,7 +148,7 @@ namespace GALMEZA.Hardware.Models {
         throw new ArgumentException("Payload buffer too small.", nameof(payload));
       }
 
-      rx.Slice(3, dataLen).CopyTo(payload);
+      rx.Slice(ControlBytesCount, dataLen).CopyTo(payload);
       return dataLen;
     }
   }

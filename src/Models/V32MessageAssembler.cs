@@ -138,7 +138,7 @@ namespace GALMEZA.Hardware.Models
       }
 
       byte[] payloadData = new byte[len];
-      Array.Copy(rxMssg, 3, payloadData, 0, len);
+      Array.Copy(rxMssg, ControlBytesCount, payloadData, 0, len);
       rxCount = len;
 
       return payloadData;

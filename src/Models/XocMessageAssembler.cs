@@ -75,12 +75,12 @@ namespace GALMEZA.Hardware.Models
                 throw new ArgumentException("Xoc RX count is greater than actual payload size.");
             }
 
-            if (rxCount < 7)
+            if (rxCount < ControlBytesCount)
             {
                 throw new ArgumentException("Xoc RX count is less than ControlBytesCount, cannot procede to retrieve data.");
             }
 
-            if (rxMssg[0] != 0x02)
+            if (rxMssg[0] != MessageStart)
             {
                 throw new ArgumentException($"Xoc first byte received is not a STX byte. {rxMssg[0]}");
             }
@@ -89,9 +89,9 @@ namespace GALMEZA.Hardware.Models
 
             // The check needs 7 control bytes beyond the payload, so a short buffer is rejected
             // before the copy.
-            if ((retrieveLength + 7) > rxCount)
+            if ((retrieveLength + ControlBytesCount) > rxCount)
             {
-                throw new ArgumentException($"Bytes to retrieve from Xoc are less than actual payload size. {(retrieveLength + 7)} > {rxCount}");
+                throw new ArgumentException($"Bytes to retrieve from Xoc are less than actual payload size. {(retrieveLength + ControlBytesCount)} > {rxCount}");
             }
 
             byte[] newMssg = new byte[retrieveLength];
@@ -101,7 +101,7 @@ namespace GALMEZA.Hardware.Models
 
             // The end marker is checked at rxCount - 2, after the copy, so a bad frame still
             // throws before anything is returned.
-            if (rxMssg[rxCount - 2] != 0x03)
+            if (rxMssg[rxCount - 2] != MessageEnd)
             {
                 throw new ArgumentException($"Byte before last byte received from Xoc is not an ETX byte. {rxMssg[rxCount - 2]}");
             }
