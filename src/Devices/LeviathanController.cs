@@ -233,18 +233,18 @@ public class LeviathanController : Device
 
         const int limit = 40;
 
-        int position = limit;
+        int retriesLeft = limit;
 
         while (!_leviathanServer.Listening)
         {
-            if (position <= 0)
+            if (retriesLeft <= 0)
             {
                 Log.Error("Leviathan Server could not start @ {PC_IP}:{Port}.", PC_IP, Port);
                 throw new InvalidOperationException($"Leviathan Server could not start @ {PC_IP}:{Port}.");
             }
 
             Thread.Sleep(100);
-            position--;
+            retriesLeft--;
         }
 
         Log.Information("Leviathan Server connected.");

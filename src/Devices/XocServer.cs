@@ -41,17 +41,17 @@ namespace GALMEZA.Hardware.Devices
         /// </summary>
         public override byte[] Process(byte[] data)
         {
-            byte[] d = new byte[4];
+            byte[] reply = new byte[4];
             switch (data[0])
             {
                 case (byte)XocMssgType.SmSignal:
                     // Handlers run on the server's thread before the reply is built, so a slow
                     // handler holds back the acknowledgement.
                     OnXocSmSignal?.Invoke(data);
-                    d[0] = (byte)'P';
-                    d[1] = (byte)'C';
-                    d[2] = (byte)'O';
-                    d[3] = (byte)'K';
+                    reply[0] = (byte)'P';
+                    reply[1] = (byte)'C';
+                    reply[2] = (byte)'O';
+                    reply[3] = (byte)'K';
                     break;
                 case (byte)XocMssgType.Notification:
                     OnXocNotification?.Invoke(data);
@@ -61,10 +61,10 @@ namespace GALMEZA.Hardware.Devices
                     break;
                 case (byte)XocMssgType.ICN:
                      OnXocInputChange?.Invoke(data);
-                    d[0] = (byte)'A';
-                    d[1] = (byte)'B';
-                    d[2] = (byte)'C';
-                    d[3] = (byte)'D';
+                    reply[0] = (byte)'A';
+                    reply[1] = (byte)'B';
+                    reply[2] = (byte)'C';
+                    reply[3] = (byte)'D';
                     break;
                 // Alarm messages are accepted but raise no event.
                 case (byte)XocMssgType.Alarm:
@@ -73,7 +73,7 @@ namespace GALMEZA.Hardware.Devices
                     System.Console.WriteLine("Unknown xoc mssg type");
                     break;
             }
-            return d;
+            return reply;
         }
 
         /// <summary>

@@ -33,11 +33,11 @@ namespace GALMEZA.Hardware.Models
             List<byte> newMssg = new List<byte>();
             // The length field carries the payload count minus one, so 1 to 65536 bytes fit in the
             // two bytes.
-            int command = txCount - 1;
+            int lengthField = txCount - 1;
             newMssg.Add(MessageStart);
             newMssg.Add(0x00);
-            newMssg.Add((byte)((command >> 8) & 0xFF)); // High Byte
-            newMssg.Add((byte)(command & 0xFF)); // Low Byte
+            newMssg.Add((byte)((lengthField >> 8) & 0xFF)); // High Byte
+            newMssg.Add((byte)(lengthField & 0xFF)); // Low Byte
             if (txMssg != null)
             {
                 for (int i = 0; i < txCount; i++)
