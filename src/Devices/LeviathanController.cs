@@ -86,13 +86,12 @@ public struct LeviathanDateTime
     /// </summary>
     public string GetDateTime()
     {
-        string temp = this._day.ToString() + "/"
+        return this._day.ToString() + "/"
                     + this._month.ToString() + "/"
                     + this._year.ToString() + " "
                     + this._hour.ToString() + ":"
                     + this._minute.ToString() + ":"
                     + this._second.ToString();
-        return temp;
     }
 }
 

@@ -421,8 +421,7 @@ public abstract class VenenoEthernetDeviceBase : Device, IStateMachineDevice
 
                 // The controller reports acceptance with 0x01 in the first reply byte; any other
                 // value returns false.
-                var response = rxMssg[0] == 0x01;
-                return response;
+                return rxMssg[0] == 0x01;
             }
             catch (Exception ex)
             {
