@@ -26,8 +26,8 @@ namespace GALMEZA.Hardware.StateMachine
         }
 
         /// <summary>
-        /// Maps a known signal to its per-nest event. Every BoardInserted line and every
-        /// BoardRemoved line raises the same event, so the line number in the signal is dropped and
+        /// Maps a known signal to its per-nest event. Every UnitInserted code and every
+        /// UnitRemoved code raises the same event, so the position in the signal is dropped and
         /// only the frame's nest is reported. Any signal not listed here raises the unhandled event
         /// with both nest and signal.
         /// </summary>
