@@ -86,13 +86,12 @@ public struct LeviathanDateTime
     /// </summary>
     public string GetDateTime()
     {
-        string temp = this._day.ToString() + "/"
+        return this._day.ToString() + "/"
                     + this._month.ToString() + "/"
                     + this._year.ToString() + " "
                     + this._hour.ToString() + ":"
                     + this._minute.ToString() + ":"
                     + this._second.ToString();
-        return temp;
     }
 }
 
@@ -233,18 +232,18 @@ public class LeviathanController : Device
 
         const int limit = 40;
 
-        int position = limit;
+        int retriesLeft = limit;
 
         while (!_leviathanServer.Listening)
         {
-            if (position <= 0)
+            if (retriesLeft <= 0)
             {
                 Log.Error("Leviathan Server could not start @ {PC_IP}:{Port}.", PC_IP, Port);
                 throw new InvalidOperationException($"Leviathan Server could not start @ {PC_IP}:{Port}.");
             }
 
             Thread.Sleep(100);
-            position--;
+            retriesLeft--;
         }
 
         Log.Information("Leviathan Server connected.");

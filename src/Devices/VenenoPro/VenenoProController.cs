@@ -182,25 +182,25 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
+			byte[] tx = new byte[8];
+			int count = 0;
 			// Frame: command byte, then one byte that is 1 to enable and 0 to disable. The reply
 			// must be exactly one status byte equal to 1.
-			span[num++] = 132;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = (byte)V32Commands.SetGammaCorrection;
+			tx[count++] = (byte)(state ? 1 : 0);
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not set gamma correction. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set gamma correction to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set gamma correction to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set gamma correction to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set gamma correction to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -212,28 +212,28 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 35;
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.GetOutputBit;
 			// Address and index are cast to byte, so values outside 0 to 255 wrap, for example 256
 			// becomes 0.
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read output bit. Operation resulted in fail.");
 			}
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get output bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get output bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get output bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -248,25 +248,25 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		{
 			byte[] response;
 			// The frame is exactly four bytes long: command, address, index, state.
-			byte[] span = new byte[4];
-			int num = 0;
-			span[num++] = 34;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			span[num++] = ((!state) ? ((byte)0) : ((byte)1));
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[4];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.SetOutputBit;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			tx[count++] = (byte)(state ? 1 : 0);
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output bit. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output bit. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set output bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -278,25 +278,25 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 33;
-			span[num++] = (byte)address;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.GetOutputPort;
+			tx[count++] = (byte)address;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read output port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read output port. Operation resulted in fail.");
 			}
 
 			return response[1];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get output port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get output port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get output port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get output port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -305,24 +305,24 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 32;
-			span[num++] = (byte)address;
-			span[num++] = portValue;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.SetOutputPort;
+			tx[count++] = (byte)address;
+			tx[count++] = portValue;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not write output port. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not write output port. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not set output port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not set output port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not set output port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not set output port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -331,24 +331,24 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 36;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 1)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.ToggleOutput;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not toggle output. More or less than 1 byte received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not toggle output. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not toggle output to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not toggle output to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not toggle output to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -358,28 +358,28 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	public byte GetInputPort(int address)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
-		span[num++] = 16;
-		span[num++] = (byte)address;
+		byte[] tx = new byte[8];
+		int count = 0;
+		tx[count++] = (byte)V32Commands.GetInputPort;
+		tx[count++] = (byte)address;
 		try
 		{
 			byte[] response;
-			if (SendReceive(span, num, out response, 500) != 2)
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read input port. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input port. Operation resulted in fail.");
 			}
 
 			return response[1];
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input port to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get input port to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input port to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get input port to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -388,26 +388,26 @@ public class VenenoProController : VenenoEthernetDeviceBase
 		try
 		{
 			byte[] response;
-			byte[] span = new byte[8];
-			int num = 0;
-			span[num++] = 18;
-			span[num++] = (byte)address;
-			span[num++] = (byte)index;
-			if (SendReceive(span, num, out response, 500) != 2)
+			byte[] tx = new byte[8];
+			int count = 0;
+			tx[count++] = (byte)V32Commands.GetInputBit;
+			tx[count++] = (byte)address;
+			tx[count++] = (byte)index;
+			if (SendReceive(tx, count, out response, 500) != 2)
 			{
 				throw new InvalidOperationException("Could not read input bit. More or less than 2 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not read input bit. Operation resulted in fail.");
 			}
 
 			return response[1] != 0;
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not get input bit to veneno @ {Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not get input bit to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not get input bit to veneno @ {Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not get input bit to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
@@ -417,95 +417,95 @@ public class VenenoProController : VenenoEthernetDeviceBase
 	/// </summary>
 	public void CreateLightingLayer(ChromaFXType fx, int start, int end, Color color, int? nestIndex = default)
 	{
-		byte[] span = new byte[16];
-		int num = 0;
+		byte[] tx = new byte[16];
+		int count = 0;
 
 		V32Commands command = (nestIndex != null) ? V32Commands.CreateLightingLayerIndexed : V32Commands.CreateLightingLayer;
 
 		try
 		{
 			byte[] response;
-			span[num++] = (byte)command;
+			tx[count++] = (byte)command;
 			if (nestIndex != null)
 			{
-				span[num++] = (byte)nestIndex;
+				tx[count++] = (byte)nestIndex;
 			}
-			span[num++] = (byte)fx;
+			tx[count++] = (byte)fx;
 			// Start and end are sent big-endian in two bytes each; for example 300 goes out as
 			// 0x01, 0x2C. Values above 65535 lose their high bits.
-			span[num++] = (byte)(start >> 8);
-			span[num++] = (byte)start;
-			span[num++] = (byte)(end >> 8);
-			span[num++] = (byte)end;
+			tx[count++] = (byte)(start >> 8);
+			tx[count++] = (byte)start;
+			tx[count++] = (byte)(end >> 8);
+			tx[count++] = (byte)end;
 			// Only RGB is sent; the alpha channel of the colour is dropped.
-			span[num++] = color.R;
-			span[num++] = color.G;
-			span[num++] = color.B;
+			tx[count++] = color.R;
+			tx[count++] = color.G;
+			tx[count++] = color.B;
 
-			if (SendReceive(span, num, out response, 500) != 1)
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not create lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not create lighting layer to veneno @{Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not create lighting layer to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not create lighting layer to veneno @{Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not create lighting layer to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
 	public void DeleteAllLightingLayers()
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 129;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = (byte)V32Commands.DeleteAllLightingLayers;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete all lighting layers. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
 			// This message carries no address and always says a byte-count fault, whatever the
 			// real cause was.
-			Log.Error(result, "Could not delete all lighting layers. More or less than 1 bytes received.");
-			throw new VenenoCommandException("Could not delete all lighting layers. More or less than 1 bytes received.", result);
+			Log.Error(ex, "Could not delete all lighting layers. More or less than 1 bytes received.");
+			throw new VenenoCommandException("Could not delete all lighting layers. More or less than 1 bytes received.", ex);
 		}
 	}
 
 	public void DeleteLightingLayer(int layerIdx)
 	{
-		byte[] span = new byte[8];
-		int num = 0;
+		byte[] tx = new byte[8];
+		int count = 0;
 		try
 		{
 			byte[] response;
-			span[num++] = 128;
-			span[num++] = (byte)layerIdx;
-			if (SendReceive(span, num, out response, 500) != 1)
+			tx[count++] = (byte)V32Commands.DeleteLightingLayerIndexed;
+			tx[count++] = (byte)layerIdx;
+			if (SendReceive(tx, count, out response, 500) != 1)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. More or less than 1 bytes received.");
 			}
-			if (response[0] != 1)
+			if (response[0] != SUCCESS_RESULT)
 			{
 				throw new InvalidOperationException("Could not delete lighting layer. Operation resulted in fail.");
 			}
 		}
-		catch (Exception result)
+		catch (Exception ex)
 		{
-			Log.Error(result, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
-			throw new VenenoCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", result);
+			Log.Error(ex, "Could not delete lighting layer to veneno @{Ip}:{Port}.", IP, Port);
+			throw new VenenoCommandException($"Could not delete lighting layer to veneno @ {IP}:{Port}", ex);
 		}
 	}
 
